@@ -680,20 +680,20 @@ namespace TelleBex.Engine
                     string tabName = TelleBexScanner.NormalizeName(tabNameRaw);
                     string afterTab = line.Substring(virtualTabMatch.Length).Trim();
 
-                    var tabLinks = TelleBexScanner.SectionLinkRegex.Matches(afterTab).Cast<Match>()
+                    var vTabLinks = TelleBexScanner.SectionLinkRegex.Matches(afterTab).Cast<Match>()
                         .Select(m => TelleBexScanner.NormalizeName(m.Groups[1].Value))
                         .Where(s => s.Length > 0).ToList();
-                    if (tabLinks.Count > 0) afterTab = TelleBexScanner.SectionLinkRegex.Replace(afterTab, "").Trim();
+                    if (vTabLinks.Count > 0) afterTab = TelleBexScanner.SectionLinkRegex.Replace(afterTab, "").Trim();
 
                     var cardLinks = TelleBexScanner.TabLinkRegex.Matches(afterTab).Cast<Match>()
                         .Select(m => TelleBexScanner.NormalizeName(m.Groups[1].Value))
                         .Where(s => s.Length > 0).ToList();
                     if (cardLinks.Count > 0) afterTab = TelleBexScanner.TabLinkRegex.Replace(afterTab, "").Trim();
 
-                    var subLinks = TelleBexScanner.SubCardLinkRegex.Matches(afterTab).Cast<Match>()
+                    var vSubLinks = TelleBexScanner.SubCardLinkRegex.Matches(afterTab).Cast<Match>()
                         .Select(m => TelleBexScanner.NormalizeName(m.Groups[1].Value))
                         .Where(s => s.Length > 0).ToList();
-                    if (subLinks.Count > 0) afterTab = TelleBexScanner.SubCardLinkRegex.Replace(afterTab, "").Trim();
+                    if (vSubLinks.Count > 0) afterTab = TelleBexScanner.SubCardLinkRegex.Replace(afterTab, "").Trim();
 
                     currentTab = tabName;
                     currentRootCard = null;
@@ -705,7 +705,7 @@ namespace TelleBex.Engine
                             inlineSections[currentBlockSection].Add(currentTab);
                     }
 
-                    if (tabLinks.Count > 0 || cardLinks.Count > 0 || subLinks.Count > 0)
+                    if (vTabLinks.Count > 0 || cardLinks.Count > 0 || vSubLinks.Count > 0)
                     {
                         configEntries.Add(new TabsConfigEntry
                         {
@@ -714,7 +714,7 @@ namespace TelleBex.Engine
                             IsSubCard = false,
                             IsVirtual = true,
                             Order    = configOrder++,
-                            TabLinkTargets = tabLinks.Concat(cardLinks).ToList()
+                            TabLinkTargets = vTabLinks.Concat(cardLinks).ToList()
                         });
                     }
                     continue;

@@ -1,6 +1,5 @@
 using Eto.Drawing;
 using Eto.Forms;
-using TelleBex.Core;
 using Rhino.UI;
 using System;
 using System.Collections.Generic;

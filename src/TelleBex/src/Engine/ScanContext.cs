@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Grasshopper.Kernel;
 
-using TelleBex.Models;
 
 namespace TelleBex.Engine {
     /// <summary>

@@ -1,0 +1,132 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Grasshopper;
+using Grasshopper.GUI.Canvas;
+using Grasshopper.Kernel;
+using Grasshopper.Kernel.Special;
+using Rhino.PlugIns;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TelleBex.Tests
+{
+    /// <summary>Plays the hosts' part once per test run: the UI queue, Rhino loading the plug-in,
+    /// Grasshopper loading the assembly, a canvas. Settings go to a private config folder.</summary>
+    static class TestHost
+    {
+        static readonly object _lock = new object();
+        static bool _started;
+        internal static GH_Canvas Canvas;
+
+        internal static void Start()
+        {
+            lock (_lock)
+            {
+                if (_started) return;
+                _started = true;
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("tellebex-config").FullName);
+                new Eto.Forms.Application();
+                PlugIn.LoadPlugIn(typeof(ObmetraPlugin).Assembly.Location, out _);
+                Instances.ComponentServer.LoadAssembly(typeof(TelleBexInfo).Assembly);
+                Canvas = new GH_Canvas();
+            }
+        }
+
+        /// <summary>Serves the UI queue until the condition holds (or the timeout passes).</summary>
+        internal static bool Pump(Func<bool> until, int timeoutMs = 5000)
+        {
+            var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (true)
+            {
+                Eto.Forms.Application.Instance.RunIteration();
+                if (until()) return true;
+                if (DateTime.UtcNow > end) return false;
+                Thread.Sleep(10);
+            }
+        }
+
+        internal static void Pump(int ms) => Pump(() => false, ms);
+    }
+
+    /// <summary>One definition in its own document, saved as Demo.gh in a fresh folder and shown
+    /// on the canvas. Disposing deletes its objects as a user would.</summary>
+    sealed class Definition : IDisposable
+    {
+        internal readonly GH_Document Doc = new GH_Document();
+        internal readonly string Folder = Directory.CreateTempSubdirectory("tellebex").FullName;
+        float _y;
+
+        internal Definition(bool show = true)
+        {
+            TestHost.Start();
+            Doc.FilePath = Path.Combine(Folder, "Demo.gh");
+            if (show) TestHost.Canvas.Document = Doc;
+        }
+
+        internal string AppFolder => Path.Combine(Folder, "TelleBex_Demo");
+
+        internal T Add<T>(T obj, string nick = null) where T : IGH_DocumentObject
+        {
+            if (nick != null) obj.NickName = nick;
+            obj.Attributes.Pivot = new PointF(0, _y += 10);
+            Doc.AddObject(obj, false);
+            return obj;
+        }
+
+        internal GH_NumberSlider Slider(string nick, decimal value, decimal min = 0, decimal max = 10)
+        {
+            var s = new GH_NumberSlider();
+            s.Slider.Minimum = min; s.Slider.Maximum = max; s.Slider.Value = value; s.Slider.DecimalPlaces = 2;
+            return Add(s, nick);
+        }
+
+        internal GH_BooleanToggle Toggle(string nick, bool value = false) => Add(new GH_BooleanToggle { Value = value }, nick);
+
+        internal GH_Panel Panel(string nick, string text = "") => Add(new GH_Panel { UserText = text }, nick);
+
+        internal GH_ValueList List(string nick, params string[] items)
+        {
+            var l = new GH_ValueList();
+            foreach (var i in items) l.ListItems.Add(new GH_ValueListItem(i, "\"" + i + "\""));
+            l.SelectItem(0);
+            return Add(l, nick);
+        }
+
+        internal GH_Group Group(string nick, params IGH_DocumentObject[] members)
+        {
+            var g = new GH_Group();
+            g.ObjectIDs.AddRange(members.Select(m => m.InstanceGuid));
+            return Add(g, nick);
+        }
+
+        /// <summary>Wires a source into the component input of that nickname.</summary>
+        internal void Wire(GH_Component c, string input, IGH_Param source)
+            => c.Params.Input.First(p => p.NickName == input).AddSource(source);
+
+        /// <summary>A toggle (bool), slider (number) or panel (text) wired into the input.</summary>
+        internal IGH_Param Set(GH_Component c, string input, object value)
+        {
+            IGH_Param src = value is bool b ? Toggle(input, b)
+                : value is string s ? Panel(input, s)
+                : (IGH_Param)Slider(input, Convert.ToDecimal(value), 0, 100000);
+            Wire(c, input, src);
+            return src;
+        }
+
+        internal void Solve() => Doc.NewSolution(false);
+
+        internal static string Status(GH_Component c) => c.Params.Output[0].VolatileData.AllData(true).FirstOrDefault()?.ToString();
+
+        public void Dispose()
+        {
+            foreach (var o in Doc.Objects.ToList()) Doc.RemoveObject(o, false);
+            if (TestHost.Canvas.Document == Doc) TestHost.Canvas.Document = null;
+            try { Directory.Delete(Folder, true); } catch { }
+        }
+    }
+}
