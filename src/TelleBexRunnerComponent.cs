@@ -329,7 +329,7 @@ namespace TelleBex
                     if (hasM)
                     {
                         int mX = screenX + 10, mY = screenY + 10, mW = 350, mH = 800;
-                        if (_positions.TryGetValue("M", out var mPos)) { mX = mPos.x; mY = mPos.y; mW = mPos.w; mH = mPos.h; }
+                        if (_positions.TryGetValue("M", out var mPos) && mPos.w > 0 && mPos.h > 0) { mX = mPos.x; mY = mPos.y; mW = mPos.w; mH = mPos.h; }
                         LaunchBrowser(htmlPath, mX, mY, mW, mH, alwaysOnTop, "M", "ObmetraProfile_M");
                         SavePosition("M", mX, mY, mW, mH);
                     }
@@ -337,7 +337,7 @@ namespace TelleBex
                     {
                         int iW = 350, iH = 800;
                         int iX = screenRight - iW - 10, iY = screenY + 10;
-                        if (_positions.TryGetValue("I", out var iPos)) { iX = iPos.x; iY = iPos.y; iW = iPos.w; iH = iPos.h; }
+                        if (_positions.TryGetValue("I", out var iPos) && iPos.w > 0 && iPos.h > 0) { iX = iPos.x; iY = iPos.y; iW = iPos.w; iH = iPos.h; }
                         LaunchBrowser(htmlPath, iX, iY, iW, iH, alwaysOnTop, "I", "ObmetraProfile_I");
                         SavePosition("I", iX, iY, iW, iH);
                     }

@@ -520,7 +520,7 @@ namespace TelleBex
             {
                 int x = wa.Left + 10;
                 int y = wa.Top + 10;
-                if (_positions.TryGetValue("M", out var posM))
+                if (_positions.TryGetValue("M", out var posM) && posM.w > 0 && posM.h > 0)
                 {
                     x = posM.x;
                     y = posM.y;
@@ -531,7 +531,7 @@ namespace TelleBex
             {
                 int x = wa.Right - wI - 10;
                 int y = wa.Top + 10;
-                if (_positions.TryGetValue("I", out var posI))
+                if (_positions.TryGetValue("I", out var posI) && posI.w > 0 && posI.h > 0)
                 {
                     x = posI.x;
                     y = posI.y;
@@ -1734,6 +1734,7 @@ namespace TelleBex
 
             System.Text.StringBuilder html = new System.Text.StringBuilder(_cachedTemplate);
             html.Replace("{{TITLE}}", title ?? string.Empty);
+            html.Replace("{{SUBTITLE}}", string.Empty);
             html.Replace("{{LOGO_ELEMENT}}", logoElement);
             html.Replace("{{ZONE}}", zone ?? "M");
             html.Replace("{{CSS_VARIABLES}}", cssVariables);
@@ -1791,6 +1792,8 @@ namespace TelleBex
             if (styleObj != null)
             {
                 if (styleObj["accent"] != null) accent = (string)styleObj["accent"];
+                if (styleObj["page"] != null) bgLight = (string)styleObj["page"];
+                if (styleObj["card"] != null) panel = (string)styleObj["card"];
                 if (styleObj["radius"] != null) radius = styleObj["radius"]?.ToString() + "px";
                 if (styleObj["text"] != null) text = (string)styleObj["text"];
                 if (styleObj["darkAccent"] != null) darkAccent = (string)styleObj["darkAccent"];

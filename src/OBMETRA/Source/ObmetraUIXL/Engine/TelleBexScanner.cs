@@ -392,7 +392,8 @@ namespace TelleBex.Engine
                 || o is GH_ColourSwatch
                 || o is GH_Panel
                 || o is GH_ValueList
-                || o is GH_Scribble;
+                || o is GH_Scribble
+                || o is GH_GradientControl;
         }
 
         /// <summary>True when a group nickname (after leading '#') starts with '@'.</summary>
@@ -1550,7 +1551,7 @@ namespace TelleBex.Engine
                 if (sw) _valueListSwitchMap[obj.InstanceGuid] = true;
                 string type = "dropdown";
                 var values = new List<string>();
-                if (valueList.ListMode.ToString() == "CheckList" || valueList.ListMode == Grasshopper.Kernel.Special.GH_ValueListMode.Cycle || valueList.ListItems.Count(i => i.Selected) > 1) {
+                if (valueList.ListMode.ToString() == "CheckList" || valueList.ListItems.Count(i => i.Selected) > 1) {
                     type = "multiselect";
                     foreach (var item in valueList.ListItems) if (item.Selected) values.Add(item.Name);
                 } else if (valueList.ListMode == Grasshopper.Kernel.Special.GH_ValueListMode.Cycle) {

@@ -158,9 +158,9 @@ namespace TelleBex
             string darkAccent, string logoName, int logoSize, int preset, int toolbarSize, int toolbarLabelsMode, int tabLabelsMode, int tabIconSize) {
             return Newtonsoft.Json.JsonConvert.SerializeObject(new {
                 accent = accent, page = page, card = card, header = header, text = text,
-                font = font, headSize = headingSize, bodySize = bodyFontSize, radius = radius,
+                font = font, headingSize = headingSize, bodyFontSize = bodyFontSize, radius = radius,
                 spacing = SpacingValue(spacingMode), shadow = shadow,
-                dark = darkMode, darkAccent = darkAccent,
+                darkMode = darkMode, darkAccent = darkAccent,
                 logoName = logoName, logoSize = logoSize, preset = preset,
                 toolbarSize = toolbarSize, toolbarLabels = ToolbarLabelsValue(toolbarLabelsMode),
                 tabLabels = TabLabelsValue(tabLabelsMode), tabIconSize = tabIconSize
