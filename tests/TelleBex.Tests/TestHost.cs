@@ -130,3 +130,69 @@ namespace TelleBex.Tests
         }
     }
 }
+
+namespace TelleBex.Tests
+{
+    /// <summary>A browser-side WebSocket client of a builder's server.</summary>
+    sealed class SocketClient : IDisposable
+    {
+        readonly System.Net.WebSockets.ClientWebSocket _ws = new System.Net.WebSockets.ClientWebSocket();
+        readonly System.Collections.Concurrent.BlockingCollection<string> _inbox = new System.Collections.Concurrent.BlockingCollection<string>();
+
+        internal SocketClient(int port)
+        {
+            _ws.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/"), CancellationToken.None).Wait(5000);
+            new Thread(Receive) { IsBackground = true }.Start();
+        }
+
+        void Receive()
+        {
+            var buffer = new byte[1 << 20];
+            try
+            {
+                while (_ws.State == System.Net.WebSockets.WebSocketState.Open)
+                {
+                    var sb = new System.Text.StringBuilder();
+                    System.Net.WebSockets.WebSocketReceiveResult r;
+                    do { r = _ws.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None).Result; sb.Append(System.Text.Encoding.UTF8.GetString(buffer, 0, r.Count)); }
+                    while (!r.EndOfMessage);
+                    _inbox.Add(sb.ToString());
+                }
+            }
+            catch { }
+        }
+
+        /// <summary>The next message of that type, serving the UI queue while waiting.</summary>
+        internal Newtonsoft.Json.Linq.JObject Next(string type, int timeoutMs = 5000)
+        {
+            Newtonsoft.Json.Linq.JObject found = null;
+            TestHost.Pump(() =>
+            {
+                while (found == null && _inbox.TryTake(out var m))
+                {
+                    var o = Newtonsoft.Json.Linq.JObject.Parse(m);
+                    if ((string)o["type"] == type) found = o;
+                }
+                return found != null;
+            }, timeoutMs);
+            return found;
+        }
+
+        internal void Send(object message)
+        {
+            var bytes = System.Text.Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(message));
+            _ws.SendAsync(new ArraySegment<byte>(bytes), System.Net.WebSockets.WebSocketMessageType.Text, true, CancellationToken.None).Wait(5000);
+        }
+
+        internal static int FreePort()
+        {
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        public void Dispose() { try { _ws.Abort(); } catch { } }
+    }
+}
