@@ -680,8 +680,6 @@ function onLink(target, deactivate) {
 
 // ---- Start ----
 (function start() {
-  var sub = $('app-subtitle');
-  if (sub && /^\{\{/.test(sub.textContent)) sub.textContent = '';   // the Web builder has no subtitle
   setTheme(thIdx, false);
   var on = function (id, f) { var b = $(id); if (b) b.onclick = f; };
   on('theme-toggle', function () { setTheme(thIdx + 1, true); });
