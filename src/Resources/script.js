@@ -102,7 +102,10 @@ window.updateFromGH = updateFromGH;
 
 var handlers = {
   build_ui: function (m) { ui = normBuild(m); owner = ui.owner; render(); },
-  value_update: function (m) { (m.updates || m.data || []).forEach(applyValue); },
+  value_update: function (m) {
+    if (m.owner && owner && m.owner !== owner) return;   // another component's values (v3.25)
+    (m.updates || m.data || []).forEach(applyValue);
+  },
   attr_update: function (m) { attrData = m; renderAttr(); },
   activate_link: function (m) { onLink(m.target, m.deactivate); },
   sync_theme: function (m) { setTheme(themes.indexOf(m.value), false); },

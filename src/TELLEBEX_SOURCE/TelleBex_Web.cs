@@ -127,6 +127,7 @@ namespace TelleBex
             {
                 if (!_sharpSockets.Contains(socket)) _sharpSockets.Add(socket);
             }
+            OnClientJoined();
             if (!string.IsNullOrEmpty(_cachedUiJson)) { socket.SendMessage(_cachedUiJson); }
             else { ExpireSolution(true); }
         }
@@ -451,6 +452,7 @@ namespace TelleBex
                                     {
                                         _fleckSockets.Add(socket);
                                     }
+                                    OnClientJoined();
                                     if (!string.IsNullOrEmpty(_cachedUiJson)) socket.Send(_cachedUiJson);
                                     else { ExpireSolution(true); }
                                 };
@@ -1084,6 +1086,17 @@ namespace TelleBex
             catch
             {
             }
+        }
+
+        // A new page holds no selection yet: restart the attribute timer (stopped when the last
+        // client left) and forget the last push so the next tick sends the selection.
+        private void OnClientJoined()
+        {
+            RhinoApp.InvokeOnUiThread(new System.Action(() =>
+            {
+                _lastAttrObjectId = Guid.Empty; _lastAttrJson = ""; _attrDirty = true;
+                StartAttrTimerIfNeeded();
+            }));
         }
 
         // Attr editor timer: only runs when [ATTR:] is scanned

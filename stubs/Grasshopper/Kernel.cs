@@ -60,13 +60,16 @@ namespace Grasshopper.Kernel
             Description = description;
         }
 
-        public Guid InstanceGuid { get; } = Guid.NewGuid();
+        public Guid InstanceGuid { get; private set; } = Guid.NewGuid();
         public string Name { get; }
         public string NickName { get; set; }
         public string Description { get; }
         public IGH_Attributes Attributes { get; } = new Attributes_();
 
         public virtual GH_Document OnPingDocument() => Document;
+
+        /// <summary>Gives the object another id (as a pasted or reopened copy keeps its saved one).</summary>
+        public void NewInstanceGuid(Guid id) { InstanceGuid = id; }
 
         public virtual void AddedToDocument(GH_Document document) { }
         public virtual void RemovedFromDocument(GH_Document document) { }

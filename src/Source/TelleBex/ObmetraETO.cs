@@ -1193,6 +1193,8 @@ namespace TelleBex
 
         private void StartAttrTimerIfNeeded()
         {
+            // A (re)built page holds no selection yet: forget the last push so the next tick sends it
+            _lastAttrObjectId = Guid.Empty; _lastAttrJson = ""; _attrDirty = true;
             if (_attrTimer != null) return;
             if (_attrConfigM == null && _attrConfigI == null) return;
             _attrDirty = true;
