@@ -30,14 +30,12 @@ namespace Eto.Forms
         }
 
         public event EventHandler<EventArgs> Shown;
-        public event EventHandler<EventArgs> SizeChanged;
-        public event EventHandler<EventArgs> LostFocus;
-        public event EventHandler<EventArgs> UnLoad;
+        /// <summary>Nothing takes the focus here, so this is never raised.</summary>
+        public event EventHandler<EventArgs> LostFocus { add { } remove { } }
 
         protected virtual void OnShown(EventArgs e) { Shown?.Invoke(this, e); }
-        protected virtual void OnSizeChanged(EventArgs e) { SizeChanged?.Invoke(this, e); }
-        protected virtual void OnLostFocus(EventArgs e) { LostFocus?.Invoke(this, e); }
-        protected virtual void OnUnLoad(EventArgs e) { UnLoad?.Invoke(this, e); }
+        protected virtual void OnSizeChanged(EventArgs e) { }
+        protected virtual void OnUnLoad(EventArgs e) { }
 
         public void Focus() { }
 
@@ -86,7 +84,7 @@ namespace Eto.Forms
         public override IEnumerable<Control> Controls { get { if (_content != null) yield return _content; } }
     }
 
-    public enum BorderType { Bezel, Line, None }
+    public enum BorderType { None = 2 }
 
     public class Scrollable : Panel
     {

@@ -105,12 +105,11 @@ namespace Grasshopper.GUI.Widgets
 
 namespace Grasshopper.GUI.Canvas
 {
-    public enum GH_ObjectResponse { Ignore, Capture, Release, Handled }
+    public enum GH_ObjectResponse { Ignore, Handled }
 
     public class GH_CanvasDocumentChangedEventArgs : EventArgs
     {
-        public GH_CanvasDocumentChangedEventArgs(GH_Document oldDocument, GH_Document newDocument) { OldDocument = oldDocument; NewDocument = newDocument; }
-        public GH_Document OldDocument { get; }
+        public GH_CanvasDocumentChangedEventArgs(GH_Document newDocument) { NewDocument = newDocument; }
         public GH_Document NewDocument { get; }
     }
 
@@ -151,9 +150,8 @@ namespace Grasshopper.GUI.Canvas
             set
             {
                 if (ReferenceEquals(_document, value)) return;
-                var old = _document;
                 _document = value;
-                DocumentChanged?.Invoke(this, new GH_CanvasDocumentChangedEventArgs(old, value));
+                DocumentChanged?.Invoke(this, new GH_CanvasDocumentChangedEventArgs(value));
             }
         }
     }

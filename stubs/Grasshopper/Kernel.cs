@@ -12,10 +12,10 @@ using Grasshopper.Kernel.Types;
 
 namespace Grasshopper.Kernel
 {
-    public enum GH_ParamAccess { item, list, tree }
-    public enum GH_Exposure { hidden = -1, primary = 2, secondary = 4 }
-    public enum GH_RuntimeMessageLevel { Blank, Remark, Warning, Error }
-    public enum GH_Conversion { Primary, Secondary, Both }
+    public enum GH_ParamAccess { item, list }
+    public enum GH_Exposure { primary = 2, secondary = 4 }
+    public enum GH_RuntimeMessageLevel { Remark, Warning, Error }
+    public enum GH_Conversion { Both }
     public enum GH_LoadingInstruction { Proceed, Abort }
     public enum GH_LibraryLicense { unset, commerical }
 

@@ -140,7 +140,7 @@ namespace Grasshopper.Kernel.Special
 
 namespace Grasshopper.GUI.Base
 {
-    public enum GH_SliderAccuracy { Float, Integer, Even, Odd }
+    public enum GH_SliderAccuracy { Float, Integer }
 
     public class GH_SliderBase
     {

@@ -6,7 +6,7 @@ using System.Reflection;
 
 namespace Rhino.PlugIns
 {
-    public enum LoadReturnCode { Success = 1, ErrorShowDialog = 0, ErrorNoDialog = -1 }
+    public enum LoadReturnCode { Success = 1 }
 
     public enum LoadPlugInResult { Success, SuccessAlreadyLoaded, ErrorUnknown }
 
@@ -45,7 +45,7 @@ namespace Rhino.PlugIns
 
 namespace Rhino.UI
 {
-    public enum PanelType { PerDoc, System }
+    public enum PanelType { System = 1 }
 
     /// <summary>Rhino's dockable panels: a registered panel class is created once, on its first
     /// opening, and hosted in a window of its own.</summary>

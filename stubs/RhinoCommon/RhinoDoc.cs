@@ -32,8 +32,9 @@ namespace Rhino
         public static event EventHandler DeselectObjects;
         public static event EventHandler DeselectAllObjects;
         public static event EventHandler ModifyObjectAttributes;
-        public static event EventHandler DeleteRhinoObject;
-        public static event EventHandler UndeleteRhinoObject;
+        // Objects are never deleted here, so these two are never raised.
+        public static event EventHandler DeleteRhinoObject { add { } remove { } }
+        public static event EventHandler UndeleteRhinoObject { add { } remove { } }
         public static event EventHandler LayerTableEvent;
 
         internal void OnSelect(bool on) { (on ? SelectObjects : DeselectObjects)?.Invoke(this, EventArgs.Empty); }
@@ -45,7 +46,7 @@ namespace Rhino
 
 namespace Rhino.DocObjects
 {
-    public enum ObjectType { None = 0, Point = 1, Curve = 4, Brep = 16, Mesh = 32 }
+    public enum ObjectType { Point = 1 }
 
     public class ObjectAttributes
     {
