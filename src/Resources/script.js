@@ -45,7 +45,6 @@ function lowerKeys(o) {
 var owner = '';
 var etoQueue = [];
 var etoBusy = false;
-function etoNavigate(url) { window.location.href = url; }   // tests may replace window.etoNavigate
 function etoPost(query) {
   // One navigation at a time, a few ms apart, so a burst (press + release) is not collapsed
   etoQueue.push('obmetra://message?' + query + '&ownerId=' + encodeURIComponent(owner));
@@ -54,7 +53,7 @@ function etoPost(query) {
 function etoFlush() {
   var url = etoQueue.shift();
   etoBusy = !!url;
-  if (url) { window.etoNavigate(url); setTimeout(etoFlush, 15); }
+  if (url) { window.location.href = url; setTimeout(etoFlush, 15); }
 }
 function qp(key, val) { return val == null ? '' : '&' + key + '=' + encodeURIComponent(val); }
 

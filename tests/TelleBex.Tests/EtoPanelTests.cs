@@ -18,15 +18,6 @@ namespace TelleBex.Tests
 
         static WebView DockedView(ObmetraDockablePanelBase panel) => (WebView)((Panel)panel.Content).Content;
 
-        /// <summary>The JSON messages pushed to the page (window.updateFromGH calls), from script index `from` on.</summary>
-        static List<JObject> Pushed(WebView view, int from = 0) => view.ExecutedScripts.Skip(from)
-            .Select(s => Regex.Match(s, @"updateFromGH\('([^']*)'\)")).Where(m => m.Success)
-            .Select(m => JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(m.Groups[1].Value)))).ToList();
-
-        /// <summary>The page posting a message: the bridge navigation with its query.</summary>
-        static void Post(WebView view, string query, ObmetraEtoBuilderComponent owner)
-            => view.Url = new Uri("obmetra://message?" + query + "&ownerId=" + owner.OwnerToken);
-
         static string Val(object json) => Uri.EscapeDataString(Newtonsoft.Json.JsonConvert.SerializeObject(json));
 
         static ObmetraEtoBuilderComponent Builder(Definition d, bool launchMain, bool docked, bool launchInfo = false)
@@ -58,20 +49,18 @@ namespace TelleBex.Tests
             d.Solve();
 
             var view = FloatingMainView();
-            Post(view, "id=" + size.InstanceGuid + "&val=" + Val(7), c);
-            Post(view, "id=" + grid.InstanceGuid + "&val=" + Val(true), c);
-            Post(view, "id=" + mode.InstanceGuid + "&val=" + Val("Fine"), c);
-            Post(view, "id=" + notes.InstanceGuid + "&val=" + Val("new & more"), c);
+            TestHost.Post(view, "id=" + size.InstanceGuid + "&val=" + Val(7), c);
+            TestHost.Post(view, "id=" + grid.InstanceGuid + "&val=" + Val(true), c);
+            TestHost.Post(view, "id=" + mode.InstanceGuid + "&val=" + Val("Fine"), c);
+            TestHost.Post(view, "id=" + notes.InstanceGuid + "&val=" + Val("new & more"), c);
 
             Assert.True(TestHost.Pump(() => size.Slider.Value == 7m && grid.Value && mode.FirstSelectedItem.Name == "Fine" && notes.UserText == "new & more"),
                 $"slider {size.Slider.Value}, toggle {grid.Value}, list {mode.FirstSelectedItem.Name}, text '{notes.UserText}'");
             Assert.Equal(new Uri(Path.Combine(d.AppFolder, "index_main.html")), view.Url);   // the bridge navigation was cancelled
         }
 
-        /// <summary>The docked panel is owned by A (the last to open it); messages from the page B painted (its
-        /// ownerId) reach B: a state save, which carries no control id, and a range_update moving B's two sliders.
-        /// The stand-in can't give two documents the same control id (InstanceGuid is fixed at construction),
-        /// so the sliders differ between the documents.</summary>
+        /// <summary>The docked panel is owned by A (the last to open it); a range_update from the page B painted
+        /// (its ownerId) moves B's sliders, though A's copy of the definition has the same control ids.</summary>
         [Fact]
         public void DockedPanelMessagesReachTheComponentNamedByOwnerId()
         {
@@ -91,7 +80,7 @@ namespace TelleBex.Tests
             {
                 var panel = ObmetraDockablePanel_M.Instance;
                 Assert.Same(a, panel.Owner);
-                Post(DockedView(panel), "type=range_update&minId=" + loB.InstanceGuid + "&minVal=2.5&maxId=" + hiB.InstanceGuid + "&maxVal=8", b);
+                TestHost.Post(DockedView(panel), "type=range_update&minId=" + loB.InstanceGuid + "&minVal=2.5&maxId=" + hiB.InstanceGuid + "&maxVal=8", b);
                 Assert.True(TestHost.Pump(() => loB.Slider.Value == 2.5m && hiB.Slider.Value == 8m), $"B range {loB.Slider.Value}..{hiB.Slider.Value}");
                 Assert.Equal((1m, 9m), (loA.Slider.Value, hiA.Slider.Value));
                 Assert.Same(b, panel.Owner);
@@ -108,9 +97,9 @@ namespace TelleBex.Tests
             d.Solve();
 
             var view = FloatingMainView();
-            Post(view, "type=save_ui_state&activeTab=" + Uri.EscapeDataString("Tab 2") + "&sections=" + Uri.EscapeDataString("{\"Card A\":false}")
+            TestHost.Post(view, "type=save_ui_state&activeTab=" + Uri.EscapeDataString("Tab 2") + "&sections=" + Uri.EscapeDataString("{\"Card A\":false}")
                 + "&zoom=1.25&theme=dark", c);
-            Post(view, "type=language_change&language=TH", c);
+            TestHost.Post(view, "type=language_change&language=TH", c);
 
             var state = JObject.Parse(File.ReadAllText(Path.Combine(d.AppFolder, "ui_state.json")));
             Assert.Equal(("Tab 2", false, 1.25, "dark"), ((string)state["M"]["activeTab"], (bool)state["M"]["sections"]["Card A"], (double)state["M"]["zoom"], (string)state["M"]["theme"]));
@@ -124,8 +113,8 @@ namespace TelleBex.Tests
             d.Solve();
 
             var view2 = FloatingMainView();
-            Assert.True(TestHost.Pump(() => Pushed(view2).Any(m => (string)m["cmd"] == "build_ui")));
-            var posM = Pushed(view2).First(m => (string)m["cmd"] == "build_ui")["window"]["posM"];
+            Assert.True(TestHost.Pump(() => TestHost.Pushed(view2).Any(m => (string)m["cmd"] == "build_ui")));
+            var posM = TestHost.Pushed(view2).First(m => (string)m["cmd"] == "build_ui")["window"]["posM"];
             Assert.Equal(("Tab 2", false, 1.25, "dark", "TH"), ((string)posM["activeTab"], (bool)posM["sections"]["Card A"], (double)posM["zoom"], (string)posM["theme"], (string)posM["language"]));
         }
 
@@ -143,16 +132,16 @@ namespace TelleBex.Tests
                 var info = DockedView(ObmetraDockablePanel_I.Instance);
                 int mainFrom = main.ExecutedScripts.Count, infoFrom = info.ExecutedScripts.Count;
 
-                Post(main, "type=activate_link&linkTarget=" + Uri.EscapeDataString("Results Card") + "&linkDeactivate=false", c);
-                Assert.True(TestHost.Pump(() => Pushed(info, infoFrom).Any(m => (string)m["cmd"] == "activate_link")));
-                var link = Pushed(info, infoFrom).Single(m => (string)m["cmd"] == "activate_link");
+                TestHost.Post(main, "type=activate_link&linkTarget=" + Uri.EscapeDataString("Results Card") + "&linkDeactivate=false", c);
+                Assert.True(TestHost.Pump(() => TestHost.Pushed(info, infoFrom).Any(m => (string)m["cmd"] == "activate_link")));
+                var link = TestHost.Pushed(info, infoFrom).Single(m => (string)m["cmd"] == "activate_link");
                 Assert.Equal(("Results Card", false), ((string)link["target"], (bool)link["deactivate"]));
-                Assert.DoesNotContain(Pushed(main, mainFrom), m => (string)m["cmd"] == "activate_link");
+                Assert.DoesNotContain(TestHost.Pushed(main, mainFrom), m => (string)m["cmd"] == "activate_link");
 
                 Rhino.UI.Panels.ClosePanel(ObmetraDockablePanel_I.PanelId);
                 infoFrom = info.ExecutedScripts.Count;
-                Post(main, "type=activate_link&linkTarget=Other&linkDeactivate=true", c);
-                Assert.False(TestHost.Pump(() => Pushed(info, infoFrom).Any(m => (string)m["cmd"] == "activate_link"), 500));
+                TestHost.Post(main, "type=activate_link&linkTarget=Other&linkDeactivate=true", c);
+                Assert.False(TestHost.Pump(() => TestHost.Pushed(info, infoFrom).Any(m => (string)m["cmd"] == "activate_link"), 500));
             }
             finally { CloseDockedPanels(); }
         }
@@ -169,19 +158,19 @@ namespace TelleBex.Tests
             var c = Builder(d, launchMain: true, docked: false);
             d.Solve();
             var view = FloatingMainView();
-            Assert.True(TestHost.Pump(() => Pushed(view).Any(m => (string)m["cmd"] == "value_update" && m["updates"].Any(u => (string)u["id"] == area.InstanceGuid.ToString() && (string)u["val"] == "4"))));
+            Assert.True(TestHost.Pump(() => TestHost.Pushed(view).Any(m => (string)m["cmd"] == "value_update" && m["updates"].Any(u => (string)u["id"] == area.InstanceGuid.ToString() && (string)u["val"] == "4"))));
 
             int from = view.ExecutedScripts.Count;
             size.SetSliderValue(7); size.ExpireSolution(true);
-            Assert.True(TestHost.Pump(() => Pushed(view, from).Any(m => (string)m["cmd"] == "value_update")));
-            var updates = Pushed(view, from).Single(m => (string)m["cmd"] == "value_update")["updates"];
+            Assert.True(TestHost.Pump(() => TestHost.Pushed(view, from).Any(m => (string)m["cmd"] == "value_update")));
+            var updates = TestHost.Pushed(view, from).Single(m => (string)m["cmd"] == "value_update")["updates"];
             var live = Assert.Single(updates);
             Assert.Equal((area.InstanceGuid.ToString(), "7"), ((string)live["id"], (string)live["val"]));
 
             from = view.ExecutedScripts.Count;
             mode.SelectItem(1); mode.ExpireSolution(true);
-            Assert.True(TestHost.Pump(() => Pushed(view, from).Any(m => (string)m["cmd"] == "value_update")));
-            updates = Pushed(view, from).Single(m => (string)m["cmd"] == "value_update")["updates"];
+            Assert.True(TestHost.Pump(() => TestHost.Pushed(view, from).Any(m => (string)m["cmd"] == "value_update")));
+            updates = TestHost.Pushed(view, from).Single(m => (string)m["cmd"] == "value_update")["updates"];
             var list = Assert.Single(updates);   // the unchanged [LIVE] value is not sent again
             Assert.Equal((mode.InstanceGuid.ToString(), "Fine"), ((string)list["id"], (string)list["selectedItems"].Single()));
         }

@@ -26,9 +26,7 @@ namespace TelleBex.Tests
         [Fact]
         public void AttributeEditorShowsTheSelectionAndEditsItThroughThePage()
         {
-            var previous = RhinoDoc.ActiveDoc;
-            var rhino = RhinoDoc.ActiveDoc = RhinoDoc.CreateHeadless(null);
-            try
+            InRhino(rhino =>
             {
                 var parent = rhino.Layers[rhino.Layers.Add(new Layer { Name = "Parts" })];
                 int cut = rhino.Layers.Add(new Layer { Name = "Cut Parts", ParentLayerId = parent.Id });
@@ -54,25 +52,21 @@ namespace TelleBex.Tests
 
                 // The page: sendAttrChange(ids, key, value) -> obmetra://message?type=attr_change&objId=<ids>&key=..&attrVal=..
                 string ids = (string)update["objectIds"];
-                info.Url = PageMessage(c, "type=attr_change&objId=" + ids + "&key=" + Uri.EscapeDataString("Finish") + "&attrVal=" + Uri.EscapeDataString("Matte black"));
-                info.Url = PageMessage(c, "type=attr_change&objId=" + ids + "&key=__layer__&attrVal=" + Uri.EscapeDataString("Parts::Cut Parts"));
+                TestHost.Post(info, "type=attr_change&objId=" + ids + "&key=" + Uri.EscapeDataString("Finish") + "&attrVal=" + Uri.EscapeDataString("Matte black"), c);
+                TestHost.Post(info, "type=attr_change&objId=" + ids + "&key=__layer__&attrVal=" + Uri.EscapeDataString("Parts::Cut Parts"), c);
                 foreach (var o in new[] { a, b })
                 {
                     Assert.Equal("Matte black", o.Attributes.GetUserStrings()["Finish"]);
                     Assert.Equal("Steel", o.Attributes.GetUserStrings()["Material"]);
                     Assert.Equal(cut, o.Attributes.LayerIndex);
                 }
-                rhino.Objects.UnselectAll();
-            }
-            finally { RhinoDoc.ActiveDoc = previous; }
+            });
         }
 
         [Fact]
         public void AttributeEditorShowsOnlySharedKeysMarksMixedValuesAndClearsOnDeselect()
         {
-            var previous = RhinoDoc.ActiveDoc;
-            var rhino = RhinoDoc.ActiveDoc = RhinoDoc.CreateHeadless(null);
-            try
+            InRhino(rhino =>
             {
                 int parts = rhino.Layers.Add(new Layer { Name = "Parts" });
                 var a = Point(rhino, ("Material", "Steel"), ("Count", "3"), ("Visible", "True"), ("Note", "only here"));
@@ -97,23 +91,20 @@ namespace TelleBex.Tests
                 Assert.Equal("bool", (string)attrs["Visible"]["type"]);
 
                 // A layer path that doesn't exist leaves the objects where they are
-                info.Url = PageMessage(c, "type=attr_change&objId=" + a.Id + "&key=__layer__&attrVal=" + Uri.EscapeDataString("Nowhere"));
+                TestHost.Post(info, "type=attr_change&objId=" + a.Id + "&key=__layer__&attrVal=" + Uri.EscapeDataString("Nowhere"), c);
                 Assert.Equal(0, a.Attributes.LayerIndex);
 
                 rhino.Objects.UnselectAll();
                 var cleared = WaitForPush(info, m => (string)m["cmd"] == "attr_update" && (int)m["selectionCount"] == 0, 5000);
                 Assert.NotNull(cleared);
                 Assert.Null((string)cleared["objectIds"]);
-            }
-            finally { RhinoDoc.ActiveDoc = previous; }
+            });
         }
 
         [Fact]
         public void AReopenedInfoWindowIsGivenTheCurrentSelection()
         {
-            var previous = RhinoDoc.ActiveDoc;
-            var rhino = RhinoDoc.ActiveDoc = RhinoDoc.CreateHeadless(null);
-            try
+            InRhino(rhino =>
             {
                 var a = Point(rhino, ("Material", "Steel"));
                 using var d = new Definition();
@@ -127,17 +118,13 @@ namespace TelleBex.Tests
                 InfoView(c).ParentWindow.Close();
                 launch.ExpireSolution(true);
                 Assert.NotNull(WaitForPush(InfoView(c), m => (string)m["cmd"] == "attr_update" && (int)m["selectionCount"] == 1, 7000));
-                rhino.Objects.UnselectAll();
-            }
-            finally { RhinoDoc.ActiveDoc = previous; }
+            });
         }
 
         [Fact]
         public void ABrowserConnectingAfterTheSelectionIsGivenIt()
         {
-            var previous = RhinoDoc.ActiveDoc;
-            var rhino = RhinoDoc.ActiveDoc = RhinoDoc.CreateHeadless(null);
-            try
+            InRhino(rhino =>
             {
                 var a = Point(rhino, ("Material", "Steel"));
                 using var d = new Definition();
@@ -154,9 +141,7 @@ namespace TelleBex.Tests
                 }
                 using var later = new SocketClient(port);
                 Assert.NotNull(NextWhere(later, "attr_update", m => (int)m["selectionCount"] == 1, 7000));
-                rhino.Objects.UnselectAll();
-            }
-            finally { RhinoDoc.ActiveDoc = previous; }
+            });
         }
 
         // ---- 6. Web popups ----
@@ -184,17 +169,17 @@ namespace TelleBex.Tests
             var main = (WebView)Eto.Forms.Application.Instance.Windows.OfType<ObmetraWebForm>().Single().Content;
             try
             {
-                main.Url = PageMessage(c, "id=" + open.InstanceGuid + "&val=true");
+                TestHost.Post(main, "id=" + open.InstanceGuid + "&val=true", c);
                 var popup = Assert.Single(Eto.Forms.Application.Instance.Windows.OfType<ObmetraFloatingWebForm>());
                 Assert.Equal("Docs", popup.Title);
                 Assert.Equal((800, 600), (popup.ClientSize.Width, popup.ClientSize.Height));
                 Assert.Equal("https://example.com/docs", popup.CurrentUrl);
                 Assert.Equal(new Uri("https://example.com/docs"), ((WebView)((Panel)popup.Content).Content).Url);
 
-                main.Url = PageMessage(c, "id=" + show.InstanceGuid + "&val=false");
+                TestHost.Post(main, "id=" + show.InstanceGuid + "&val=false", c);
                 Assert.Empty(Eto.Forms.Application.Instance.Windows.OfType<ObmetraFloatingWebForm>());
 
-                main.Url = PageMessage(c, "id=" + help.InstanceGuid + "&val=true");
+                TestHost.Post(main, "id=" + help.InstanceGuid + "&val=true", c);
                 Assert.Contains(ObmetraWebGenericPanel.PanelId, Rhino.UI.Panels.GetOpenPanelIds());
                 Assert.Equal("https://example.com/help", ObmetraWebGenericPanel.Instance.CurrentUrl);
                 Assert.Equal(new Uri("https://example.com/help"), ((WebView)((Panel)ObmetraWebGenericPanel.Instance.Content).Content).Url);
@@ -215,11 +200,11 @@ namespace TelleBex.Tests
             d.Solve();
             var main = (WebView)Eto.Forms.Application.Instance.Windows.OfType<ObmetraWebForm>().Single().Content;
 
-            main.Url = PageMessage(c, "id=" + docs.InstanceGuid + "&val=true");
-            main.Url = PageMessage(c, "id=" + docs.InstanceGuid + "&val=false");   // release
+            TestHost.Post(main, "id=" + docs.InstanceGuid + "&val=true", c);
+            TestHost.Post(main, "id=" + docs.InstanceGuid + "&val=false", c);   // release
             var popup = Assert.Single(Eto.Forms.Application.Instance.Windows.OfType<ObmetraFloatingWebForm>());
 
-            main.Url = PageMessage(c, "id=" + news.InstanceGuid + "&val=true");
+            TestHost.Post(main, "id=" + news.InstanceGuid + "&val=true", c);
             Assert.Same(popup, Assert.Single(Eto.Forms.Application.Instance.Windows.OfType<ObmetraFloatingWebForm>()));
             Assert.Equal("news", popup.Title);
             Assert.Equal("https://example.com/news", popup.CurrentUrl);
@@ -417,6 +402,15 @@ namespace TelleBex.Tests
 
         // ---- helpers ----
 
+        /// <summary>Runs the body with a new Rhino document as the active one.</summary>
+        static void InRhino(Action<RhinoDoc> body)
+        {
+            var previous = RhinoDoc.ActiveDoc;
+            var rhino = RhinoDoc.ActiveDoc = RhinoDoc.CreateHeadless(null);
+            try { body(rhino); }
+            finally { rhino.Objects.UnselectAll(); RhinoDoc.ActiveDoc = previous; }
+        }
+
         /// <summary>Ten consecutive ports held open (the first one returned).</summary>
         static List<TcpListener> HoldTenPorts(out int first)
         {
@@ -443,21 +437,13 @@ namespace TelleBex.Tests
         static WebView InfoView(ObmetraEtoBuilderComponent c)
             => (WebView)Eto.Forms.Application.Instance.Windows.OfType<ObmetraWebForm>().Single(f => f.CurrentUrl != null && f.CurrentUrl.EndsWith("index_info.html")).Content;
 
-        /// <summary>A message as the page sends it: a navigation to obmetra://message?query&amp;ownerId=owner.</summary>
-        static Uri PageMessage(ObmetraEtoBuilderComponent c, string query) => new Uri("obmetra://message?" + query + "&ownerId=" + c.OwnerToken);
-
         /// <summary>The JSON pushed into the page (updateFromGH with base64), serving the UI queue until one matches.</summary>
         static JObject WaitForPush(WebView view, Func<JObject, bool> match, int timeoutMs)
         {
             JObject found = null;
-            TestHost.Pump(() => (found = Pushed(view).LastOrDefault(match)) != null, timeoutMs);
+            TestHost.Pump(() => (found = TestHost.Pushed(view).LastOrDefault(match)) != null, timeoutMs);
             return found;
         }
-
-        static IEnumerable<JObject> Pushed(WebView view) => view.ExecutedScripts.ToList()
-            .Select(s => Regex.Match(s, @"updateFromGH\('([^']*)'\)"))
-            .Where(m => m.Success)
-            .Select(m => JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(m.Groups[1].Value))));
 
         static JObject NextWhere(SocketClient client, string type, Func<JObject, bool> match, int timeoutMs)
         {

@@ -51,6 +51,15 @@ namespace TelleBex.Tests
         }
 
         internal static void Pump(int ms) => Pump(() => false, ms);
+
+        /// <summary>The JSON pushed into an Eto web view's page (window.updateFromGH calls), from script `from` on.</summary>
+        internal static List<Newtonsoft.Json.Linq.JObject> Pushed(Eto.Forms.WebView view, int from = 0) => view.ExecutedScripts.ToList().Skip(from)
+            .Select(s => System.Text.RegularExpressions.Regex.Match(s, @"updateFromGH\('([^']*)'\)")).Where(m => m.Success)
+            .Select(m => Newtonsoft.Json.Linq.JObject.Parse(System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(m.Groups[1].Value)))).ToList();
+
+        /// <summary>The page sending a message: its obmetra:// navigation, with the owner's token.</summary>
+        internal static void Post(Eto.Forms.WebView view, string query, ObmetraEtoBuilderComponent owner)
+            => view.Url = new Uri("obmetra://message?" + query + "&ownerId=" + owner.OwnerToken);
     }
 
     /// <summary>One definition in its own document, saved as Demo.gh in a fresh folder and shown
