@@ -21,6 +21,12 @@ namespace TelleBex.Example
     {
         const string Title = "Demo";
 
+        // Component ids, as a saved definition names the components it places.
+        static readonly Guid StylerId = new Guid("22222222-1234-1234-1234-123456799621");
+        static readonly Guid EtoBuilderId = new Guid("55555555-1234-1234-1234-123456799621");
+        static readonly Guid WebBuilderId = new Guid("11111111-1234-1234-1234-123456799580");
+        static readonly Guid RunnerId = new Guid("33333333-1234-1234-1234-123456799580");
+
         static int Main(string[] args)
         {
             string mode = args.Length > 0 ? args[0] : "";
@@ -82,12 +88,10 @@ namespace TelleBex.Example
             live.AddSource(slider);
             Place(new GH_Group { }, "#Main").ObjectIDs.AddRange(main.Select(o => o.InstanceGuid));
             Place(new GH_Group { }, "#i Info").ObjectIDs.Add(live.InstanceGuid);
-            var styler = Place(new ObmetraStylerComponent(), "Styler");
+            var styler = Place((GH_Component)Instances.ComponentServer.EmitObject(StylerId), "Styler");
 
             // 3. The chosen builder, wired and solved.
-            GH_Component builder = mode == "eto" ? new ObmetraEtoBuilderComponent()
-                                 : mode == "web" ? new ObmetraWebComponent()
-                                 : new ObmetraWebRunnerComponent();
+            var builder = (GH_Component)Instances.ComponentServer.EmitObject(mode == "eto" ? EtoBuilderId : mode == "web" ? WebBuilderId : RunnerId);
             Place(builder, builder.NickName);
             void Wire(string input, IGH_Param source) => builder.Params.Input.First(p => p.NickName == input).AddSource(source);
             Wire("Title", Place(new GH_Panel { UserText = Title }, "Title"));

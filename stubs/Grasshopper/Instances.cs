@@ -36,6 +36,7 @@ namespace Grasshopper
 
     public class GH_ComponentServer
     {
+        readonly Dictionary<Guid, Type> _components = new Dictionary<Guid, Type>();
         readonly Dictionary<string, Bitmap> _categoryIcons = new Dictionary<string, Bitmap>();
         readonly Dictionary<string, char> _categorySymbols = new Dictionary<string, char>();
 
@@ -45,7 +46,7 @@ namespace Grasshopper
         public void AddCategorySymbolName(string category, char symbol) { _categorySymbols[category] = symbol; }
 
         /// <summary>Loads a plug-in assembly as Grasshopper does: its priority classes run first,
-        /// then its library info is registered.</summary>
+        /// then its library info and its components are registered.</summary>
         public GH_LoadingInstruction LoadAssembly(Assembly assembly)
         {
             Type[] all;
@@ -57,8 +58,13 @@ namespace Grasshopper
                     return GH_LoadingInstruction.Abort;
             foreach (var t in types.Where(t => typeof(GH_AssemblyInfo).IsAssignableFrom(t)))
                 Libraries.Add((GH_AssemblyInfo)Activator.CreateInstance(t));
+            foreach (var t in types.Where(t => typeof(GH_Component).IsAssignableFrom(t)))
+                _components[((GH_Component)Activator.CreateInstance(t)).ComponentGuid] = t;
             return GH_LoadingInstruction.Proceed;
         }
+
+        /// <summary>A new instance of a registered component, by its component id (as a definition names it).</summary>
+        public IGH_DocumentObject EmitObject(Guid id) => _components.TryGetValue(id, out var t) ? (IGH_DocumentObject)Activator.CreateInstance(t) : null;
     }
 }
 
