@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
-using System.Text.RegularExpressions;
 using Eto.Forms;
+using Grasshopper.Kernel.Special;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -28,6 +26,17 @@ namespace TelleBex.Tests
             if (launchInfo) d.Set(c, "Launch Info", true);
             if (docked) d.Set(c, "Float/Dock", true);
             return c;
+        }
+
+        /// <summary>A card with a slider, a [LIVE] panel wired to it and a value list.</summary>
+        static (GH_NumberSlider, GH_Panel, GH_ValueList) LiveCard(Definition d)
+        {
+            var size = d.Slider("Size", 4);
+            var area = d.Panel("[LIVE] Area");
+            area.AddSource(size);
+            var mode = d.List("Mode", "Fast", "Fine");
+            d.Group("#Main", size, area, mode);
+            return (size, area, mode);
         }
 
         static void CloseDockedPanels()
@@ -150,11 +159,7 @@ namespace TelleBex.Tests
         public void ChangedLiveValuesArePushedToTheEtoPanelOnce()
         {
             using var d = new Definition();
-            var size = d.Slider("Size", 4);
-            var area = d.Panel("[LIVE] Area");
-            area.AddSource(size);
-            var mode = d.List("Mode", "Fast", "Fine");
-            d.Group("#Main", size, area, mode);
+            var (size, area, mode) = LiveCard(d);
             var c = Builder(d, launchMain: true, docked: false);
             d.Solve();
             var view = FloatingMainView();
@@ -179,11 +184,7 @@ namespace TelleBex.Tests
         public void ChangedLiveValuesAreBroadcastToWebClientsOnce()
         {
             using var d = new Definition();
-            var size = d.Slider("Size", 4);
-            var area = d.Panel("[LIVE] Area");
-            area.AddSource(size);
-            var mode = d.List("Mode", "Fast", "Fine");
-            d.Group("#Main", size, area, mode);
+            var (size, area, mode) = LiveCard(d);
             var c = d.Add(new ObmetraWebComponent());
             int port = SocketClient.FreePort();
             d.Set(c, "Port", port);

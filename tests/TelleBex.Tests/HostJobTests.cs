@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Text.RegularExpressions;
 using Eto.Forms;
 using Grasshopper.Kernel;
@@ -35,10 +34,7 @@ namespace TelleBex.Tests
                 Point(rhino, ("Material", "Wood"));   // not selected
 
                 using var d = new Definition();
-                d.Group("#Main", d.Slider("Size", 4));
-                var c = d.Add(new ObmetraEtoBuilderComponent());
-                d.Set(c, "Launch Info", true);
-                d.Solve();
+                var c = WithInfoWindow(d, out _);
                 var info = InfoView(c);
 
                 a.Select(true); b.Select(true);
@@ -74,10 +70,7 @@ namespace TelleBex.Tests
                 var moved = b.Attributes.Duplicate(); moved.LayerIndex = parts; rhino.Objects.ModifyAttributes(b, moved, true);
 
                 using var d = new Definition();
-                d.Group("#Main", d.Slider("Size", 4));
-                var c = d.Add(new ObmetraEtoBuilderComponent());
-                d.Set(c, "Launch Info", true);
-                d.Solve();
+                var c = WithInfoWindow(d, out _);
                 var info = InfoView(c);
 
                 a.Select(true); b.Select(true);
@@ -108,10 +101,7 @@ namespace TelleBex.Tests
             {
                 var a = Point(rhino, ("Material", "Steel"));
                 using var d = new Definition();
-                d.Group("#Main", d.Slider("Size", 4));
-                var c = d.Add(new ObmetraEtoBuilderComponent());
-                var launch = d.Set(c, "Launch Info", true);
-                d.Solve();
+                var c = WithInfoWindow(d, out var launch);
                 a.Select(true);
                 Assert.NotNull(WaitForPush(InfoView(c), m => (string)m["cmd"] == "attr_update" && (int)m["selectionCount"] == 1, 5000));
 
@@ -432,6 +422,16 @@ namespace TelleBex.Tests
             var attributes = new ObjectAttributes();
             foreach (var (key, value) in strings) attributes.SetUserString(key, value);
             return doc.Objects.FindId(doc.Objects.AddPoint(new Point3d(), attributes));
+        }
+
+        /// <summary>An Eto builder, solved with its Info window launched.</summary>
+        static ObmetraEtoBuilderComponent WithInfoWindow(Definition d, out IGH_Param launch)
+        {
+            d.Group("#Main", d.Slider("Size", 4));
+            var c = d.Add(new ObmetraEtoBuilderComponent());
+            launch = d.Set(c, "Launch Info", true);
+            d.Solve();
+            return c;
         }
 
         static WebView InfoView(ObmetraEtoBuilderComponent c)

@@ -1197,7 +1197,6 @@ namespace TelleBex
             _lastAttrObjectId = Guid.Empty; _lastAttrJson = ""; _attrDirty = true;
             if (_attrTimer != null) return;
             if (_attrConfigM == null && _attrConfigI == null) return;
-            _attrDirty = true;
             HookAttrDirtyEvents();
             _attrTimer = new System.Timers.Timer(1000);       // 1 s fallback: re-emit if nothing dirty (~5 s)
             _attrTimer.Elapsed += OnAttrTimerElapsed;
