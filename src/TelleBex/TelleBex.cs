@@ -33,11 +33,11 @@ namespace TelleBex
             pManager.AddColourParameter("Header Color", "Header", "Header/toolbar background", GH_ParamAccess.item);
             pManager.AddColourParameter("Text Color", "Text", "Font color", GH_ParamAccess.item);
             pManager.AddTextParameter("Font Family", "Font", "Font name", GH_ParamAccess.item);
-            pManager.AddIntegerParameter("Heading Size", "H1", "Heading size in px", GH_ParamAccess.item, 18);
-            pManager.AddIntegerParameter("Body Font Size", "BSize", "Body & input text size (11-16px)", GH_ParamAccess.item, 13);
-            pManager.AddIntegerParameter("Border Radius", "Radius", "Corner radius in px", GH_ParamAccess.item, 4);
-            pManager.AddIntegerParameter("Spacing", "Space", "0=Compact, 1=Normal, 2=Relaxed", GH_ParamAccess.item, 1);
-            pManager.AddIntegerParameter("Shadow Level", "Shadow", "Shadow intensity (0-5)", GH_ParamAccess.item, 2);
+            pManager.AddIntegerParameter("Heading Size", "H1", "Heading size in px", GH_ParamAccess.item);
+            pManager.AddIntegerParameter("Body Font Size", "BSize", "Body & input text size (11-16px)", GH_ParamAccess.item);
+            pManager.AddIntegerParameter("Border Radius", "Radius", "Corner radius in px", GH_ParamAccess.item);
+            pManager.AddIntegerParameter("Spacing", "Space", "0=Compact, 1=Normal, 2=Relaxed", GH_ParamAccess.item);
+            pManager.AddIntegerParameter("Shadow Level", "Shadow", "Shadow intensity (0-5)", GH_ParamAccess.item);
             pManager.AddTextParameter("Logo Name", "Logo", "Logo filename in Assets folder", GH_ParamAccess.item);
             pManager.AddIntegerParameter("Logo Size", "Logo Size", "0=Small, 1=Medium, 2=Large", GH_ParamAccess.item, 1);
             pManager.AddBooleanParameter("Dark Mode", "Dark", "Enable dark mode palette", GH_ParamAccess.item, false);

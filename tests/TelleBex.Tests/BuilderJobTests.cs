@@ -26,24 +26,26 @@ namespace TelleBex.Tests
         static string MainHtml(Definition d) => File.ReadAllText(Path.Combine(d.AppFolder, "index_main.html"));
 
         [Fact]
-        public void StylerPresetWithAnOverrideReachesTheBuildersCssVariables()
+        public void StylerPresetKeepsItsSizesAndAnOverrideReachesTheBuildersCssVariables()
         {
             using var d = new Definition();
             var styler = d.Add(new ObmetraStylerComponent());
-            d.Set(styler, "Preset", 2);   // Coral
+            d.Set(styler, "Preset", 2);   // Coral: heading 22, radius 18, relaxed, shadow 1
             d.Wire(styler, "Accent", d.Add(new GH_ColourSwatch { SwatchColour = Color.FromArgb(0x12, 0x34, 0x56) }));
-            d.Set(styler, "H1", 26);
+            d.Set(styler, "Radius", 9);
             var c = Eto(d);
             d.Wire(c, "Design", styler.Params.Output[0]);
             d.Solve();
 
             var design = JObject.Parse(Definition.Status(styler));
-            Assert.Equal(("#123456", "#F8F8F8", "#FFFFFF", 26), ((string)design["accent"], (string)design["page"], (string)design["card"], (int)design["headingSize"]));
+            Assert.Equal(("#123456", "#F8F8F8", "#FFFFFF"), ((string)design["accent"], (string)design["page"], (string)design["card"]));
+            Assert.Equal((22, 9, "relaxed", 1), ((int)design["headingSize"], (int)design["radius"], (string)design["spacing"], (int)design["shadow"]));
             string html = MainHtml(d);
             Assert.Contains("--accent: #123456;", html);
             Assert.Contains("--bg: #F8F8F8;", html);
             Assert.Contains("--panel: #FFFFFF;", html);
-            Assert.Contains("--heading-h1: 26px;", html);
+            Assert.Contains("--heading-h1: 22px;", html);
+            Assert.Contains("--radius: 9px;", html);
         }
 
         [Fact]
