@@ -859,14 +859,14 @@ namespace TelleBex
                 string finalHtmlMain = GetHtml(title, logo, "M", styleObj, fileId);
                 string finalHtmlInfo = GetHtml(title, logo, "I", styleObj, fileId);
 
-                if (finalHtmlMain != _lastHtmlMain)
+                if (finalHtmlMain != _lastHtmlMain || !File.Exists(indexFile))
                 {
                     File.WriteAllText(indexFile, finalHtmlMain);
                     _lastHtmlMain = finalHtmlMain;
                     structChanged = true;
                 }
 
-                if (finalHtmlInfo != _lastHtmlInfo)
+                if (finalHtmlInfo != _lastHtmlInfo || !File.Exists(indexFileInfo))
                 {
                     File.WriteAllText(indexFileInfo, finalHtmlInfo);
                     _lastHtmlInfo = finalHtmlInfo;

@@ -122,6 +122,32 @@ namespace TelleBex.Tests
         }
 
         [Fact]
+        public void ChangedFolderInputGetsBothPagesFromEitherBuilder()
+        {
+            foreach (bool web in new[] { false, true })
+            {
+                using var d = new Definition();
+                GH_Component c = web ? d.Add(new ObmetraWebComponent()) : Eto(d);
+                if (web)
+                {
+                    d.Group("#Main", d.Slider("Size", 1));
+                    d.Set(c, "Port", SocketClient.FreePort());
+                    d.Set(c, "Update", true);
+                }
+                var folder = (GH_Panel)d.Set(c, "Folder", "Dashboards");
+                d.Solve();
+                Assert.True(File.Exists(Path.Combine(d.Folder, "Dashboards", "index_main.html")));
+
+                Directory.CreateDirectory(Path.Combine(d.Folder, "Projects"));
+                string board = Path.Combine(d.Folder, "Projects", "Board");
+                folder.UserText = board;
+                folder.ExpireSolution(true);
+                Assert.True(File.Exists(Path.Combine(board, "index_main.html")), web ? "Web" : "ETO");
+                Assert.True(File.Exists(Path.Combine(board, "index_info.html")), web ? "Web" : "ETO");
+            }
+        }
+
+        [Fact]
         public void FolderResolverRules()
         {
             string root = "/projects/site", home = "/home/ann";

@@ -612,8 +612,8 @@ namespace TelleBex
                 // SYNC HTML UPDATES (FAST)
                 string mHtml = GetHtml(title, rawSubtitle, logoFile, "M", o);
                 string iHtml = GetHtml(title, rawSubtitle, logoFile, "I", o);
-                if (mHtml != _lastHtmlMain) { File.WriteAllText(htmlPathMain, mHtml); _lastHtmlMain = mHtml; structChanged = true; }
-                if (iHtml != _lastHtmlInfo) { File.WriteAllText(htmlPathInfo, iHtml); _lastHtmlInfo = iHtml; structChanged = true; }
+                if (mHtml != _lastHtmlMain || !File.Exists(htmlPathMain)) { File.WriteAllText(htmlPathMain, mHtml); _lastHtmlMain = mHtml; structChanged = true; }
+                if (iHtml != _lastHtmlInfo || !File.Exists(htmlPathInfo)) { File.WriteAllText(htmlPathInfo, iHtml); _lastHtmlInfo = iHtml; structChanged = true; }
 
                 // If panel exists but still has OLD HTML, we MUST navigate
                 if (IsPanelOpen("M"))
