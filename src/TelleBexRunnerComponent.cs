@@ -382,6 +382,7 @@ namespace TelleBex
             socket.OnOpen = () =>
             {
                 lock (_socketsLock) { _fleckSockets.Add(socket); }
+                _lastAttrObjectId = Guid.Empty; _lastAttrJson = ""; _attrDirty = true; // a new page holds no selection yet
                 if (!string.IsNullOrEmpty(_cachedUiJson)) socket.Send(_cachedUiJson);
                 else ExpireSolution(true);
             };
@@ -1257,6 +1258,7 @@ namespace TelleBex
             public ObmetraWebSocketService(ObmetraWebRunnerComponent component) { _component = component; }
             protected override void OnOpen()
             {
+                _component._lastAttrObjectId = Guid.Empty; _component._lastAttrJson = ""; _component._attrDirty = true;
                 if (!string.IsNullOrEmpty(_component._cachedUiJson)) Send(_component._cachedUiJson);
                 else _component.ExpireSolution(true);
             }

@@ -23,7 +23,8 @@ var attrCard = null;
 var swatchCtx = null;
 
 function readZone() {
-  var z = document.documentElement.getAttribute('data-zone') || '';
+  // The Web Runner opens one page twice, at #M and #I: there the address chooses the zone
+  var z = /^#[MI]$/i.test(location.hash) ? location.hash.slice(1) : document.documentElement.getAttribute('data-zone') || '';
   return /^[MI]$/i.test(z) ? z.toUpperCase() : 'M';
 }
 function $(id) { return document.getElementById(id); }

@@ -220,11 +220,7 @@ namespace TelleBex.Tests
             using var d = new Definition();
             d.Group("#Main", d.Slider("Size", 1));
             d.Group("#i Info", d.Panel("Note", "x"));
-            Directory.CreateDirectory(d.AppFolder);
-            File.WriteAllText(Path.Combine(d.AppFolder, "Demo.html"), "<html></html>");
-            var c = d.Add(new ObmetraWebRunnerComponent());
-            d.Set(c, "Port", SocketClient.FreePort());
-            d.Set(c, "Title", "Demo");
+            d.Runner(SocketClient.FreePort());
             d.Solve();
 
             var state = JObject.Parse(File.ReadAllText(Path.Combine(d.AppFolder, "ui_state.json")));

@@ -134,6 +134,24 @@ namespace TelleBex.Tests
             });
         }
 
+        [Fact]
+        public void ARunnerClientConnectingAfterTheSelectionIsGivenIt()
+        {
+            InRhino(rhino =>
+            {
+                Point(rhino, ("Load", "40kN")).Select(true);
+                using var d = new Definition();
+                d.Group("#Main", d.Slider("Size", 4));
+                int port = SocketClient.FreePort();
+                d.Runner(port);
+                d.Solve();
+                TestHost.Pump(2000);   // the attribute timer ticks with no client connected
+
+                using var client = new SocketClient(port);
+                Assert.NotNull(NextWhere(client, "attr_update", m => m["attrs"].Any(a => (string)a["key"] == "Load"), 4000));
+            });
+        }
+
         // ---- 6. Web popups ----
 
         const string WebConfig =
@@ -374,13 +392,8 @@ namespace TelleBex.Tests
             using var d = new Definition();
             var slider = d.Slider("Size", 4);
             d.Group("#Main", slider);
-            Directory.CreateDirectory(d.AppFolder);
-            File.WriteAllText(Path.Combine(d.AppFolder, "Demo.html"), "<html></html>");
-            var c = d.Add(new ObmetraWebRunnerComponent());
             int port = SocketClient.FreePort();
-            d.Set(c, "Port", port);
-            d.Set(c, "Title", "Demo");
-            d.Set(c, "Auto", 200);
+            d.Set(d.Runner(port), "Auto", 200);
             d.Solve();
             using var client = new SocketClient(port);
             Assert.NotNull(client.Next("build_ui"));

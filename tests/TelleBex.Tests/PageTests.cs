@@ -107,6 +107,33 @@ namespace TelleBex.Tests
             finally { await page.CloseAsync(); }
         }
 
+        [Fact]
+        public async Task RunnerPageOpenedAtItsInfoAddressShowsTheInfoZone()
+        {
+            using var d = new Definition();
+            d.Group("#Massing", d.Slider("Height", 4));
+            d.Group("#i Metrics", d.Panel("[LIVE] Area", "42"));
+            int port = SocketClient.FreePort();
+            var web = d.Add(new ObmetraWebComponent());
+            d.Set(web, "Port", port);
+            d.Set(web, "Update", true);
+            d.Solve();
+            d.Doc.RemoveObject(web, false);
+            d.Runner(port);
+            File.Copy(Path.Combine(d.AppFolder, "index_main.html"), Path.Combine(d.AppFolder, "Demo.html"), true);
+            d.Solve();
+
+            var page = await _browser.NewPageAsync();
+            try
+            {
+                await page.GotoAsync(new Uri(Path.Combine(d.AppFolder, "Demo.html")).AbsoluteUri + "#I");
+                await Pumped(page.WaitForSelectorAsync("details.card[data-group='Metrics']"));
+                Assert.NotNull(await page.QuerySelectorAsync("details.card[data-group='__attr__']"));
+                Assert.Null(await page.QuerySelectorAsync("details.card[data-group='Massing']"));
+            }
+            finally { await page.CloseAsync(); }
+        }
+
         static ObmetraBridgeMessage Message(string url) => ObmetraBridgeMessage.Parse(new Uri(url).Query);
     }
 }

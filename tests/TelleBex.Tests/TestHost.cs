@@ -127,6 +127,17 @@ namespace TelleBex.Tests
             return src;
         }
 
+        /// <summary>A Web Runner titled Demo on that port, with a page Demo.html in the app folder.</summary>
+        internal ObmetraWebRunnerComponent Runner(int port)
+        {
+            Directory.CreateDirectory(AppFolder);
+            File.WriteAllText(Path.Combine(AppFolder, "Demo.html"), "<html></html>");
+            var c = Add(new ObmetraWebRunnerComponent());
+            Set(c, "Port", port);
+            Set(c, "Title", "Demo");
+            return c;
+        }
+
         internal void Solve() => Doc.NewSolution(false);
 
         internal static string Status(GH_Component c) => c.Params.Output[0].VolatileData.AllData(true).FirstOrDefault()?.ToString();
