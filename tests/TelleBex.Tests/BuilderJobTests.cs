@@ -127,13 +127,8 @@ namespace TelleBex.Tests
             foreach (bool web in new[] { false, true })
             {
                 using var d = new Definition();
-                GH_Component c = web ? d.Add(new ObmetraWebComponent()) : Eto(d);
-                if (web)
-                {
-                    d.Group("#Main", d.Slider("Size", 1));
-                    d.Set(c, "Port", SocketClient.FreePort());
-                    d.Set(c, "Update", true);
-                }
+                GH_Component c = web ? d.Web(SocketClient.FreePort()) : Eto(d);
+                if (web) d.Group("#Main", d.Slider("Size", 1));
                 var folder = (GH_Panel)d.Set(c, "Folder", "Dashboards");
                 d.Solve();
                 Assert.True(File.Exists(Path.Combine(d.Folder, "Dashboards", "index_main.html")));
@@ -202,9 +197,7 @@ namespace TelleBex.Tests
         {
             using var d = new Definition();
             d.Group("#Main", d.Slider("Size", 1));
-            var c = d.Add(new ObmetraWebComponent());
-            d.Set(c, "Port", SocketClient.FreePort());
-            d.Set(c, "Update", true);
+            var c = d.Web(SocketClient.FreePort());
             d.Set(c, "Design", "{\"page\":\"#101010\",\"card\":\"#202020\"}");
             d.Solve();
 

@@ -35,10 +35,8 @@ namespace TelleBex.Tests
             using var d = new Definition();
             var slider = d.Slider("Size", 4);
             d.Group("#Main", slider);
-            var c = d.Add(new ObmetraWebComponent());
             int port = SocketClient.FreePort();
-            d.Set(c, "Port", port);
-            d.Set(c, "Update", true);
+            d.Web(port);
             d.Solve();
 
             using var client = new SocketClient(port);

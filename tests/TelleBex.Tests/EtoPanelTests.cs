@@ -185,10 +185,8 @@ namespace TelleBex.Tests
         {
             using var d = new Definition();
             var (size, area, mode) = LiveCard(d);
-            var c = d.Add(new ObmetraWebComponent());
             int port = SocketClient.FreePort();
-            d.Set(c, "Port", port);
-            d.Set(c, "Update", true);
+            d.Web(port);
             d.Solve();
             using var client = new SocketClient(port);
             Assert.NotNull(client.Next("build_ui"));

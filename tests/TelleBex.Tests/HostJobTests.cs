@@ -119,10 +119,8 @@ namespace TelleBex.Tests
                 var a = Point(rhino, ("Material", "Steel"));
                 using var d = new Definition();
                 d.Group("#Main", d.Slider("Size", 4));
-                var c = d.Add(new ObmetraWebComponent());
                 int port = SocketClient.FreePort();
-                d.Set(c, "Port", port);
-                d.Set(c, "Update", true);
+                d.Web(port);
                 d.Solve();
                 using (var first = new SocketClient(port))
                 {
@@ -326,9 +324,7 @@ namespace TelleBex.Tests
             {
                 using var d = new Definition();
                 d.Group("#Main", d.Slider("Size", 4));
-                var c = d.Add(new ObmetraWebComponent());
-                d.Set(c, "Port", port);
-                d.Set(c, "Update", true);
+                var c = d.Web(port);
                 d.Solve();
 
                 var warning = Assert.Single(c.RuntimeMessages(GH_RuntimeMessageLevel.Warning), w => w.StartsWith("Port " + port + " was busy"));
@@ -352,9 +348,7 @@ namespace TelleBex.Tests
             {
                 using var d = new Definition();
                 d.Group("#Main", d.Slider("Size", 4));
-                var c = d.Add(new ObmetraWebComponent());
-                d.Set(c, "Port", port);
-                d.Set(c, "Update", true);
+                var c = d.Web(port);
                 d.Solve();
 
                 Assert.Contains(c.RuntimeMessages(GH_RuntimeMessageLevel.Error), e => e.StartsWith("Mac/WebSocketSharp error: no free port in " + port + "–" + (port + 9) + ": "));

@@ -54,10 +54,8 @@ namespace TelleBex.Tests
             var toggle = d.Toggle("Show Grid");
             var notes = d.Panel("[\"] Notes");
             d.Group("#Main", slider, toggle, notes);
-            var c = d.Add(new ObmetraWebComponent());
             int port = SocketClient.FreePort();
-            d.Set(c, "Port", port);
-            d.Set(c, "Update", true);
+            d.Web(port);
             d.Solve();
 
             var page = await _browser.NewPageAsync();
@@ -114,9 +112,7 @@ namespace TelleBex.Tests
             d.Group("#Massing", d.Slider("Height", 4));
             d.Group("#i Metrics", d.Panel("[LIVE] Area", "42"));
             int port = SocketClient.FreePort();
-            var web = d.Add(new ObmetraWebComponent());
-            d.Set(web, "Port", port);
-            d.Set(web, "Update", true);
+            var web = d.Web(port);
             d.Solve();
             d.Doc.RemoveObject(web, false);
             d.Runner(port);

@@ -127,6 +127,15 @@ namespace TelleBex.Tests
             return src;
         }
 
+        /// <summary>A Web builder on that port, with Update on.</summary>
+        internal ObmetraWebComponent Web(int port)
+        {
+            var c = Add(new ObmetraWebComponent());
+            Set(c, "Port", port);
+            Set(c, "Update", true);
+            return c;
+        }
+
         /// <summary>A Web Runner titled Demo on that port, with a page Demo.html in the app folder.</summary>
         internal ObmetraWebRunnerComponent Runner(int port)
         {
