@@ -256,7 +256,7 @@ namespace TelleBex
                     {
                         try
                         {
-                            _fleckServer = new Fleck.WebSocketServer($"ws://0.0.0.0:{port}");
+                            _fleckServer = new Fleck.WebSocketServer($"ws://127.0.0.1:{port}");
                             _fleckServer.RestartAfterListenError = true;
                             _fleckServer.Start(socket => { ConfigFleckSocket(socket); });
                         }
@@ -268,7 +268,7 @@ namespace TelleBex
                     }
                     else
                     {
-                        _sharpServer = new WebSocketSharp.Server.WebSocketServer(port);
+                        _sharpServer = new WebSocketSharp.Server.WebSocketServer(System.Net.IPAddress.Loopback, port);
                         _sharpServer.AddWebSocketService<ObmetraWebSocketService>("/", () => new ObmetraWebSocketService(this));
                         _sharpServer.Start();
                     }
@@ -381,10 +381,11 @@ namespace TelleBex
         {
             socket.OnOpen = () =>
             {
+                if (!Engine.ObmetraPlatform.IsLocalPageOrigin(socket.ConnectionInfo.Origin)) { socket.Close(); return; }
                 lock (_socketsLock) { _fleckSockets.Add(socket); }
                 _lastAttrObjectId = Guid.Empty; _lastAttrJson = ""; _attrDirty = true; // a new page holds no selection yet
                 if (!string.IsNullOrEmpty(_cachedUiJson)) socket.Send(_cachedUiJson);
-                else ExpireSolution(true);
+                else Rhino.RhinoApp.InvokeOnUiThread(new System.Action(() => ExpireSolution(true)));
             };
             socket.OnClose = () => { lock (_socketsLock) { _fleckSockets.Remove(socket); } };
             socket.OnMessage = msg => { Transport.RaiseMessage(msg); };
@@ -1255,12 +1256,12 @@ namespace TelleBex
         public class ObmetraWebSocketService : WebSocketBehavior
         {
             private ObmetraWebRunnerComponent _component;
-            public ObmetraWebSocketService(ObmetraWebRunnerComponent component) { _component = component; }
+            public ObmetraWebSocketService(ObmetraWebRunnerComponent component) { _component = component; OriginValidator = Engine.ObmetraPlatform.IsLocalPageOrigin; }
             protected override void OnOpen()
             {
                 _component._lastAttrObjectId = Guid.Empty; _component._lastAttrJson = ""; _component._attrDirty = true;
                 if (!string.IsNullOrEmpty(_component._cachedUiJson)) Send(_component._cachedUiJson);
-                else _component.ExpireSolution(true);
+                else Rhino.RhinoApp.InvokeOnUiThread(new System.Action(() => _component.ExpireSolution(true)));
             }
             protected override void OnMessage(WebSocketSharp.MessageEventArgs e) { _component.Transport.RaiseMessage(e.Data); }
         }

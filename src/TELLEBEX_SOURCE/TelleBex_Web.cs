@@ -129,7 +129,7 @@ namespace TelleBex
             }
             OnClientJoined();
             if (!string.IsNullOrEmpty(_cachedUiJson)) { socket.SendMessage(_cachedUiJson); }
-            else { ExpireSolution(true); }
+            else { RhinoApp.InvokeOnUiThread(new System.Action(() => ExpireSolution(true))); }
         }
         public void OnSharpSocketClose(ObmetraWebSocketService socket)
         {
@@ -442,19 +442,20 @@ namespace TelleBex
                                 try { _fleckServer.Dispose(); } catch { }
                                 _fleckServer = null;
                             }
-                            _fleckServer = new Fleck.WebSocketServer("ws://0.0.0.0:" + probe);
+                            _fleckServer = new Fleck.WebSocketServer("ws://127.0.0.1:" + probe);
                             _fleckServer.RestartAfterListenError = true;
                             _fleckServer.Start(socket =>
                             {
                                 socket.OnOpen = () =>
                                 {
+                                    if (!ObmetraPlatform.IsLocalPageOrigin(socket.ConnectionInfo.Origin)) { socket.Close(); return; }
                                     lock (_socketsLock)
                                     {
                                         _fleckSockets.Add(socket);
                                     }
                                     OnClientJoined();
                                     if (!string.IsNullOrEmpty(_cachedUiJson)) socket.Send(_cachedUiJson);
-                                    else { ExpireSolution(true); }
+                                    else { RhinoApp.InvokeOnUiThread(new System.Action(() => ExpireSolution(true))); }
                                 };
                                 socket.OnClose = () =>
                                 {
@@ -474,7 +475,7 @@ namespace TelleBex
                                 try { _sharpServer.Stop(); } catch { }
                                 _sharpServer = null;
                             }
-                            _sharpServer = new WebSocketSharp.Server.WebSocketServer(probe);
+                            _sharpServer = new WebSocketSharp.Server.WebSocketServer(System.Net.IPAddress.Loopback, probe);
                             _sharpServer.AddWebSocketService<ObmetraWebSocketService>("/", () => new ObmetraWebSocketService(this));
                             _sharpServer.Start();
                         }

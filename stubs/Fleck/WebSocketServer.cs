@@ -10,8 +10,14 @@ namespace Fleck
         Action OnOpen { get; set; }
         Action OnClose { get; set; }
         Action<string> OnMessage { get; set; }
+        IWebSocketConnectionInfo ConnectionInfo { get; }
         void Send(string message);
         void Close();
+    }
+
+    public interface IWebSocketConnectionInfo
+    {
+        string Origin { get; }
     }
 
     public class WebSocketServer : IDisposable
@@ -24,11 +30,12 @@ namespace Fleck
 
         public bool RestartAfterListenError { get; set; }
 
-        /// <summary>Starts listening; config is called once per new connection to set its handlers.</summary>
+        /// <summary>Starts listening on the location's address; config is called once per new connection to set its handlers.</summary>
         public void Start(Action<IWebSocketConnection> config)
         {
             var uri = new Uri(_location);
-            _server = new WebSocketSharp.Server.WebSocketServer(System.Net.IPAddress.Any, uri.Port);
+            var address = uri.IsLoopback ? System.Net.IPAddress.Loopback : System.Net.IPAddress.Parse(uri.Host);
+            _server = new WebSocketSharp.Server.WebSocketServer(address, uri.Port);
             _server.AddWebSocketService<Connection>("/", () => { var c = new Connection(); config(c); return c; });
             _server.Start();
         }
@@ -39,13 +46,16 @@ namespace Fleck
             _server = null;
         }
 
-        class Connection : WebSocketBehavior, IWebSocketConnection
+        class Connection : WebSocketBehavior, IWebSocketConnection, IWebSocketConnectionInfo
         {
             Action _open, _close;
             Action<string> _message;
             Action IWebSocketConnection.OnOpen { get => _open; set => _open = value; }
             Action IWebSocketConnection.OnClose { get => _close; set => _close = value; }
             Action<string> IWebSocketConnection.OnMessage { get => _message; set => _message = value; }
+
+            IWebSocketConnectionInfo IWebSocketConnection.ConnectionInfo => this;
+            string IWebSocketConnectionInfo.Origin => Context.Origin;
 
             void IWebSocketConnection.Send(string message) { Send(message); }
             void IWebSocketConnection.Close() { Sessions.CloseSession(ID); }

@@ -44,6 +44,27 @@ namespace TelleBex.Tests
             Assert.Contains(build["elements"], e => (string)e["name"] == "Size" && (string)e["type"] == "slider");
             client.Send(new { type = "update", id = slider.InstanceGuid.ToString(), value = 7 });
             Assert.True(TestHost.Pump(() => slider.Slider.Value == 7m));
+
+            // Only this machine's pages reach the server: no other address, no page of a web site
+            Assert.True(SocketClient.ListensOnLoopbackOnly(port));
+            Assert.ThrowsAny<System.Exception>(() => new SocketClient(port, "https://example.com"));
+        }
+
+        [Fact]
+        public void WebBuilderWithoutUpdateBuildsForTheFirstBrowserOnTheUiThread()
+        {
+            using var d = new Definition();
+            d.Group("#Main", d.Slider("Size", 4));
+            var c = d.Add(new ObmetraWebComponent());
+            int port = SocketClient.FreePort();
+            d.Set(c, "Port", port);
+            d.Solve();
+            var solvedOn = new System.Collections.Generic.List<int>();
+            d.Doc.SolutionEnd += (s, e) => solvedOn.Add(System.Environment.CurrentManagedThreadId);
+
+            using var client = new SocketClient(port);
+            Assert.NotNull(client.Next("build_ui"));
+            Assert.Equal(new[] { System.Environment.CurrentManagedThreadId }, solvedOn.Distinct());
         }
 
         [Fact]
@@ -64,6 +85,8 @@ namespace TelleBex.Tests
             using var client = new SocketClient(port);
             var build = client.Next("build_ui");
             Assert.Contains(build["c"], e => (string)e["name"] == "Size");
+            Assert.True(SocketClient.ListensOnLoopbackOnly(port));
+            Assert.ThrowsAny<System.Exception>(() => new SocketClient(port, "https://example.com"));
         }
     }
 }

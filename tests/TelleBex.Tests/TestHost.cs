@@ -168,8 +168,9 @@ namespace TelleBex.Tests
         readonly System.Net.WebSockets.ClientWebSocket _ws = new System.Net.WebSockets.ClientWebSocket();
         readonly System.Collections.Concurrent.BlockingCollection<string> _inbox = new System.Collections.Concurrent.BlockingCollection<string>();
 
-        internal SocketClient(int port)
+        internal SocketClient(int port, string origin = null)
         {
+            if (origin != null) _ws.Options.SetRequestHeader("Origin", origin);
             _ws.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/"), CancellationToken.None).Wait(5000);
             new Thread(Receive) { IsBackground = true }.Start();
         }
@@ -220,6 +221,13 @@ namespace TelleBex.Tests
             int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
             return port;
+        }
+
+        /// <summary>True when the port is listened on, and only on the loopback address.</summary>
+        internal static bool ListensOnLoopbackOnly(int port)
+        {
+            var listeners = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Where(e => e.Port == port).ToList();
+            return listeners.Count > 0 && listeners.All(e => System.Net.IPAddress.IsLoopback(e.Address));
         }
 
         public void Dispose() { try { _ws.Abort(); } catch { } }

@@ -178,6 +178,12 @@ namespace TelleBex.Engine {
             return "default browser";
         }
 
+        /// <summary>True for a socket client the bridge serves: a page opened from a local file (Origin
+        /// "file://" or "null") or a client that sends no Origin. A page of a web site is refused.</summary>
+        internal static bool IsLocalPageOrigin(string origin) {
+            return string.IsNullOrEmpty(origin) || origin == "null" || origin.StartsWith("file:", StringComparison.OrdinalIgnoreCase);
+        }
+
         /// <summary>Message shown in the component when a folder isn't writable, with a platform-specific hint.</summary>
         internal static string WriteDeniedMessage(string dir, string error) {
             string hint = "TelleBex couldn't write UI files to '" + dir + "': " + error;

@@ -51,6 +51,7 @@ namespace TelleBex
         public ObmetraWebSocketService(ObmetraWebComponent component)
         {
             _component = component;
+            OriginValidator = ObmetraPlatform.IsLocalPageOrigin;
         }
 
         public void SendMessage(string message)
