@@ -714,7 +714,9 @@ namespace TelleBex.Engine
                             IsSubCard = false,
                             IsVirtual = true,
                             Order    = configOrder++,
-                            TabLinkTargets = vTabLinks.Concat(cardLinks).ToList()
+                            CardLinkTargets = cardLinks,
+                            TabLinkTargets = vTabLinks,
+                            SubCardLinkTargets = vSubLinks
                         });
                     }
                     continue;

@@ -11,7 +11,9 @@ namespace TelleBex.Tests
     /// <summary>The document scan on readable tags and on the element kinds it maps.</summary>
     public class ScannerTests
     {
-        static List<UIElement> Scan(GH_Document doc, out List<Toolbar> toolbars)
+        static List<UIElement> Scan(GH_Document doc, out List<Toolbar> toolbars) => Scan(doc, out toolbars, out _);
+
+        static List<UIElement> Scan(GH_Document doc, out List<Toolbar> toolbars, out AttrEditorConfig attrConfigM)
         {
             var ctx = new ScanContext
             {
@@ -20,7 +22,7 @@ namespace TelleBex.Tests
                 WebWindows = new(), WebContents = new(), WebButtonContentKey = new(), SolveWarnings = new(),
                 TabLinks = new(), SectionLinks = new(), ElementLinks = new(), SubCardLinks = new()
             };
-            return new TelleBexScanner(ctx).ScanDocumentForUI(doc, out toolbars, out _, out _, out _, out _, out _);
+            return new TelleBexScanner(ctx).ScanDocumentForUI(doc, out toolbars, out _, out _, out attrConfigM, out _, out _);
         }
 
         [Fact]
@@ -51,11 +53,67 @@ namespace TelleBex.Tests
             gradient.Gradient.AddGrip(1, Color.Blue);
             d.Group("#Main", cycle, gradient);
 
-            var elements = Scan(d.Doc, out _);
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");   // a decimal comma
+            List<UIElement> elements;
+            try { elements = Scan(d.Doc, out _); }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
 
             Assert.Equal("cycle", elements.Single(e => e.name == "Step").type);
             var g = elements.Single(e => e.name == "Heat");
             Assert.Equal(("gradient", "#FF0000 0.0%,#0000FF 100.0%"), (g.type, g.val));
+        }
+
+        [Fact]
+        public void ACardsOrderNumberIsTakenOutOnceAndItsOtherDigitsStay()
+        {
+            using var d = new Definition(show: false);
+            d.Group("#2 Phase 2 Works", d.Slider("Size", 4));
+
+            Assert.Equal("Phase 2 Works", Scan(d.Doc, out _).Single().group);
+        }
+
+        [Fact]
+        public void ASwitchsLabelPanelInTheCardIsItsLabelAndNoTextOfItsOwn()
+        {
+            using var d = new Definition(show: false);
+            var above = d.Panel("Caption", "Wireless");
+            var wifi = d.Toggle("Wifi");
+            var lamp = d.Toggle("Lamp");
+            var below = d.Panel("Caption", "Lights");
+            d.Group("[SW] Net", above, wifi);
+            d.Group("[SW] Light", lamp, below);
+            d.Group("#Main", above, wifi, lamp, below);
+
+            var elements = Scan(d.Doc, out _);
+
+            Assert.Equal(new[] { ("Wifi", "switch", "Wireless"), ("Lamp", "switch", "Lights") }, elements.Select(e => (e.name, e.type, e.switchLabel)));
+        }
+
+        [Fact]
+        public void AnAttrListAboveTheAttrPanelKeepsItsOptions()
+        {
+            using var d = new Definition(show: false);
+            d.Group("#Main", d.Panel("[ATTR LIST] [hint]", "Material: Steel, Wood"), d.Panel("[ATTR:TOP]"), d.Slider("Size", 4));
+
+            Scan(d.Doc, out _, out var attr);
+
+            Assert.Equal("top", attr.position);
+            Assert.Equal(new[] { "Steel", "Wood" }, attr.options["Material"].Select(o => o.label));
+            Assert.Contains("Material", attr.hintKeys);
+        }
+
+        [Fact]
+        public void AVirtualTabKeepsEachKindOfLinkAsACardDoes()
+        {
+            var entries = ObmetraConfigParser.ParseTabsConfig("[Geometry] [>>Site] [>Plan] [->Detail]\n| Main [>>Site] [>Plan] [->Detail]", out _, out _);
+
+            var (tab, card) = (entries[0], entries[1]);
+            Assert.Equal((true, null), (tab.IsVirtual, tab.CardName));
+            Assert.Equal(card.TabLinkTargets, tab.TabLinkTargets);
+            Assert.Equal(card.CardLinkTargets, tab.CardLinkTargets);
+            Assert.Equal(card.SubCardLinkTargets, tab.SubCardLinkTargets);
+            Assert.Single(tab.SubCardLinkTargets);
         }
     }
 }

@@ -776,7 +776,7 @@ namespace TelleBex.Engine
                 // Card group.
                 string cardSpec = spec;
                 var numberMatch = OrderExtractRegex.Match(cardSpec);
-                if (numberMatch.Success) cardSpec = cardSpec.Replace(numberMatch.Value, "").Trim();
+                if (numberMatch.Success) cardSpec = cardSpec.Remove(numberMatch.Index, numberMatch.Length).Trim();
 
                 var groupTabLinks = new List<string>();
                 var groupSectionLinks = new List<string>();
@@ -897,12 +897,14 @@ namespace TelleBex.Engine
                 }
 
                 foreach (var obj in members.OrderBy(o => o.Attributes.Pivot.Y)) {
+                    if (!members.Contains(obj)) continue;   // a switch's label panel, taken by its toggle
                     var memberPanel = obj as GH_Panel;
                     if (memberPanel != null) {
                         var attrMatch = AttrTagRegex.Match(memberPanel.NickName ?? "");
                         if (attrMatch.Success) {
                             string position = attrMatch.Groups[1].Success && !string.IsNullOrEmpty(attrMatch.Groups[1].Value) ? attrMatch.Groups[1].Value.ToLower() : "bottom";
-                            var attrConfig = new AttrEditorConfig { zone = zone, position = position, enabled = true };
+                            var attrConfig = (zone == "M" ? attrConfigM : attrConfigI) ?? new AttrEditorConfig { zone = zone };
+                            attrConfig.position = position; attrConfig.enabled = true;   // keeps the options of an [ATTR LIST] above it
                             if (zone == "M") attrConfigM = attrConfig; else attrConfigI = attrConfig;
                             claimed.Add(obj.InstanceGuid);
                             continue;
@@ -1019,6 +1021,9 @@ namespace TelleBex.Engine
                         if (labelPanel != null) {
                             element.switchLabel = (labelPanel.UserText ?? "").Trim();
                             claimed.Add(labelPanel.InstanceGuid);
+                            members.Remove(labelPanel);   // also a member of this card: not a text element of its own
+                            elements.RemoveAll(e => e.id == labelPanel.InstanceGuid.ToString());
+                            _objectMap.Remove(labelPanel.InstanceGuid);
                             if (toggleCount == 1) element.type = "switch";
                         }
                     }
@@ -1385,7 +1390,7 @@ namespace TelleBex.Engine
                     var grip = gradient.get_Grip(gi);
                     Color colour = grip.ColourLeft;
                     string hex = "#" + colour.R.ToString("X2") + colour.G.ToString("X2") + colour.B.ToString("X2");
-                    stops.Add(hex + " " + (grip.Parameter * 100d).ToString("F1") + "%");
+                    stops.Add(hex + " " + (grip.Parameter * 100d).ToString("F1", CultureInfo.InvariantCulture) + "%");
                 }
                 return new UIElement {
                     id = id, type = "gradient", name = displayName,
