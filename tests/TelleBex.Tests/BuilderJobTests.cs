@@ -161,11 +161,14 @@ namespace TelleBex.Tests
         public void BuildWritesTheCsvStoresAndTheNextBuildReadsTheirEdits()
         {
             using var d = new Definition();
+            d.Group("#Notes", d.Panel("Note", "Line one\nLine two"));
             var c = Eto(d);
             d.Solve();
+            c.ExpireSolution(true);
             string extras = Path.Combine(d.AppFolder, "Obmetra_Assets", "Extras");
             Assert.Contains("Size,Size,", File.ReadAllLines(Path.Combine(extras, "tooltips.csv")));
             Assert.Contains("Size,Size", File.ReadAllLines(Path.Combine(extras, "language.csv")));
+            Assert.Single(File.ReadAllLines(Path.Combine(extras, "language.csv")), "Line one<br>Line two,Line one<br>Line two");   // one row, kept by the next build
             Assert.Contains("Grid,checkbox,Main > Main", File.ReadAllLines(Path.Combine(extras, "icons.csv")));
 
             File.WriteAllText(Path.Combine(extras, "tooltips.csv"), "Key,EN_Header,EN_Body\nSize,Slider size,Drag it\n");

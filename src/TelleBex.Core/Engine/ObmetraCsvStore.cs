@@ -24,7 +24,7 @@ namespace TelleBex.Engine
                 if (lines.Length == 0) return tooltips;
 
                 var headers = ParseCsvLine(lines[0]);
-                bool isMatrix = (headers.Count > 3 && headers.Count >= 2 && (headers[1].Contains("_") || (headers[1].Trim().Length == 2 && headers[1].Trim().ToUpper() == headers[1].Trim())));
+                bool isMatrix = (headers.Count >= 3 && headers.Count >= 2 && (headers[1].Contains("_") || (headers[1].Trim().Length == 2 && headers[1].Trim().ToUpper() == headers[1].Trim())));
                 
                 if (isMatrix)
                 {
@@ -98,15 +98,15 @@ namespace TelleBex.Engine
             try
             {
                 var lines = new List<string>();
-                var existingKeys = new HashSet<string>();
+                var existingKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 var langList = (languages != null && languages.Count > 0) ? languages : new List<string> { "EN" }; // Safety fallback
 
                 if (File.Exists(path))
                 {
                     foreach (var l in File.ReadAllLines(path)) {
                         lines.Add(l);
-                        var p = l.Split(',');
-                        if (p.Length >= 1) existingKeys.Add(p[0].Trim());
+                        var p = ParseCsvLine(l);
+                        if (p.Count >= 1) existingKeys.Add(p[0].Trim());
                     }
                 }
                 else
@@ -123,7 +123,7 @@ namespace TelleBex.Engine
                     {
                         var newRow = new List<string> { k };
                         for (int i = 0; i < langList.Count; i++) { newRow.Add(i == 0 ? k : ""); newRow.Add(""); }
-                        lines.Add(string.Join(",", newRow));
+                        lines.Add(string.Join(",", newRow.Select(EscapeCsvField)));
                         existingKeys.Add(k);
                         changed = true;
                     }
@@ -240,7 +240,7 @@ namespace TelleBex.Engine
                 }
                 if (textContents != null) {
                     foreach (var tc in textContents.Where(t => !string.IsNullOrEmpty(t))) {
-                        string val = tc.Replace("<br>", "\n").Trim();
+                        string val = tc.Trim();
                         if (!existingKeys.Contains(val) && val.Length < 500) {
                             lines.Add(EscapeCsvField(val) + "," + EscapeCsvField(val));
                             existingKeys.Add(val); changed = true;
@@ -275,8 +275,8 @@ namespace TelleBex.Engine
                 {
                     foreach (var l in File.ReadAllLines(path)) {
                         lines.Add(l);
-                        var parts = l.Split(new[] { ',' }, 2);
-                        if (parts.Length >= 1) existingIcons.Add(parts[0].Trim());
+                        var parts = ParseCsvLine(l);
+                        if (parts.Count >= 1) existingIcons.Add(parts[0].Trim());
                     }
                 }
                 else lines.Add("Name,Type,Location");
