@@ -157,7 +157,7 @@ namespace TelleBex
             _darkAccentBtn = ColorButton(() => _darkAccent ?? "#000000", v => _darkAccent = v, "Dark Accent");
 
             _fontTB = new TextBox();
-            _fontTB.LostFocus += (s, e) => { if (_loading) return; _font = _fontTB.Text; MarkCustom(); ApplyAndPersist(); };
+            _fontTB.LostFocus += (s, e) => { if (_loading || _fontTB.Text == _font) return; _font = _fontTB.Text; MarkCustom(); ApplyAndPersist(); };
 
             _hSize = Ns(14, 28);
             _hSize.ValueChanged += (s, e) => { if (_loading) return; _headingSize = (int)_hSize.Value; MarkCustom(); ApplyAndPersist(); };

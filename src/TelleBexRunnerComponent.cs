@@ -245,7 +245,7 @@ namespace TelleBex
             JObject styleObj = null;
             if (!string.IsNullOrEmpty(styleJson))
             {
-                try { styleObj = JObject.Parse(styleJson); } catch { }
+                try { styleObj = JObject.Parse(styleJson); } catch (Exception ex) { AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Design is not valid JSON: " + ex.Message); }
             }
 
             if (!_serverStarted)
@@ -353,7 +353,7 @@ namespace TelleBex
             int clientCount;
             lock (_socketsLock)
             {
-                clientCount = _isWindows ? _fleckSockets.Count : (_sharpServer != null ? 1 : 0);
+                clientCount = _isWindows ? _fleckSockets.Count : (_sharpServer != null ? _sharpServer.WebSocketServices.SessionCount : 0);
             }
             string autoStatus = autoUpdate > 0 ? $" Auto:{autoUpdate}ms" : "";
             DA.SetData(0, BuildStatusString($"Running ({port}) - {clientCount} Clients{autoStatus} - {(_isWindows ? "Windows" : "Mac")}", _persistedWarnings));
@@ -1218,7 +1218,7 @@ namespace TelleBex
             else if (obj is GH_ValueList vList)
             {
                 if (vList.ListMode == GH_ValueListMode.Cycle) type = "Cycle List";
-                else if (vList.ListMode == GH_ValueListMode.Sequence) type = "Multi-Select List";
+                else if (vList.ListMode == GH_ValueListMode.CheckList) type = "Multi-Select List";
                 else type = "Dropdown";
 
                 var firstSel = vList.FirstSelectedItem;

@@ -228,7 +228,8 @@ namespace TelleBex
         // Native-panel fallback for TryResizeContainer: the webview's ancestor
         // HWND chain is walked up to the top-level window, which is resized
         // while keeping its position.
-        [DllImport("user32.dll")] private static extern IntPtr GetParent(IntPtr hwnd);
+        [DllImport("user32.dll")] private static extern IntPtr GetAncestor(IntPtr hwnd, uint flags);
+        private const uint GA_ROOT = 2;   // the parent chain only, not the owner of a popup
         [DllImport("user32.dll")] private static extern bool IsWindowVisible(IntPtr hwnd);
         [StructLayout(LayoutKind.Sequential)] private struct RECT { public int L, T, R, B; }
         [DllImport("user32.dll")] private static extern bool GetWindowRect(IntPtr hwnd, out RECT rect);
@@ -243,9 +244,7 @@ namespace TelleBex
             {
                 IntPtr child = GetWebViewHwnd();
                 if (child == IntPtr.Zero) return;
-                IntPtr top = child;
-                for (IntPtr parent; (parent = GetParent(top)) != IntPtr.Zero; )
-                    top = parent;
+                IntPtr top = GetAncestor(child, GA_ROOT);
                 if (top == child) return;
                 RECT r;
                 GetWindowRect(top, out r);

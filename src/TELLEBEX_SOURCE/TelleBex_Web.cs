@@ -362,8 +362,9 @@ namespace TelleBex
                 {
                     styleObj = JObject.Parse(designJson);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Design is not valid JSON: " + ex.Message);
                 }
             }
 
@@ -594,8 +595,9 @@ namespace TelleBex
                         _lastStyleJson = designJson; // Update if it was generated from JSON as fallback
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    _solveWarnings.Add("Stylesheet not written: " + ex.Message);
                 }
 
                 _objectMap.Clear();

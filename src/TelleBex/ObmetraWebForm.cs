@@ -110,6 +110,7 @@ namespace TelleBex {
             }
             catch
             {
+                CurrentUrl = null;   // not loaded: the same URL is tried again
             }
         }
 

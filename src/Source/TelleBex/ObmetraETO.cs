@@ -342,7 +342,7 @@ namespace TelleBex
             {
                 // Parse Styler JSON
                 JObject o = null;
-                if (!string.IsNullOrEmpty(design)) { try { o = JObject.Parse(design); } catch { } }
+                if (!string.IsNullOrEmpty(design)) { try { o = JObject.Parse(design); } catch (Exception ex) { AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Design is not valid JSON: " + ex.Message); } }
                 else { try { string local = Path.Combine(assetFolder, "obmetra_design.json"); string gs = ResolveGlobalSettingsPath(); string p = File.Exists(local) ? local : (File.Exists(gs) ? gs : null); if (p != null) o = JObject.Parse(File.ReadAllText(p)); } catch { } }
 
                 string logoFile = FindLogo(assetFolder, iconsFolder, o);
@@ -389,7 +389,7 @@ namespace TelleBex
                         _lastStyleJson = design;
                     }
                 }
-                catch { }
+                catch (Exception ex) { _solveWarnings.Add("Stylesheet not written: " + ex.Message); }
 
                 // --- GET CONTROLS ---
                 _objectMap.Clear(); _liveObjectMap.Clear(); _liveObjectZoneMap.Clear(); _liveTableGuids.Clear();

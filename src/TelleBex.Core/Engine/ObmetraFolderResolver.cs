@@ -21,7 +21,7 @@ namespace TelleBex.Engine {
             if (string.IsNullOrWhiteSpace(folderInput)) return defaultUi;
             if (isWindows) {
                 bool slashed = folderInput.IndexOf('/') >= 0 || (folderInput.IndexOf('\\') >= 0);
-                if (Path.IsPathRooted(folderInput) || slashed) return Path.GetFullPath(folderInput);
+                if (Path.IsPathRooted(folderInput) || slashed) return Path.GetFullPath(Path.Combine(root, folderInput));
                 return Path.Combine(root, folderInput);
             }
             // macOS / Linux

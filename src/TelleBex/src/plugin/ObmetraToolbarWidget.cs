@@ -135,6 +135,7 @@ namespace TelleBex
                     {
                         g.Transform = prevTransform;
                         g.SmoothingMode = prevSmoothing;
+                        prevTransform.Dispose();
                     }
                 }
                 catch { }

@@ -54,7 +54,7 @@ namespace TelleBex
                 bool ok = false;
                 try { ok = TryInject(); } catch (System.Exception ex) { TelleBex.Engine.ObmetraPlatform.LogQuiet("canvas toolbar inject failed: " + ex.Message); }
                 if (!ok) { try { ObmetraToolbarWidget.Register(); } catch { } }
-            }; _hooked = true; TryInject(); } catch { }
+            }; _hooked = true; if (!TryInject() && Grasshopper.Instances.ActiveCanvas != null) { try { ObmetraToolbarWidget.Register(); } catch { } } } catch { }
         }
 
         static bool TryInject() {
