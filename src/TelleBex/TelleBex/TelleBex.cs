@@ -42,7 +42,7 @@ using Rhino.PlugIns;
 namespace TelleBex
 {
     /// <summary>
-    /// WebSocket service — lets external systems connect to a running TelleBex web canvas.
+    /// WebSocket service — lets pages and programs on this machine connect to a running TelleBex web canvas.
     /// </summary>
     public class ObmetraWebSocketService : WebSocketBehavior
     {
