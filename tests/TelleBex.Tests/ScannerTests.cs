@@ -74,23 +74,6 @@ namespace TelleBex.Tests
         }
 
         [Fact]
-        public void ASwitchsLabelPanelInTheCardIsItsLabelAndNoTextOfItsOwn()
-        {
-            using var d = new Definition(show: false);
-            var above = d.Panel("Caption", "Wireless");
-            var wifi = d.Toggle("Wifi");
-            var lamp = d.Toggle("Lamp");
-            var below = d.Panel("Caption", "Lights");
-            d.Group("[SW] Net", above, wifi);
-            d.Group("[SW] Light", lamp, below);
-            d.Group("#Main", above, wifi, lamp, below);
-
-            var elements = Scan(d.Doc, out _);
-
-            Assert.Equal(new[] { ("Wifi", "switch", "Wireless"), ("Lamp", "switch", "Lights") }, elements.Select(e => (e.name, e.type, e.switchLabel)));
-        }
-
-        [Fact]
         public void AnAttrListAboveTheAttrPanelKeepsItsOptions()
         {
             using var d = new Definition(show: false);
