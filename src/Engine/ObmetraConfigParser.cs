@@ -33,11 +33,11 @@ namespace TelleBex.Engine
                 // Altura de bloque, valida en cualquier seccion (cada seccion la copia
                 // a su campo): grupo 1 -> 26, grupo 2 -> 36, resto -> 50.
                 int? blockHeightPx = null;
-                var heightLoMatch = TelleBexScanner.HeightTagRegex.Match(line);
-                if (heightLoMatch.Success)
+                var heightMatch = TelleBexScanner.HeightTagRegex.Match(line);
+                if (heightMatch.Success)
                 {
-                    blockHeightPx = heightLoMatch.Groups[1].Success ? 26
-                                  : heightLoMatch.Groups[2].Success ? 36
+                    blockHeightPx = heightMatch.Groups[1].Success ? 26
+                                  : heightMatch.Groups[2].Success ? 36
                                   : 50;
                 }
 
@@ -70,8 +70,8 @@ namespace TelleBex.Engine
                 if (currentSection == "SLIDERS")
                 {
                     // [FILL] o [FILL #HEX] -> slider fill con color opcional
-                    var fillColorMatch = CfgRx01.Match(line);
-                    var fillRgbMatch   = CfgRx02.Match(line);
+                    var fillColorMatch = FillTagRegex.Match(line);
+                    var fillRgbMatch   = FillRgbTagRegex.Match(line);
                     if (fillColorMatch.Success)
                     {
                         cfg.SliderFill = true;
@@ -84,9 +84,9 @@ namespace TelleBex.Engine
                         cfg.SliderFillColor = $"rgb({fillRgbMatch.Groups[1].Value},{fillRgbMatch.Groups[2].Value},{fillRgbMatch.Groups[3].Value})";
                     }
                     // [BLOCK] -> sliders estilo block-tabs en 1 solo bloque compacto
-                    if (CfgRx03.IsMatch(line)) cfg.SliderBlock = true;
+                    if (BlockTagRegex.IsMatch(line)) cfg.SliderBlock = true;
                     // [VERTICAL] o [VERTICAL 200] -> slider vertical (block o standalone)
-                    var vertMatch = CfgRx04.Match(line);
+                    var vertMatch = VerticalTagRegex.Match(line);
                     if (vertMatch.Success)
                     {
                         cfg.SliderVertical = true;
@@ -94,18 +94,18 @@ namespace TelleBex.Engine
                             cfg.SliderVerticalHeight = int.Parse(vertMatch.Groups[1].Value);
                     }
                     // [SNAP 0.5] -> force step snap en sliders (number = step size)
-                    var snapMatch = CfgRx05.Match(line);
+                    var snapMatch = SnapTagRegex.Match(line);
                     if (snapMatch.Success)
                     {
                         cfg.SliderSnap = decimal.Parse(snapMatch.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
                     }
                     // [RULER 0.1/1] -> ruler ticks (minor/major step pair)
-                    var rulerMatch = CfgRx06.Match(line);
+                    var rulerMatch = RulerTagRegex.Match(line);
                     if (rulerMatch.Success)
                     {
                         cfg.SliderRulerMinor = decimal.Parse(rulerMatch.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
                         cfg.SliderRulerMajor = rulerMatch.Groups[2].Success
-                            ? (decimal?)decimal.Parse(rulerMatch.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture)
+                            ? decimal.Parse(rulerMatch.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture)
                             : cfg.SliderRulerMinor;
                     }
                     // Altura del slider block
@@ -123,7 +123,7 @@ namespace TelleBex.Engine
                 {
                     // [WIDTH N] -> ancho TOTAL del pill (label + lever).
                     // Formas: [WIDTH 20]-[WIDTH 240] (px) o [WIDTH 5%]-[WIDTH 90%] (% del cell).
-                    var wMatch = CfgRx07.Match(line);
+                    var wMatch = WidthTagRegex.Match(line);
                     if (wMatch.Success)
                     {
                         // El valor de salida es string con sufijo: "12px" o "60%".
@@ -134,23 +134,23 @@ namespace TelleBex.Engine
                     //   AUTO → modo auto.
                     //   O → boton circular.
                     //   N → ancho fijo en px (8-200).
-                    var lMatch = CfgRx08.Match(line);
-                    if (lMatch.Success)
+                    var leverMatch = LeverTagRegex.Match(line);
+                    if (leverMatch.Success)
                     {
-                        var lvToken = lMatch.Groups[1].Value;
-                        if (lvToken.Equals("AUTO", StringComparison.OrdinalIgnoreCase))
+                        var leverToken = leverMatch.Groups[1].Value;
+                        if (leverToken.Equals("AUTO", StringComparison.OrdinalIgnoreCase))
                         {
                             cfg.PillLeverMode = "auto";
                             cfg.PillLeverWidth = null;
                         }
-                        else if (lvToken.Equals("O", StringComparison.OrdinalIgnoreCase) || lvToken == "0")
+                        else if (leverToken.Equals("O", StringComparison.OrdinalIgnoreCase) || leverToken == "0")
                         {
                             cfg.PillLeverMode = "circle";
                             cfg.PillLeverWidth = null;
                         }
                         else
                         {
-                            int lv = int.Parse(lvToken);
+                            int lv = int.Parse(leverToken);
                             if (lv < 8)   lv = 8;
                             if (lv > 200) lv = 200;
                             cfg.PillLeverMode = "fixed";
@@ -160,10 +160,10 @@ namespace TelleBex.Engine
                     // [RADIUS FULL|N] -> control del border-radius de la PILL (puramente visual).
                     //   FULL = totalmente redondeada.
                     //   N    = N px de radio. 0 = cuadrada. Valores 0-120.
-                    if (CfgRx09.IsMatch(line)) cfg.PillRadiusFull = true;
+                    if (RadiusFullTagRegex.IsMatch(line)) cfg.PillRadiusFull = true;
                     else
                     {
-                        var rMatch = CfgRx10.Match(line);
+                        var rMatch = RadiusTagRegex.Match(line);
                         if (rMatch.Success)
                         {
                             int r = int.Parse(rMatch.Groups[1].Value);
@@ -173,12 +173,12 @@ namespace TelleBex.Engine
                         }
                     }
                     // [ALIGN RIGHT] / [ALIGN LEFT] -> posicion del pill dentro de la celda.
-                    if (CfgRx11.IsMatch(line)) cfg.PillAlign = "right";
-                    else if (CfgRx12.IsMatch(line)) cfg.PillAlign = "left";
+                    if (AlignRightTagRegex.IsMatch(line)) cfg.PillAlign = "right";
+                    else if (AlignLeftTagRegex.IsMatch(line)) cfg.PillAlign = "left";
                     // Sufijos de altura: "H" (high=28), "L" (low=16), "N" (normal explicito=20).
-                    if (CfgRx13.IsMatch(line)) cfg.PillHeight = 28;
-                    else if (CfgRx14.IsMatch(line)) cfg.PillHeight = 16;
-                    else if (CfgRx15.IsMatch(line)) cfg.PillHeight = 20;
+                    if (HighTagRegex.IsMatch(line)) cfg.PillHeight = 28;
+                    else if (LowTagRegex.IsMatch(line)) cfg.PillHeight = 16;
+                    else if (NormalTagRegex.IsMatch(line)) cfg.PillHeight = 20;
                 }
 
                 // ─── Seccion COMPACT SLIDERS -----------------------------------------------
@@ -186,15 +186,15 @@ namespace TelleBex.Engine
                 {
                     // [WIDTH N] -> ancho total del compact slider.
                     // Formas: [WIDTH 40]-[WIDTH 240] (px) o [WIDTH 5%]-[WIDTH 90%] (% del cell).
-                    var wMatch = CfgRx07.Match(line);
+                    var wMatch = WidthTagRegex.Match(line);
                     if (wMatch.Success)
                     {
                         var w = TelleBexScanner.ParseWidthValue(wMatch.Groups[1].Value, 40, 240, 5, 90);
                         if (w != null) cfg.CompactSliderWidth = w;
                     }
                     // [ALIGN RIGHT] / [ALIGN LEFT] -> posicion dentro de la celda
-                    if (CfgRx11.IsMatch(line)) cfg.CompactSliderAlign = "right";
-                    else if (CfgRx12.IsMatch(line)) cfg.CompactSliderAlign = "left";
+                    if (AlignRightTagRegex.IsMatch(line)) cfg.CompactSliderAlign = "right";
+                    else if (AlignLeftTagRegex.IsMatch(line)) cfg.CompactSliderAlign = "left";
                 }
 
                 // ─── Secciones DROPDOWNS, TEXTINPUTS, CYCLES, MULTISELECTS ─────────────────
@@ -246,7 +246,7 @@ namespace TelleBex.Engine
                     string labelPos = null;
                     if (line.IndexOf("[LABELS]", StringComparison.OrdinalIgnoreCase) >= 0) labelPos = "inside";
                     else if (line.IndexOf("-LABELS-", StringComparison.OrdinalIgnoreCase) >= 0) labelPos = "none";
-                    else if (CfgRx16.IsMatch(line)) labelPos = "below";
+                    else if (LabelsWordRegex.IsMatch(line)) labelPos = "below";
 
                     // Spacing tag
                     string spacing = null;
@@ -357,14 +357,14 @@ namespace TelleBex.Engine
                 else if (currentSection == "CARD TOOLBAR")
                 {
                     // Stretch: [NO-STRETCH] / [STRETCH OFF] lo apaga, [STRETCH] / [STRETCH ON] lo enciende.
-                    if (CfgRx17.IsMatch(line) || CfgRx18.IsMatch(line)) cfg.CardToolbarStretch = false;
-                    else if (CfgRx19.IsMatch(line)) cfg.CardToolbarStretch = true;
+                    if (NoStretchTagRegex.IsMatch(line) || StretchOffTagRegex.IsMatch(line)) cfg.CardToolbarStretch = false;
+                    else if (StretchTagRegex.IsMatch(line)) cfg.CardToolbarStretch = true;
 
                     // Overflow: [NO-WRAP] / [WRAP OFF] / explicit.
-                    if (CfgRx20.IsMatch(line) || CfgRx21.IsMatch(line)) cfg.CardToolbarOverflow = "none";
+                    if (NoWrapTagRegex.IsMatch(line) || WrapOffTagRegex.IsMatch(line)) cfg.CardToolbarOverflow = "none";
                     else
                     {
-                        var ovMatch = CfgRx22.Match(line);
+                        var ovMatch = OverflowTagRegex.Match(line);
                         if (ovMatch.Success)
                         {
                             var ovKw = ovMatch.Groups[1].Value.ToUpperInvariant().Replace("_", "-");
@@ -375,12 +375,12 @@ namespace TelleBex.Engine
                     }
 
                     // Threshold: [THRESHOLD 4]
-                    var thrMatch = CfgRx23.Match(line);
+                    var thrMatch = ThresholdTagRegex.Match(line);
                     if (thrMatch.Success)
                         cfg.CardToolbarHorizontalLabelThreshold = int.Parse(thrMatch.Groups[1].Value);
 
                     // Lines: [LINES 2] / [LINE 3] — máximo de filas que toman los wraps (1-3)
-                    var linesMatch = CfgRx24.Match(line);
+                    var linesMatch = LinesTagRegex.Match(line);
                     if (linesMatch.Success)
                     {
                         int v = int.Parse(linesMatch.Groups[1].Value);
@@ -389,10 +389,10 @@ namespace TelleBex.Engine
                     }
 
                     // Min width: [MIN-WIDTH AUTO] o [MIN-WIDTH 30..400] (override)
-                    if (CfgRx25.Match(line).Success) cfg.CardToolbarMinWidthAuto = true;
+                    if (MinWidthAutoTagRegex.Match(line).Success) cfg.CardToolbarMinWidthAuto = true;
                     else
                     {
-                        var mwMatch = CfgRx26.Match(line);
+                        var mwMatch = MinWidthTagRegex.Match(line);
                         if (mwMatch.Success)
                         {
                             int v = int.Parse(mwMatch.Groups[1].Value);
@@ -403,7 +403,7 @@ namespace TelleBex.Engine
                         }
                     }
                     // Max width: [MAX-WIDTH 50..800]
-                    var maxMatch = CfgRx27.Match(line);
+                    var maxMatch = MaxWidthTagRegex.Match(line);
                     if (maxMatch.Success)
                     {
                         int v = int.Parse(maxMatch.Groups[1].Value);
@@ -413,7 +413,7 @@ namespace TelleBex.Engine
                     }
 
                     // [WIDTH N] — ancho minimo 30-400px del botón, solo si no hay MIN-WIDTH ni AUTO.
-                    var wMatch = CfgRx28.Match(line);
+                    var wMatch = WidthPxTagRegex.Match(line);
                     if (wMatch.Success && cfg.CardToolbarMinWidth == null && cfg.CardToolbarMinWidthAuto != true)
                     {
                         int v = int.Parse(wMatch.Groups[1].Value);
@@ -427,10 +427,10 @@ namespace TelleBex.Engine
                 else if (currentSection == "TABLES")
                 {
                     // [ON] / [OFF] -> tablas marcadas por defecto o no
-                    if (CfgRx29.IsMatch(line))  cfg.TableDefault = true;
-                    if (CfgRx30.IsMatch(line)) cfg.TableDefault = false;
+                    if (OnTagRegex.IsMatch(line))  cfg.TableDefault = true;
+                    if (OffTagRegex.IsMatch(line)) cfg.TableDefault = false;
                     // [BORDER N] -> grosor en px (1-6)
-                    var borderMatch = CfgRx31.Match(line);
+                    var borderMatch = BorderTagRegex.Match(line);
                     if (borderMatch.Success)
                     {
                         int v = int.Parse(borderMatch.Groups[1].Value);
@@ -455,12 +455,12 @@ namespace TelleBex.Engine
                         }
                     }
                     // [OUTER] o [INNER] / [GRID] — formatos mutuamente excluyentes
-                    if (CfgRx32.IsMatch(line))
+                    if (OuterTagRegex.IsMatch(line))
                     {
                         cfg.TableOuterOnly = true;
                         cfg.TableInnerOnly = false;
                     }
-                    if (CfgRx33.IsMatch(line))
+                    if (InnerTagRegex.IsMatch(line))
                     {
                         cfg.TableInnerOnly = true;
                         cfg.TableOuterOnly = false;
@@ -471,13 +471,13 @@ namespace TelleBex.Engine
                     if (TelleBexScanner.NoWrapTagRegex.IsMatch(line))   cfg.TableWrapDefault = false;
                     else if (TelleBexScanner.WrapTagRegex.IsMatch(line)) cfg.TableWrapDefault = true;
                     // [ZEBRA] o [ZEBRA #HEX] — alternating row backgrounds.
-                    var zebraMatch = CfgRx34.Match(line);
+                    var zebraMatch = ZebraColorTagRegex.Match(line);
                     if (zebraMatch.Success)
                     {
                         cfg.TableZebra = true;
                         cfg.TableZebraColor = "#" + zebraMatch.Groups[1].Value;
                     }
-                    else if (CfgRx35.IsMatch(line)) cfg.TableZebra = true;
+                    else if (ZebraTagRegex.IsMatch(line)) cfg.TableZebra = true;
                 }
 
                 // ─── Seccion OPTIONS (general options para toda la UI WPF) ──────────────
@@ -485,7 +485,7 @@ namespace TelleBex.Engine
                 {
                     // [BUSY] / [BUSY 100] / [BUSY 200: Processing...] / [BUSY OVERLAY 200:Custom msg]
                     // Activa el overlay global con spinner + label.
-                    var busyMatch = CfgRx36.Match(line);
+                    var busyMatch = BusyTagRegex.Match(line);
                     if (busyMatch.Success)
                     {
                         cfg.BusyOverlay = true;
@@ -500,12 +500,12 @@ namespace TelleBex.Engine
                     }
                     // [AUTO-OPEN:M] / [AUTO-OPEN:I] / [AUTO-OPEN::MI] / [AUTO-OPEN] (= ambos)
                     // Panel(es) de la ventana que abren al cargar.
-                    var aoMatch = CfgRx37.Match(line);
+                    var aoMatch = AutoOpenTagRegex.Match(line);
                     if (aoMatch.Success)
                     {
-                        var pw = aoMatch.Groups[1].Value.ToUpperInvariant();
-                        bool openMain = pw.Contains("M");
-                        bool openInfo = pw.Contains("I");
+                        var panelLetters = aoMatch.Groups[1].Value.ToUpperInvariant();
+                        bool openMain = panelLetters.Contains("M");
+                        bool openInfo = panelLetters.Contains("I");
                         if (!openMain && !openInfo) { openMain = true; openInfo = true; }
                         cfg.AutoOpenMain = cfg.AutoOpenMain || openMain;
                         cfg.AutoOpenInfo = cfg.AutoOpenInfo || openInfo;
@@ -551,14 +551,14 @@ namespace TelleBex.Engine
                         if (int.TryParse(sizeMatch.Groups[2].Value, out var h)) wd.H = h;
                         rest = rest.Remove(sizeMatch.Index, sizeMatch.Length);
                     }
-                    if (CfgRx38.IsMatch(rest))
+                    if (DockTagRegex.IsMatch(rest))
                     {
                         // [DOCK] — solo permitido 1. Duplicados dan WARNING (NO error).
                         wd.Dock = true; modeTagged = true;
-                        rest = CfgRx38.Replace(rest, "");
+                        rest = DockTagRegex.Replace(rest, "");
                     }
-                    if (CfgRx39.IsMatch(rest)) { if (!modeTagged) wd.Dock = false; rest = CfgRx39.Replace(rest, ""); }
-                    if (CfgRx40.IsMatch(rest)) { wd.Top = true; rest = CfgRx40.Replace(rest, ""); }
+                    if (FloatTagRegex.IsMatch(rest)) { if (!modeTagged) wd.Dock = false; rest = FloatTagRegex.Replace(rest, ""); }
+                    if (TopTagRegex.IsMatch(rest)) { wd.Top = true; rest = TopTagRegex.Replace(rest, ""); }
                     // Primera palabra del resto = el nombre de la ventana (lo demás se ignora).
                     var name = rest.Trim();
                     var nameEnd = name.IndexOfAny(new[] { ' ', '\t' });
@@ -673,11 +673,10 @@ namespace TelleBex.Engine
                 }
 
                 // Virtual Tab: [TabName] + links opcionales (section / tab / sub-card)
-                var virtualTabMatch = CfgRx41.Match(line);
+                var virtualTabMatch = VirtualTabRegex.Match(line);
                 if (virtualTabMatch.Success && !line.StartsWith("|") && !line.StartsWith("-"))
                 {
-                    string tabNameRaw = virtualTabMatch.Groups[1].Value;
-                    string tabName = TelleBexScanner.NormalizeName(tabNameRaw);
+                    string tabName = TelleBexScanner.NormalizeName(virtualTabMatch.Groups[1].Value);
                     string afterTab = line.Substring(virtualTabMatch.Length).Trim();
 
                     var vTabLinks = TelleBexScanner.SectionLinkRegex.Matches(afterTab).Cast<Match>()
@@ -736,9 +735,9 @@ namespace TelleBex.Engine
                 if (rawName.StartsWith("(") && rawName.Contains(")"))
                 {
                     int parenEnd = rawName.IndexOf(')');
-                    string innerFlag = rawName.Substring(1, parenEnd - 1).Trim();
+                    string innerName = rawName.Substring(1, parenEnd - 1).Trim();
                     string restAfter = rawName.Substring(parenEnd + 1).Trim();
-                    rawName = innerFlag + (restAfter.Length > 0 ? " " + restAfter : "");
+                    rawName = innerName + (restAfter.Length > 0 ? " " + restAfter : "");
                     parsedInfoOnly = true;
                 }
 
@@ -818,7 +817,7 @@ namespace TelleBex.Engine
                 // Tab group tag.
                 //   Forms: [T] / [TAB] / [T:TabName] / [TAB::TabName] / [T1] / [TAB2]
                 string parsedTabGroup = null;
-                var tabGroupMatch = CfgRx42.Match(rawName);
+                var tabGroupMatch = TabGroupTagRegex.Match(rawName);
                 if (tabGroupMatch.Success)
                 {
                     if (tabGroupMatch.Groups[1].Success)
@@ -832,7 +831,7 @@ namespace TelleBex.Engine
 
                 // Prefijo numerico: "1 lots" -> Number=1, CleanName="lots"
                 int? parsedNumber = null;
-                var prefixMatch = CfgRx43.Match(rawName);
+                var prefixMatch = NumberPrefixRegex.Match(rawName);
                 if (prefixMatch.Success)
                 {
                     parsedNumber = int.Parse(prefixMatch.Groups[1].Value);
@@ -864,91 +863,91 @@ namespace TelleBex.Engine
             return configEntries;
         }
 
-        private static readonly Regex CfgRx01 = new Regex(@"\[FILL(?:\s+#([0-9A-Fa-f]{3,8}))?\]",
+        private static readonly Regex FillTagRegex = new Regex(@"\[FILL(?:\s+#([0-9A-Fa-f]{3,8}))?\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx02 = new Regex(@"\[FILL\s+(\d{1,3}),(\d{1,3}),(\d{1,3})\]",
+        private static readonly Regex FillRgbTagRegex = new Regex(@"\[FILL\s+(\d{1,3}),(\d{1,3}),(\d{1,3})\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx03 = new Regex(@"\[BLOCK\]",
+        private static readonly Regex BlockTagRegex = new Regex(@"\[BLOCK\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx04 = new Regex(@"\[VERTICAL(?:\s+(\d+))?\]",
+        private static readonly Regex VerticalTagRegex = new Regex(@"\[VERTICAL(?:\s+(\d+))?\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx05 = new Regex(@"\[SNAP\s+([\d.]+)\]",
+        private static readonly Regex SnapTagRegex = new Regex(@"\[SNAP\s+([\d.]+)\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx06 = new Regex(@"\[RULER\s+([\d.]+)(?:/([\d.]+))?\]",
+        private static readonly Regex RulerTagRegex = new Regex(@"\[RULER\s+([\d.]+)(?:/([\d.]+))?\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx07 = new Regex(@"\[\s*WIDTH\s+(\d+\s*(?:%|px)?)\s*\]",
+        private static readonly Regex WidthTagRegex = new Regex(@"\[\s*WIDTH\s+(\d+\s*(?:%|px)?)\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx08 = new Regex(@"\[\s*LEVER\s+(AUTO|O|0|\d+)\s*\]",
+        private static readonly Regex LeverTagRegex = new Regex(@"\[\s*LEVER\s+(AUTO|O|0|\d+)\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx09 = new Regex(@"\[\s*RADIUS\s+FULL\s*\]",
+        private static readonly Regex RadiusFullTagRegex = new Regex(@"\[\s*RADIUS\s+FULL\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx10 = new Regex(@"\[\s*RADIUS\s+(\d+)\s*\]",
+        private static readonly Regex RadiusTagRegex = new Regex(@"\[\s*RADIUS\s+(\d+)\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx11 = new Regex(@"\[\s*ALIGN\s+RIGHT\s*\]",
+        private static readonly Regex AlignRightTagRegex = new Regex(@"\[\s*ALIGN\s+RIGHT\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx12 = new Regex(@"\[\s*ALIGN\s+LEFT\s*\]",
+        private static readonly Regex AlignLeftTagRegex = new Regex(@"\[\s*ALIGN\s+LEFT\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx13 = new Regex(@"\[\s*H\s*\]",
+        private static readonly Regex HighTagRegex = new Regex(@"\[\s*H\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx14 = new Regex(@"\[\s*L\s*\]",
+        private static readonly Regex LowTagRegex = new Regex(@"\[\s*L\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx15 = new Regex(@"\[\s*N\s*\]",
+        private static readonly Regex NormalTagRegex = new Regex(@"\[\s*N\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx16 = new Regex(@"\bLABELS\b",
+        private static readonly Regex LabelsWordRegex = new Regex(@"\bLABELS\b",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx17 = new Regex(@"\[\s*NO\s*[- ]?STRETCH\s*\]",
+        private static readonly Regex NoStretchTagRegex = new Regex(@"\[\s*NO\s*[- ]?STRETCH\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx18 = new Regex(@"\[\s*STRETCH\s+OFF\s*\]",
+        private static readonly Regex StretchOffTagRegex = new Regex(@"\[\s*STRETCH\s+OFF\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx19 = new Regex(@"\[\s*STRETCH(?:\s+ON)?\s*\]",
+        private static readonly Regex StretchTagRegex = new Regex(@"\[\s*STRETCH(?:\s+ON)?\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx20 = new Regex(@"\[\s*NO\s*[- ]?WRAP\s*\]",
+        private static readonly Regex NoWrapTagRegex = new Regex(@"\[\s*NO\s*[- ]?WRAP\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx21 = new Regex(@"\[\s*WRAP\s+OFF\s*\]",
+        private static readonly Regex WrapOffTagRegex = new Regex(@"\[\s*WRAP\s+OFF\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx22 = new Regex(@"\[\s*(?:OVERFLOW\s+)?(WRAP-CAPPED|WRAP_CAPPED|WRAP|SCROLL)\s*\]",
+        private static readonly Regex OverflowTagRegex = new Regex(@"\[\s*(?:OVERFLOW\s+)?(WRAP-CAPPED|WRAP_CAPPED|WRAP|SCROLL)\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx23 = new Regex(@"\[\s*THRESHOLD\s+(\d+)\s*\]",
+        private static readonly Regex ThresholdTagRegex = new Regex(@"\[\s*THRESHOLD\s+(\d+)\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx24 = new Regex(@"\[\s*LINES?\s+(\d+)\s*\]",
+        private static readonly Regex LinesTagRegex = new Regex(@"\[\s*LINES?\s+(\d+)\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx25 = new Regex(@"\[\s*MIN\s*[- ]?WIDTH\s+AUTO\s*\]",
+        private static readonly Regex MinWidthAutoTagRegex = new Regex(@"\[\s*MIN\s*[- ]?WIDTH\s+AUTO\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx26 = new Regex(@"\[\s*MIN\s*[- ]?WIDTH\s+(\d+)\s*\]",
+        private static readonly Regex MinWidthTagRegex = new Regex(@"\[\s*MIN\s*[- ]?WIDTH\s+(\d+)\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx27 = new Regex(@"\[\s*MAX\s*[- ]?WIDTH\s+(\d+)\s*\]",
+        private static readonly Regex MaxWidthTagRegex = new Regex(@"\[\s*MAX\s*[- ]?WIDTH\s+(\d+)\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx28 = new Regex(@"\[\s*WIDTH\s+(\d+)\s*\]",
+        private static readonly Regex WidthPxTagRegex = new Regex(@"\[\s*WIDTH\s+(\d+)\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx29 = new Regex(@"\[\s*ON\s*\]",
+        private static readonly Regex OnTagRegex = new Regex(@"\[\s*ON\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx30 = new Regex(@"\[\s*OFF\s*\]",
+        private static readonly Regex OffTagRegex = new Regex(@"\[\s*OFF\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx31 = new Regex(@"\[\s*BORDER\s+(\d+)\s*\]",
+        private static readonly Regex BorderTagRegex = new Regex(@"\[\s*BORDER\s+(\d+)\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx32 = new Regex(@"\[\s*OUTER\s*\]",
+        private static readonly Regex OuterTagRegex = new Regex(@"\[\s*OUTER\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx33 = new Regex(@"\[\s*INNER\s*\]|\[\s*GRID\s*\]",
+        private static readonly Regex InnerTagRegex = new Regex(@"\[\s*INNER\s*\]|\[\s*GRID\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx34 = new Regex(@"\[\s*ZEBRA\s+#([0-9A-Fa-f]{3,8})\s*\]",
+        private static readonly Regex ZebraColorTagRegex = new Regex(@"\[\s*ZEBRA\s+#([0-9A-Fa-f]{3,8})\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx35 = new Regex(@"\[\s*ZEBRA\s*\]",
+        private static readonly Regex ZebraTagRegex = new Regex(@"\[\s*ZEBRA\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx36 = new Regex(@"\[\s*BUSY(?:\s*[- ]?OVERLAY)?(?:\s+(\d+))?(?:\s*:\s*([^\]]+?))?\s*\]",
+        private static readonly Regex BusyTagRegex = new Regex(@"\[\s*BUSY(?:\s*[- ]?OVERLAY)?(?:\s+(\d+))?(?:\s*:\s*([^\]]+?))?\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx37 = new Regex(@"\[\s*AUTO\s*-?\s*OPEN\s*(?::{1,2})?\s*([MI\s]*)\]",
+        private static readonly Regex AutoOpenTagRegex = new Regex(@"\[\s*AUTO\s*-?\s*OPEN\s*(?::{1,2})?\s*([MI\s]*)\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx38 = new Regex(@"\[\s*DOCK\s*\]",
+        private static readonly Regex DockTagRegex = new Regex(@"\[\s*DOCK\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx39 = new Regex(@"\[\s*FLOAT\s*\]",
+        private static readonly Regex FloatTagRegex = new Regex(@"\[\s*FLOAT\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx40 = new Regex(@"\[\s*TOP\s*\]",
+        private static readonly Regex TopTagRegex = new Regex(@"\[\s*TOP\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx41 = new Regex(@"^\[([^\]|]+)\]",
+        private static readonly Regex VirtualTabRegex = new Regex(@"^\[([^\]|]+)\]",
             RegexOptions.Compiled);
-        private static readonly Regex CfgRx42 = new Regex(@"\[\s*(?:T|TAB)(?:\s*:{1,2}\s*(\w+)|(\d+))?\s*\]",
+        private static readonly Regex TabGroupTagRegex = new Regex(@"\[\s*(?:T|TAB)(?:\s*:{1,2}\s*(\w+)|(\d+))?\s*\]",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex CfgRx43 = new Regex(@"^(\d+)\s*",
+        private static readonly Regex NumberPrefixRegex = new Regex(@"^(\d+)\s*",
             RegexOptions.Compiled);
     }
 }
