@@ -975,7 +975,7 @@ namespace TelleBex
                 {
                     _lastSentValues[id] = sig;
                     string listType = "dropdown";
-                    if (vList.ListMode.ToString() == "CheckList" || vList.ListItems.Count(i => i.Selected) > 1) listType = "multiselect";
+                    if (vList.ListMode == GH_ValueListMode.CheckList || vList.ListItems.Count(i => i.Selected) > 1) listType = "multiselect";
                     else if (vList.ListMode == GH_ValueListMode.Cycle) listType = "cycle";
                     bool isSwitch = _valueListSwitchMap.ContainsKey(kvp.Key);
                     updates.Add(new { id, zone = kvp.Value, options, selected, type = listType, isSwitch });

@@ -291,7 +291,7 @@ namespace TelleBex
                     _lastSentValues[guid] = cacheVal;
 
                     var uiType = "dropdown";
-                    if (vl.ListMode.ToString() == "CheckList" || vl.ListMode == GH_ValueListMode.CheckList || vl.ListItems.Count(i => i.Selected) > 1)
+                    if (vl.ListMode == GH_ValueListMode.CheckList || vl.ListItems.Count(i => i.Selected) > 1)
                         uiType = "multiselect";
                     else if (vl.ListMode == GH_ValueListMode.Cycle)
                         uiType = "cycle";

@@ -369,7 +369,7 @@ namespace TelleBex.Engine
                 if (obj == null) continue;
                 string zone = zoneOf == null ? "M" : (zoneOf(id) ?? "M");
                 string key = id.ToString();
-                if (obj is GH_NumberSlider s) list.Add(new { key, val = (decimal)s.Slider.Value, zone });
+                if (obj is GH_NumberSlider s) list.Add(new { key, val = s.Slider.Value, zone });
                 else if (obj is GH_BooleanToggle t) list.Add(new { key, val = t.Value, zone });
                 else if (obj is GH_ColourSwatch c) list.Add(new { key, val = System.Drawing.ColorTranslator.ToHtml(c.SwatchColour), zone });
             }
@@ -437,13 +437,13 @@ namespace TelleBex.Engine
             var groupInfo = new List<(int? num, string name, GH_Group group)>();
             var seenNumbers = new Dictionary<int, string>();
             foreach (var g in groups) {
-                string rawPrefix = ObmetraTagRegistry.ResolveAliases((g.NickName.Substring(1).Trim()));
+                string spec = ObmetraTagRegistry.ResolveAliases(g.NickName.Substring(1).Trim());
                 string groupZone = "M";
-                if (rawPrefix.StartsWith("i", StringComparison.OrdinalIgnoreCase)) {
+                if (spec.StartsWith("i", StringComparison.OrdinalIgnoreCase)) {
                     groupZone = "I";
-                    rawPrefix = rawPrefix.Substring(1).Trim();
+                    spec = spec.Substring(1).Trim();
                 }
-                else if (rawPrefix.StartsWith("t", StringComparison.OrdinalIgnoreCase)) continue;  // toolbar group: never matched
+                else if (spec.StartsWith("t", StringComparison.OrdinalIgnoreCase)) continue;  // toolbar group: never matched
                 if (!groupZone.Equals(zone, StringComparison.OrdinalIgnoreCase)) continue;
 
                 int? gNum = ExtractGroupNumber(g.NickName);
@@ -510,20 +510,20 @@ namespace TelleBex.Engine
 
         // Build a toolbar item for a button or toggle (with an optional flyout menu).
         private ToolbarItem CreateToolbarElement(IGH_DocumentObject obj, string tooltip, List<ToolbarItem> menuItems = null) {
-            var toolbarElement = new ToolbarItem { id = obj.InstanceGuid.ToString() };
-            string stampedRaw = ObmetraTagRegistry.ResolveAliases((obj.NickName ?? ""));
+            string id = obj.InstanceGuid.ToString();
+            string rawName = ObmetraTagRegistry.ResolveAliases(obj.NickName ?? "");
             // Strip a [WEB:key] button tag and remember its content key.
             if (obj is GH_ButtonObject || obj is GH_BooleanToggle) {
-                var wm = WebButtonTagRegex.Match(stampedRaw);
+                var wm = WebButtonTagRegex.Match(rawName);
                 if (wm.Success) {
                     _webButtonContentKey[obj.InstanceGuid] = wm.Groups[1].Value.Trim();
-                    stampedRaw = stampedRaw.Remove(wm.Index, wm.Length).Trim();
+                    rawName = rawName.Remove(wm.Index, wm.Length).Trim();
                 }
             }
             string iconName = null;
-            string displayName = stampedRaw;
+            string displayName = rawName;
 
-            Match iconMatch = IconTagRegex.Match(stampedRaw);
+            Match iconMatch = IconTagRegex.Match(rawName);
             if (iconMatch.Success) {
                 iconName = iconMatch.Groups[1].Value;
                 displayName = iconMatch.Groups[2].Value;
@@ -540,13 +540,13 @@ namespace TelleBex.Engine
 
             if (menuItems != null && menuItems.Count > 0) {
                 string menuType = obj is GH_ButtonObject ? "toolbar_dropdown" : "toolbar_dropdown_toggle";
-                return new ToolbarItem { id = toolbarElement.id, type = menuType, name = displayName, icon = iconName, val = false, tooltip = tooltip, menu = menuItems };
+                return new ToolbarItem { id = id, type = menuType, name = displayName, icon = iconName, val = false, tooltip = tooltip, menu = menuItems };
             }
 
             if (obj is GH_BooleanToggle toggle) {
-                return new ToolbarItem { id = toolbarElement.id, type = "toolbar_toggle", name = displayName, icon = iconName, val = toggle.Value, tooltip = tooltip };
+                return new ToolbarItem { id = id, type = "toolbar_toggle", name = displayName, icon = iconName, val = toggle.Value, tooltip = tooltip };
             } else if (obj is GH_ButtonObject btn) {
-                return new ToolbarItem { id = toolbarElement.id, type = "toolbar_button", name = displayName, icon = iconName, val = btn.ButtonDown, tooltip = tooltip };
+                return new ToolbarItem { id = id, type = "toolbar_button", name = displayName, icon = iconName, val = btn.ButtonDown, tooltip = tooltip };
             }
 
             return null;
@@ -1170,13 +1170,13 @@ namespace TelleBex.Engine
         private UIElement CreateElement(IGH_DocumentObject obj, string tab, string group, string zone, string context, bool startOpen, bool isFlat, string tooltip, List<ToolbarItem> menuItems, int defaultToolbarSize = 32, string defaultToolbarLabels = "inside", string subGroup = null, bool subGroupStartOpen = false, string cardTabGroup = null, DesignConfig designConfig = null) {
             string id = obj.InstanceGuid.ToString();
             // Aliases resolve once up front so the parsing below only sees canonical forms.
-            string stampedRaw = ObmetraTagRegistry.ResolveAliases((obj.NickName ?? ""));
+            string rawName = ObmetraTagRegistry.ResolveAliases(obj.NickName ?? "");
             context = ObmetraTagRegistry.ResolveAliases(context);
             if (obj is GH_ButtonObject || obj is GH_BooleanToggle) {
-                var wm = WebButtonTagRegex.Match(stampedRaw);
+                var wm = WebButtonTagRegex.Match(rawName);
                 if (wm.Success) {
                     _webButtonContentKey[obj.InstanceGuid] = wm.Groups[1].Value.Trim();
-                    stampedRaw = stampedRaw.Remove(wm.Index, wm.Length).Trim();
+                    rawName = rawName.Remove(wm.Index, wm.Length).Trim();
                 }
             }
             if (obj is GH_ButtonObject || obj is GH_BooleanToggle) {
@@ -1186,9 +1186,9 @@ namespace TelleBex.Engine
                 }
             }
             string iconName = null;
-            string displayName = stampedRaw;
+            string displayName = rawName;
 
-            Match iconMatch = IconTagRegex.Match(stampedRaw);
+            Match iconMatch = IconTagRegex.Match(rawName);
             if (iconMatch.Success) {
                 iconName = iconMatch.Groups[1].Value;
                 displayName = iconMatch.Groups[2].Value;
@@ -1251,18 +1251,18 @@ namespace TelleBex.Engine
             bool isMomentary = context != null && context.Contains("^");
             string labelPos = ParseLabelPosTag(context);
             string valuePos = ParseValuePosTag(context);
-            bool switchRadio = sw & isRadio;
+            bool switchRadio = sw && isRadio;
 
             // Label mode: design defaults per kind, then context tags.
             string toolbarLabels = defaultToolbarLabels;
             if (sw && designConfig?.SwitchLabelMode != null) {
                 toolbarLabels = designConfig.SwitchLabelMode;
-            } else if (!sw && (!(obj is GH_BooleanToggle) | isGrid | isRow) && designConfig?.ButtonLabelMode != null) {
+            } else if (!sw && (!(obj is GH_BooleanToggle) || isGrid || isRow) && designConfig?.ButtonLabelMode != null) {
                 toolbarLabels = designConfig.ButtonLabelMode;
             } else if (!isGrid && !sw && obj is GH_BooleanToggle && designConfig?.ToggleLabelMode != null) {
                 toolbarLabels = designConfig.ToggleLabelMode;
             }
-            if ((isGrid | sw) && context != null) {
+            if ((isGrid || sw) && context != null) {
                 if (context.Contains("[LABELS]")) toolbarLabels = "inside";
                 else if (context.Contains("-LABELS-")) toolbarLabels = "none";
                 else if (context.Contains("LABELS")) toolbarLabels = "below";
@@ -1307,33 +1307,33 @@ namespace TelleBex.Engine
             }
 
             // Button size: design defaults, then a size tag on grid/row/switch contexts.
-            int hButtonSize = defaultToolbarSize;
+            int buttonSize = defaultToolbarSize;
             if (sw && designConfig?.SwitchSize != null) {
-                hButtonSize = designConfig.SwitchSize.Value;
-            } else if (!sw && (!(obj is GH_BooleanToggle) | isGrid | isRow) && designConfig?.ButtonSize != null) {
-                hButtonSize = designConfig.ButtonSize.Value;
+                buttonSize = designConfig.SwitchSize.Value;
+            } else if (!sw && (!(obj is GH_BooleanToggle) || isGrid || isRow) && designConfig?.ButtonSize != null) {
+                buttonSize = designConfig.ButtonSize.Value;
             }
-            if ((isGrid | isRow | sw) && context != null) {
+            if ((isGrid || isRow || sw) && context != null) {
                 var ms = SizeTagRegex.Match(context);
                 if (ms.Success) {
                     if (ms.Groups[1].Success) {
-                        hButtonSize = int.Parse(ms.Groups[1].Value);
+                        buttonSize = int.Parse(ms.Groups[1].Value);
                     } else {
                         string sz = ms.Groups[2].Value.ToUpper();
-                        if (sz == "TINY") hButtonSize = 24;
-                        else if (sz == "SMALL") hButtonSize = 28;
-                        else if (sz == "MEDIUM") hButtonSize = 32;
-                        else if (sz == "LARGE") hButtonSize = 36;
-                        else if (sz == "XLARGE") hButtonSize = 40;
+                        if (sz == "TINY") buttonSize = 24;
+                        else if (sz == "SMALL") buttonSize = 28;
+                        else if (sz == "MEDIUM") buttonSize = 32;
+                        else if (sz == "LARGE") buttonSize = 36;
+                        else if (sz == "XLARGE") buttonSize = 40;
                     }
                 }
             }
 
             // Flyout menu in a grid or row.
-            if (menuItems != null && menuItems.Count > 0 && (isGrid | isRow)) {
+            if (menuItems != null && menuItems.Count > 0 && (isGrid || isRow)) {
                 return new UIElement {
                     id = id, type = "grid_dropdown", name = displayName, icon = iconName, val = false, tooltip = tooltip, menu = menuItems,
-                    context = context, isRow = isRow, isFlat = isFlat, tab = tab, group = group, subGroup = subGroup, subGroupStartOpen = subGroupStartOpen, cardTabGroup = cardTabGroup, zone = zone, buttonSize = hButtonSize, spacing = spacing, rowSize = rowSize, gapTop = gapTopPx, gapBottom = gapBottomPx, rowWeights = rowWeights, tableMode = tableMode, tableHeader = tableHeaderFlag, tableWrap = tableWrapFlag
+                    context = context, isRow = isRow, isFlat = isFlat, tab = tab, group = group, subGroup = subGroup, subGroupStartOpen = subGroupStartOpen, cardTabGroup = cardTabGroup, zone = zone, buttonSize = buttonSize, spacing = spacing, rowSize = rowSize, gapTop = gapTopPx, gapBottom = gapBottomPx, rowWeights = rowWeights, tableMode = tableMode, tableHeader = tableHeaderFlag, tableWrap = tableWrapFlag
                 };
             }
 
@@ -1355,7 +1355,7 @@ namespace TelleBex.Engine
                 else if (isRadio) toggleType = "radio";
                 else if (isGrid) toggleType = "grid_toggle";
                 else if (isPill) toggleType = "toggle";
-                int toggleSize = !(isGrid | sw | isRow) ? (designConfig?.ToggleSize ?? 0) : hButtonSize;
+                int toggleSize = !(isGrid || sw || isRow) ? (designConfig?.ToggleSize ?? 0) : buttonSize;
                 return new UIElement {
                     id = id, type = toggleType, name = displayName, icon = iconName,
                     tab = tab, group = group, subGroup = subGroup, subGroupStartOpen = subGroupStartOpen, cardTabGroup = cardTabGroup, zone = zone, context = context, isRow = isRow, isFitRow = isFitRow, isFlat = isFlat,
@@ -1369,7 +1369,7 @@ namespace TelleBex.Engine
                 return new UIElement {
                     id = id, type = isGrid ? "grid_button" : "button", name = displayName, icon = iconName,
                     tab = tab, group = group, subGroup = subGroup, subGroupStartOpen = subGroupStartOpen, cardTabGroup = cardTabGroup, zone = zone, context = context, isRow = isRow, isFlat = isFlat,
-                    val = button.ButtonDown, startOpen = startOpen, buttonSize = hButtonSize, gridLabelMode = toolbarLabels, tooltip = tooltip, spacing = spacing, rowSize = rowSize, gapTop = gapTopPx, gapBottom = gapBottomPx, rowWeights = rowWeights, tableMode = tableMode, tableHeader = tableHeaderFlag, tableWrap = tableWrapFlag
+                    val = button.ButtonDown, startOpen = startOpen, buttonSize = buttonSize, gridLabelMode = toolbarLabels, tooltip = tooltip, spacing = spacing, rowSize = rowSize, gapTop = gapTopPx, gapBottom = gapBottomPx, rowWeights = rowWeights, tableMode = tableMode, tableHeader = tableHeaderFlag, tableWrap = tableWrapFlag
                 };
             }
 
@@ -1418,7 +1418,7 @@ namespace TelleBex.Engine
                         startOpen = startOpen, buttonSize = dw, isBold = dashed, spacing = spacing, rowSize = rowSize, gapTop = gapTopPx, gapBottom = gapBottomPx, rowWeights = rowWeights, tableMode = tableMode, tableHeader = tableHeaderFlag, tableWrap = tableWrapFlag
                     };
                 }
-                bool isLive = LiveTagRegex.IsMatch(stampedRaw);
+                bool isLive = LiveTagRegex.IsMatch(rawName);
                 if (isLive) {
                     _liveObjectMap[obj.InstanceGuid] = obj;
                     _liveObjectZoneMap[obj.InstanceGuid] = zone;
@@ -1427,7 +1427,7 @@ namespace TelleBex.Engine
                 // Column of a [TABLE::n] context table.
                 if (!isRow && context != null && TableCountRegex.IsMatch(context)) {
                     int colCount = int.Parse(TableCountRegex.Match(context).Groups[1].Value);
-                    bool eTable = context.IndexOf('"') >= 0 || QuoteTagRegex.IsMatch(context) || stampedRaw.IndexOf('"') >= 0 || QuoteTagRegex.IsMatch(stampedRaw);
+                    bool eEditable = context.IndexOf('"') >= 0 || QuoteTagRegex.IsMatch(context) || rawName.IndexOf('"') >= 0 || QuoteTagRegex.IsMatch(rawName);
                     string eName = QuoteTagRegex.Replace(displayName, "");
                     eName = TableTagAnywhereRegex.Replace(eName, "");
                     eName = eName.Replace("\"", "").Trim();
@@ -1437,24 +1437,24 @@ namespace TelleBex.Engine
                         id = id, type = "table_column", name = eName,
                         tab = tab, group = group, subGroup = subGroup, subGroupStartOpen = subGroupStartOpen, cardTabGroup = cardTabGroup, zone = zone, context = context, isRow = isRow, isFlat = isFlat,
                         startOpen = startOpen, tooltip = tooltip, spacing = spacing, rowSize = rowSize, gapTop = gapTopPx, gapBottom = gapBottomPx,
-                        rowWeights = rowWeights, isColTable = true, colTableCols = colCount, tableEditable = eTable, tableHeader = eHeader, tableWrap = eWrap, val = GetElementValue(panel, "\n")
+                        rowWeights = rowWeights, isColTable = true, colTableCols = colCount, tableEditable = eEditable, tableHeader = eHeader, tableWrap = eWrap, val = GetElementValue(panel, "\n")
                     };
                 }
                 // Panel tagged [TABLE] in its own name: the whole panel is one table.
-                if (!isRow && TableTagAnywhereRegex.IsMatch(stampedRaw) && !NoTableTagRegex.IsMatch(stampedRaw)) {
+                if (!isRow && TableTagAnywhereRegex.IsMatch(rawName) && !NoTableTagRegex.IsMatch(rawName)) {
                     if (isLive) _liveTableGuids.Add(obj.InstanceGuid);
                     double[] tableWidths = null;
-                    var wtm = RowRatioRegex.Match(stampedRaw);
+                    var wtm = RowRatioRegex.Match(rawName);
                     if (wtm.Success && wtm.Groups[1].Value.Contains(":")) {
                         var parts = wtm.Groups[1].Value.Split(':');
                         var widths = new List<double>();
                         foreach (var p in parts) { double w; if (double.TryParse(p.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out w) && w > 0) widths.Add(w); }
                         if (widths.Count >= 1) tableWidths = widths.ToArray();
                     }
-                    bool? tHeader = NoHeaderTagRegex.IsMatch(stampedRaw) ? false : (HeaderTagRegex.IsMatch(stampedRaw) ? true : (bool?)null);
-                    bool? tWrap = NoWrapTagRegex.IsMatch(stampedRaw) ? false : (WrapTagRegex.IsMatch(stampedRaw) ? true : (bool?)null);
-                    bool tEditable = stampedRaw.IndexOf('"') >= 0 || QuoteTagRegex.IsMatch(stampedRaw);
-                    int tCols = TableCountRegex.IsMatch(stampedRaw) ? int.Parse(TableCountRegex.Match(stampedRaw).Groups[1].Value) : 0;
+                    bool? tHeader = NoHeaderTagRegex.IsMatch(rawName) ? false : (HeaderTagRegex.IsMatch(rawName) ? true : (bool?)null);
+                    bool? tWrap = NoWrapTagRegex.IsMatch(rawName) ? false : (WrapTagRegex.IsMatch(rawName) ? true : (bool?)null);
+                    bool tEditable = rawName.IndexOf('"') >= 0 || QuoteTagRegex.IsMatch(rawName);
+                    int tCols = TableCountRegex.IsMatch(rawName) ? int.Parse(TableCountRegex.Match(rawName).Groups[1].Value) : 0;
                     string tBody = GetElementValue(panel, "\n");
                     string tName = TableTagAnywhereRegex.Replace(displayName, "");
                     tName = NoTableTagRegex.Replace(tName, "");
@@ -1472,21 +1472,21 @@ namespace TelleBex.Engine
                     };
                 }
                 string type = "text";
-                bool isBold = stampedRaw.Contains("[B]") || stampedRaw.StartsWith("[B]");
+                bool isBold = rawName.Contains("[B]") || rawName.StartsWith("[B]");
                 int textGap = 0;
-                var gapMatch = GapTagRegex.Match(stampedRaw);
+                var gapMatch = GapTagRegex.Match(rawName);
                 if (gapMatch.Success) textGap = int.Parse(gapMatch.Groups[1].Value);
 
                 // Headers: [###]/### h3, [##]/## h2, [#]/# h1; a leading quote, ["] or a rows tag makes a text input.
-                if (stampedRaw.Contains("[###]") || stampedRaw.StartsWith("###")) type = "h3";
-                else if (stampedRaw.Contains("[##]") || stampedRaw.StartsWith("##")) type = "h2";
-                else if (stampedRaw.Contains("[#]") || stampedRaw.StartsWith("#")) type = "h1";
-                else if (stampedRaw.StartsWith("\"") || QuoteTagRegex.IsMatch(stampedRaw) || TextInputRowsRegex.IsMatch(stampedRaw)) type = "textinput";
+                if (rawName.Contains("[###]") || rawName.StartsWith("###")) type = "h3";
+                else if (rawName.Contains("[##]") || rawName.StartsWith("##")) type = "h2";
+                else if (rawName.Contains("[#]") || rawName.StartsWith("#")) type = "h1";
+                else if (rawName.StartsWith("\"") || QuoteTagRegex.IsMatch(rawName) || TextInputRowsRegex.IsMatch(rawName)) type = "textinput";
 
                 int textRowsCap = 0;
                 bool textRowsFixed = true;
                 if (type == "textinput") {
-                    var textRowsMatch = TextInputRowsRegex.Match(stampedRaw);
+                    var textRowsMatch = TextInputRowsRegex.Match(rawName);
                     if (textRowsMatch.Success) {
                         textRowsCap = System.Math.Min(System.Math.Max(int.Parse(textRowsMatch.Groups[1].Value), 1), 20);
                         textRowsFixed = (textRowsMatch.Groups[2].Success ? textRowsMatch.Groups[2].Value.ToLowerInvariant() : "fixed")
@@ -1495,7 +1495,7 @@ namespace TelleBex.Engine
                 }
 
                 // LEGEND panels: [MATCH], [CIRCLE]/[O], [N] size, [N:M] ratio; a header level becomes the caption style.
-                bool legendMarker = stampedRaw.IndexOf("LEGEND", StringComparison.OrdinalIgnoreCase) >= 0;
+                bool legendMarker = rawName.IndexOf("LEGEND", StringComparison.OrdinalIgnoreCase) >= 0;
                 int legendSize = 24;
                 string legendRatio = "1:1";
                 bool legendMatch = false;
@@ -1506,11 +1506,11 @@ namespace TelleBex.Engine
                     else if (type == "h2") legendHeader = "h2";
                     else if (type == "h3") legendHeader = "h3";
                     type = "legend";
-                    if (stampedRaw.Contains("[MATCH]")) legendMatch = true;
-                    if (stampedRaw.Contains("[CIRCLE]") || stampedRaw.Contains("[O]")) legendCircle = true;
-                    var legMs = LegendSizeRegex.Match(stampedRaw);
+                    if (rawName.Contains("[MATCH]")) legendMatch = true;
+                    if (rawName.Contains("[CIRCLE]") || rawName.Contains("[O]")) legendCircle = true;
+                    var legMs = LegendSizeRegex.Match(rawName);
                     if (legMs.Success) legendSize = int.Parse(legMs.Groups[1].Value);
-                    var ratioMs = LegendRatioRegex.Match(stampedRaw);
+                    var ratioMs = LegendRatioRegex.Match(rawName);
                     if (ratioMs.Success) legendRatio = ratioMs.Groups[1].Value;
                 }
 
@@ -1556,10 +1556,10 @@ namespace TelleBex.Engine
                 if (sw) _valueListSwitchMap[obj.InstanceGuid] = true;
                 string type = "dropdown";
                 var values = new List<string>();
-                if (valueList.ListMode.ToString() == "CheckList" || valueList.ListItems.Count(i => i.Selected) > 1) {
+                if (valueList.ListMode == GH_ValueListMode.CheckList || valueList.ListItems.Count(i => i.Selected) > 1) {
                     type = "multiselect";
                     foreach (var item in valueList.ListItems) if (item.Selected) values.Add(item.Name);
-                } else if (valueList.ListMode == Grasshopper.Kernel.Special.GH_ValueListMode.Cycle) {
+                } else if (valueList.ListMode == GH_ValueListMode.Cycle) {
                     type = "cycle";
                     if (valueList.FirstSelectedItem != null) values.Add(valueList.FirstSelectedItem.Name);
                 } else {
@@ -1573,7 +1573,7 @@ namespace TelleBex.Engine
                     options = valueList.ListItems.Select(li => li.Name).ToList(),
                     startOpen = startOpen, tooltip = tooltip, spacing = spacing, rowSize = rowSize, gapTop = gapTopPx, gapBottom = gapBottomPx,
                     rowWeights = rowWeights, tableMode = tableMode, tableHeader = tableHeaderFlag, tableWrap = tableWrapFlag, switchGroup = sw,
-                    buttonSize = sw ? hButtonSize : 0, gridLabelMode = sw ? toolbarLabels : null, labelPos = sw ? null : labelPos
+                    buttonSize = sw ? buttonSize : 0, gridLabelMode = sw ? toolbarLabels : null, labelPos = sw ? null : labelPos
                 };
             }
 
@@ -1605,13 +1605,13 @@ namespace TelleBex.Engine
 
             var allText = panelName + "\n" + text;
             sectionColor = ExtractColorTag(allText);
-            var widthMatch = System.Text.RegularExpressions.Regex.Match(allText, @"\[(\d{2,3})\]");
+            var widthMatch = RailWidthRegex.Match(allText);
             if (widthMatch.Success) sectionWidth = int.Parse(widthMatch.Groups[1].Value);
-            var activeBoldMatch = System.Text.RegularExpressions.Regex.Match(allText, @"\[ACTIVEB(\d+)?\]", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            var activeBoldMatch = RailActiveBoldRegex.Match(allText);
             if (activeBoldMatch.Success) activeBoldWeight = activeBoldMatch.Groups[1].Success ? int.Parse(activeBoldMatch.Groups[1].Value) : 700;
-            var boldMatch = System.Text.RegularExpressions.Regex.Match(allText, @"\[B(\d+)?\]", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            var boldMatch = RailBoldRegex.Match(allText);
             if (boldMatch.Success && !boldMatch.Value.Equals(activeBoldMatch.Value, StringComparison.OrdinalIgnoreCase)) boldWeight = boldMatch.Groups[1].Success ? int.Parse(boldMatch.Groups[1].Value) : 700;
-            if (!string.IsNullOrWhiteSpace(panelName) && System.Text.RegularExpressions.Regex.IsMatch(panelName, @"\[SW\]", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) swAll = true;
+            if (!string.IsNullOrWhiteSpace(panelName) && RailSwRegex.IsMatch(panelName)) swAll = true;
 
             if (!string.IsNullOrWhiteSpace(text)) {
                 text = HexColorTagRegex.Replace(text, "");
@@ -1634,7 +1634,7 @@ namespace TelleBex.Engine
                 string rowsValue = trimmed.Substring(eqIdx + 1).Trim();
 
                 bool swFlag = sectionName.IndexOf("[SW]", StringComparison.OrdinalIgnoreCase) >= 0;
-                if (swFlag) sectionName = System.Text.RegularExpressions.Regex.Replace(sectionName, @"\[SW\]", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Trim();
+                if (swFlag) sectionName = RailSwRegex.Replace(sectionName, "").Trim();
 
                 string key = System.Text.RegularExpressions.Regex.Replace(sectionName, @"^\{|\}$", "").Trim();
 
