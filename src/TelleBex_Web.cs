@@ -262,8 +262,8 @@ namespace TelleBex
                 if (!_liveObjectZoneMap.ContainsKey(kv.Key)) continue; // pull-only prior, skip
 
                 var guid = kv.Key.ToString();
-                var split = _liveTableGuids.Contains(kv.Key) ? "\n" : (obj.NickName.StartsWith("\"") ? "\r\n" : "<br>");
-                var val = TelleBexScanner.GetElementValue(obj, split);
+                var separator = _liveTableGuids.Contains(kv.Key) ? "\n" : (obj.NickName.StartsWith("\"") ? "\r\n" : "<br>");
+                var val = TelleBexScanner.GetElementValue(obj, separator);
                 var normalized = val.Replace("\r\n", "<br>").Replace("\n", "<br>");
 
                 if (!_lastSentValues.TryGetValue(guid, out var last) || last != normalized)
@@ -504,14 +504,14 @@ namespace TelleBex
 
                 if (!_serverStarted)
                 {
-                    string bindPath = _isWindows ? "Windows/Fleck" : "Mac/WebSocketSharp";
-                    AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{bindPath} error: no free port in {_currentPort}–{_currentPort + 9}: {startError?.Message ?? "unknown"}");
+                    string backendName = _isWindows ? "Windows/Fleck" : "Mac/WebSocketSharp";
+                    AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{backendName} error: no free port in {_currentPort}–{_currentPort + MaxProbeAttempts - 1}: {startError?.Message ?? "unknown"}");
                     if (startError?.InnerException != null)
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Inner: " + startError.InnerException.Message);
                     return;
                 }
-                string bindPath2 = _isWindows ? "Windows: Fleck" : "Mac: WebSocketSharp";
-                AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, $"{bindPath2} started on {_activePort}");
+                string backendLabel = _isWindows ? "Windows: Fleck" : "Mac: WebSocketSharp";
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, $"{backendLabel} started on {_activePort}");
                 if (_activePort != _currentPort)
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"Port {_currentPort} was busy — server bound to {_activePort} instead. UI pages regenerate to match.");
@@ -676,7 +676,7 @@ namespace TelleBex
                     SubCardLinks = _subCardLinks
                 });
 
-                var elements = scanner.ScanDocumentForUI(doc, out var toolbars, out var mainLangs, out var subLangs, out var attrConfigScannedM, out var attrConfigScanned, out var designConfigScanned, toolbarSize, toolbarLabels);
+                var elements = scanner.ScanDocumentForUI(doc, out var toolbars, out var allTabs, out var allSections, out var attrConfigScannedM, out var attrConfigScannedI, out var designConfigScanned, toolbarSize, toolbarLabels);
 
                 foreach (var contentKey in _webButtonContentKey.Values.Distinct())
                 {
@@ -685,22 +685,22 @@ namespace TelleBex
                 }
 
                 _attrConfigM = attrConfigScannedM;
-                if (attrConfigScanned != null && string.IsNullOrEmpty(attrConfigScanned.position))
+                if (attrConfigScannedI != null && string.IsNullOrEmpty(attrConfigScannedI.position))
                 {
                     if (attrConfigFromDropdown != null)
                     {
-                        attrConfigScanned.position = attrConfigFromDropdown.position;
+                        attrConfigScannedI.position = attrConfigFromDropdown.position;
                     }
                     else
                     {
-                        attrConfigScanned = null;
+                        attrConfigScannedI = null;
                     }
                 }
-                _attrConfigI = attrConfigScanned ?? attrConfigFromDropdown;
+                _attrConfigI = attrConfigScannedI ?? attrConfigFromDropdown;
 
                 var uniqueControlNames = new HashSet<string>();
                 var uniqueTextLabels = new HashSet<string>();
-                var sliderData = new List<string>(elements.Count);
+                var elementsList = new List<string>(elements.Count);
 
                 foreach (var el in elements)
                 {
@@ -727,11 +727,11 @@ namespace TelleBex
                     }
                     if (el.type.StartsWith("slider"))
                     {
-                        sliderData.Add($"{el.type}, {el.name}, {el.val}, {el.min}-{el.max}");
+                        elementsList.Add($"{el.type}, {el.name}, {el.val}, {el.min}-{el.max}");
                     }
                     else
                     {
-                        sliderData.Add($"{el.type}, {el.name}, {el.val}");
+                        elementsList.Add($"{el.type}, {el.name}, {el.val}");
                     }
                 }
 
@@ -752,13 +752,13 @@ namespace TelleBex
 
                 // Update CSVs based on detected labels and controls
                 ObmetraCsvStore.UpdateTooltipsCSV(extrasPath, uniqueControlNames.ToList(), _availableLanguages);
-                ObmetraCsvStore.UpdateLanguageCSV(extrasPath, uniqueControlNames.ToList(), mainLangs, subLangs, uniqueTextLabels.ToList());
+                ObmetraCsvStore.UpdateLanguageCSV(extrasPath, uniqueControlNames.ToList(), allTabs, allSections, uniqueTextLabels.ToList());
                 ObmetraCsvStore.UpdateIconsCSV(extrasPath, elements, toolbars);
 
                 _positions.TryGetValue("M", out var posMVal);
                 _positions.TryGetValue("I", out var posIVal);
 
-                var sliderStyles = designConfigScanned == null ? null : new
+                var designStyles = designConfigScanned == null ? null : new
                 {
                     fill = designConfigScanned.SliderFill,
                     fillColor = designConfigScanned.SliderFillColor,
@@ -851,7 +851,7 @@ namespace TelleBex
                         elements = _elementLinks.ToDictionary(kvp => kvp.Key.ToString(), kvp => kvp.Value),
                         subcards = _subCardLinks
                     },
-                    styles = sliderStyles
+                    styles = designStyles
                 });
 
                 // Smart broadcast: skip when the UI structure (minus live values) didn't change
@@ -904,7 +904,7 @@ namespace TelleBex
 
                 _persistedWarnings = new List<string>(_solveWarnings);
                 DA.SetData(0, BuildStatusString($"Active ({_activePort}): {elements.Count} items.", _persistedWarnings));
-                DA.SetDataList(1, sliderData);
+                DA.SetDataList(1, elementsList);
             }
             else
             {
@@ -1217,11 +1217,11 @@ namespace TelleBex
                 var ids = selectedObjects.Select(o => o.Id.ToString()).ToList();
                 int selCount = selectedObjects.Count;
 
-                string filename;
+                string objectName;
                 if (selCount == 1)
                 {
                     var firstObj = selectedObjects[0];
-                    filename = !string.IsNullOrEmpty(firstObj.Name) ? firstObj.Name : firstObj.ShortDescription(false);
+                    objectName = !string.IsNullOrEmpty(firstObj.Name) ? firstObj.Name : firstObj.ShortDescription(false);
                 }
                 else
                 {
@@ -1229,13 +1229,13 @@ namespace TelleBex
                         .GroupBy(o => o.ObjectType)
                         .Select(g => $"{g.Count()} {g.Key}")
                         .ToList();
-                    filename = string.Join(", ", summaryParts);
+                    objectName = string.Join(", ", summaryParts);
                 }
 
-                var firstObjLayer = selectedObjects[0];
-                string layerName = rhinoDoc.Layers[firstObjLayer.Attributes.LayerIndex]?.FullPath ?? "Default";
+                var firstSelected = selectedObjects[0];
+                string layerName = rhinoDoc.Layers[firstSelected.Attributes.LayerIndex]?.FullPath ?? "Default";
 
-                bool allSameLayer = selectedObjects.All(o => o.Attributes.LayerIndex == firstObjLayer.Attributes.LayerIndex);
+                bool allSameLayer = selectedObjects.All(o => o.Attributes.LayerIndex == firstSelected.Attributes.LayerIndex);
                 if (!allSameLayer) layerName = "(mixed)";
 
                 // Collect available layers for the dropdown
@@ -1288,11 +1288,11 @@ namespace TelleBex
                 var jsonData = JsonConvert.SerializeObject(new { objectIds = ids, attributes = attrs, layer = layerName });
 
                 // Only send if data changed (avoid spamming every second)
-                if (firstObjLayer.Id != _lastAttrObjectId || jsonData != _lastAttrJson)
+                if (firstSelected.Id != _lastAttrObjectId || jsonData != _lastAttrJson)
                 {
-                    _lastAttrObjectId = firstObjLayer.Id;
+                    _lastAttrObjectId = firstSelected.Id;
                     _lastAttrJson = jsonData;
-                    SendAttrUpdate(string.Join(",", ids), filename, attrs, layerName, availableLayers, selCount);
+                    SendAttrUpdate(string.Join(",", ids), objectName, attrs, layerName, availableLayers, selCount);
                 }
             }
             catch
@@ -1822,7 +1822,7 @@ namespace TelleBex
                 if (styleObj["spacing"] != null) _ = (string)styleObj["spacing"];
             }
 
-            string[] lightShadows = new[] {
+            string[] shadowSmArr = new[] {
                 "none",
                 "0 1px 2px rgba(0,0,0,0.04)",
                 "0 1px 3px rgba(0,0,0,0.06)",
@@ -1830,7 +1830,7 @@ namespace TelleBex
                 "0 3px 10px rgba(0,0,0,0.14)",
                 "0 5px 16px rgba(0,0,0,0.22)"
             };
-            string[] darkShadows = new[] {
+            string[] shadowMdArr = new[] {
                 "none",
                 "0 1px 3px rgba(0,0,0,0.06)",
                 "0 2px 8px rgba(0,0,0,0.10)",
@@ -1839,8 +1839,8 @@ namespace TelleBex
                 "0 10px 30px rgba(0,0,0,0.30)"
             };
             int shadowIdx = Math.Max(0, Math.Min(5, shadow));
-            string shadowSm = lightShadows[shadowIdx];
-            string shadowMd = darkShadows[shadowIdx];
+            string shadowSm = shadowSmArr[shadowIdx];
+            string shadowMd = shadowMdArr[shadowIdx];
 
             string[] logoSizes = new[] { "32px", "40px", "56px" };
             string logoSizeVal = logoSizes[Math.Max(0, Math.Min(2, logoSize))];
