@@ -181,8 +181,8 @@ namespace TelleBex
         {
             _solveWarnings.Clear();
 
-            bool update = false, launchL = false, launchI = false, dockPanels = false;
-            int h = 800, wL = 350, wI = 350;
+            bool update = false, launchMain = false, launchInfo = false;
+            int h = 800, wM = 350, wI = 350;
             bool tabPosition = false;
             string title = "TelleBex Sunfish";
             int attrMode = 1;
@@ -192,10 +192,10 @@ namespace TelleBex
             bool useDockablePanel = false;
 
             DA.GetData(0, ref update);
-            DA.GetData(1, ref launchL);
-            DA.GetData(2, ref launchI);
+            DA.GetData(1, ref launchMain);
+            DA.GetData(2, ref launchInfo);
             DA.GetData(3, ref h);
-            DA.GetData(4, ref wL);
+            DA.GetData(4, ref wM);
             DA.GetData(5, ref wI);
             DA.GetData(6, ref tabPosition);
             DA.GetData(7, ref title);
@@ -233,13 +233,12 @@ namespace TelleBex
             string docDir = doc.IsFilePathDefined ? Path.GetDirectoryName(doc.FilePath) : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "TelleBex");
             string docName = doc.IsFilePathDefined ? Path.GetFileNameWithoutExtension(doc.FilePath) : "Untitled";
 
-            var resolved = ObmetraFolderResolver.Resolve(folderPath, docDir, "TelleBex_" + docName, ObmetraPlatform.IsWindows, Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), out var folderWarning);
+            string mainFolder = ObmetraFolderResolver.Resolve(folderPath, docDir, "TelleBex_" + docName, ObmetraPlatform.IsWindows, Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), out var folderWarning);
             if (folderWarning != null)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, folderWarning);
                 ObmetraPlatform.LogQuiet("folder: " + folderWarning);
             }
-            string mainFolder = resolved;
             string assetFolder = Path.Combine(mainFolder, "Obmetra_Assets");
             string iconsFolder = Path.Combine(assetFolder, "icons");
             string cssGalleryFolder = Path.Combine(assetFolder, "css_gallery");
@@ -267,8 +266,6 @@ namespace TelleBex
             if (!_positions.ContainsKey("M")) _positions["M"] = new WindowPosition();
             if (!_positions.ContainsKey("I")) _positions["I"] = new WindowPosition();
 
-            bool usePanel = _isDocked;
-
             // Auto-open flags from Design panel
             bool autoOpenMain = false, autoOpenInfo = false;
             if (!_autoOpenChecked)
@@ -286,21 +283,21 @@ namespace TelleBex
             }
 
             // Open a panel only when it is not open yet; a held launch button on an open panel brings it to front once
-            bool toolbarOpenMain = (launchL || autoOpenMain || tbLaunch) && !IsPanelOpen("M");
-            bool toolbarOpenInfo = (launchI || autoOpenInfo || tbLaunch) && !IsPanelOpen("I");
-            bool openMain = launchL && !_prevLM && !toolbarOpenMain;
-            bool openInfo = launchI && !_prevLI && !toolbarOpenInfo;
-            _prevLM = launchL;
-            _prevLI = launchI;
+            bool toolbarOpenMain = (launchMain || autoOpenMain || tbLaunch) && !IsPanelOpen("M");
+            bool toolbarOpenInfo = (launchInfo || autoOpenInfo || tbLaunch) && !IsPanelOpen("I");
+            bool openMain = launchMain && !_prevLM && !toolbarOpenMain;
+            bool openInfo = launchInfo && !_prevLI && !toolbarOpenInfo;
+            _prevLM = launchMain;
+            _prevLI = launchInfo;
 
-            if (usePanel)
+            if (_isDocked)
             {
                 // PANEL mode
                 if (toolbarOpenMain)
                 {
-                    ObmetraDockablePanel_M.StaticPreferredSize = new Size(wL, h);
+                    ObmetraDockablePanel_M.StaticPreferredSize = new Size(wM, h);
                     Rhino.UI.Panels.OpenPanel(ObmetraDockablePanel_M.PanelId);
-                    if (ObmetraDockablePanel_M.Instance != null) { ObmetraDockablePanel_M.Instance.Owner = this; ObmetraDockablePanel_M.Instance.TryResizeContainer(wL, h); }
+                    if (ObmetraDockablePanel_M.Instance != null) { ObmetraDockablePanel_M.Instance.Owner = this; ObmetraDockablePanel_M.Instance.TryResizeContainer(wM, h); }
                     update = true;
                 }
                 if (toolbarOpenInfo)
@@ -318,7 +315,7 @@ namespace TelleBex
                 {
                     if (_mainForm == null || _mainForm.IsDisposed)
                     {
-                        _mainForm = new ObmetraWebForm(this, title, wL, h, "M");
+                        _mainForm = new ObmetraWebForm(this, title, wM, h, "M");
                         _mainForm.Closed += (s, e) => { _mainForm = null; StopAttrTimerIfNeeded(); };
                         ApplyPosition(_mainForm, "M"); _mainForm.Show(); update = true;
                     }
@@ -341,13 +338,13 @@ namespace TelleBex
             if (update || string.IsNullOrEmpty(_cachedUiJson))
             {
                 // Parse Styler JSON
-                JObject o = null;
-                if (!string.IsNullOrEmpty(design)) { try { o = JObject.Parse(design); } catch (Exception ex) { AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Design is not valid JSON: " + ex.Message); } }
-                else { try { string local = Path.Combine(assetFolder, "obmetra_design.json"); string gs = ResolveGlobalSettingsPath(); string p = File.Exists(local) ? local : (File.Exists(gs) ? gs : null); if (p != null) o = JObject.Parse(File.ReadAllText(p)); } catch { } }
+                JObject styleObj = null;
+                if (!string.IsNullOrEmpty(design)) { try { styleObj = JObject.Parse(design); } catch (Exception ex) { AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Design is not valid JSON: " + ex.Message); } }
+                else { try { string local = Path.Combine(assetFolder, "obmetra_design.json"); string gs = ResolveGlobalSettingsPath(); string p = File.Exists(local) ? local : (File.Exists(gs) ? gs : null); if (p != null) styleObj = JObject.Parse(File.ReadAllText(p)); } catch { } }
 
-                string logoFile = FindLogo(assetFolder, iconsFolder, o);
+                string logoFile = FindLogo(assetFolder, iconsFolder, styleObj);
 
-                // Write custom.css
+                // Write style.css
                 string outputCssPath = Path.Combine(mainFolder, "style.css");
                 try
                 {
@@ -425,12 +422,12 @@ namespace TelleBex
 
                 // --- SCAN GH ---
                 int toolbarSize = 32; string toolbarLabels = "inside"; string tabLabels = "labels"; int tabIconSize = 16;
-                if (o != null)
+                if (styleObj != null)
                 {
-                    if (o["toolbarSize"] != null) toolbarSize = (int)o["toolbarSize"];
-                    if (o["toolbarLabels"] != null) toolbarLabels = (string)o["toolbarLabels"];
-                    if (o["tabLabels"] != null) tabLabels = (string)o["tabLabels"];
-                    if (o["tabIconSize"] != null) tabIconSize = (int)o["tabIconSize"];
+                    if (styleObj["toolbarSize"] != null) toolbarSize = (int)styleObj["toolbarSize"];
+                    if (styleObj["toolbarLabels"] != null) toolbarLabels = (string)styleObj["toolbarLabels"];
+                    if (styleObj["tabLabels"] != null) tabLabels = (string)styleObj["tabLabels"];
+                    if (styleObj["tabIconSize"] != null) tabIconSize = (int)styleObj["tabIconSize"];
                 }
 
                 var scanner = new TelleBexScanner(new ScanContext
@@ -444,14 +441,14 @@ namespace TelleBex
                     TabLinks = _tabLinks, SectionLinks = _sectionLinks,
                     ElementLinks = _elementLinks, SubCardLinks = _subCardLinks
                 });
-                var elements = scanner.ScanDocumentForUI(doc, out var toolbars, out var usedNames, out var usedSubtitles,
+                var elements = scanner.ScanDocumentForUI(doc, out var toolbars, out var allTabs, out var allSections,
                                                                  out var attrConfigM, out var attrConfigI, out DesignConfig designConfig,
                                                                  toolbarSize, toolbarLabels);
 
-                foreach (var whKey in _webButtonContentKey.Values.Distinct())
+                foreach (var contentKey in _webButtonContentKey.Values.Distinct())
                 {
-                    if (!_webContents.ContainsKey(whKey))
-                        _solveWarnings.Add($"Button [WEB: {whKey}] has no matching content in [CONFIG][WEB].");
+                    if (!_webContents.ContainsKey(contentKey))
+                        _solveWarnings.Add($"Button [WEB: {contentKey}] has no matching content in [CONFIG][WEB].");
                 }
 
                 _attrConfigM = attrConfigM;
@@ -504,7 +501,7 @@ namespace TelleBex
                     }
 
                 ObmetraCsvStore.UpdateTooltipsCSV(extrasFolder, availableNames.ToList(), _availableLanguages);
-                ObmetraCsvStore.UpdateLanguageCSV(extrasFolder, availableNames.ToList(), usedNames, usedSubtitles, availableSubtitles.ToList());
+                ObmetraCsvStore.UpdateLanguageCSV(extrasFolder, availableNames.ToList(), allTabs, allSections, availableSubtitles.ToList());
 
                 ObmetraCsvStore.UpdateIconsCSV(extrasFolder, elements, toolbars);
 
@@ -523,7 +520,7 @@ namespace TelleBex
                         sideTabs = tabPosition,
                         title = title,
                         subtitle = rawSubtitle,
-                        width = wL,
+                        width = wM,
                         widthInfo = wI,
                         height = h,
                         posM = posM,
@@ -610,8 +607,8 @@ namespace TelleBex
                 _lastStructureSig = jsonStructSig;
 
                 // SYNC HTML UPDATES (FAST)
-                string mHtml = GetHtml(title, rawSubtitle, logoFile, "M", o);
-                string iHtml = GetHtml(title, rawSubtitle, logoFile, "I", o);
+                string mHtml = GetHtml(title, rawSubtitle, logoFile, "M", styleObj);
+                string iHtml = GetHtml(title, rawSubtitle, logoFile, "I", styleObj);
                 if (mHtml != _lastHtmlMain || !File.Exists(htmlPathMain)) { File.WriteAllText(htmlPathMain, mHtml); _lastHtmlMain = mHtml; structChanged = true; }
                 if (iHtml != _lastHtmlInfo || !File.Exists(htmlPathInfo)) { File.WriteAllText(htmlPathInfo, iHtml); _lastHtmlInfo = iHtml; structChanged = true; }
 

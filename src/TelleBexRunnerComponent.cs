@@ -559,14 +559,14 @@ namespace TelleBex
                 if (File.Exists(tooltipCsvPath)) _lastTooltipCsvMod = File.GetLastWriteTimeUtc(tooltipCsvPath);
             }
 
-            int barSize = 32;
-            string tLabels = "inside";
+            int toolbarSize = 32;
+            string toolbarLabels = "inside";
             string tabLabelMode = "labels";
             int tabIconSize = 16;
             if (styleObj != null)
             {
-                if (styleObj["toolbarSize"] != null) barSize = (int)styleObj["toolbarSize"];
-                if (styleObj["toolbarLabels"] != null) tLabels = (string)styleObj["toolbarLabels"];
+                if (styleObj["toolbarSize"] != null) toolbarSize = (int)styleObj["toolbarSize"];
+                if (styleObj["toolbarLabels"] != null) toolbarLabels = (string)styleObj["toolbarLabels"];
                 if (styleObj["tabLabels"] != null) tabLabelMode = (string)styleObj["tabLabels"];
                 if (styleObj["tabIconSize"] != null) tabIconSize = (int)styleObj["tabIconSize"];
             }
@@ -592,20 +592,20 @@ namespace TelleBex
                 ObjectZoneMap = _objectZoneMap
             };
             var scanner = new Engine.TelleBexScanner(ctx);
-            var elements = scanner.ScanDocumentForUI(doc, out var toolbars, out var avLangs, out var ctxLangs, out var moreAttr, out var gOptAttr, out var designConfig, barSize, tLabels);
+            var elements = scanner.ScanDocumentForUI(doc, out var toolbars, out var allTabs, out var allSections, out var attrConfigM, out var attrConfigI, out var designConfig, toolbarSize, toolbarLabels);
 
             // Web button targeting a content name that doesn't exist → warn the designer.
             foreach (string contentName in _webButtonContentKey.Values.Distinct())
                 if (!_webContents.ContainsKey(contentName))
                     _solveWarnings.Add($"Button [WEB: {contentName}] has no matching content in [CONFIG][WEB].");
 
-            _attrConfigM = moreAttr;
-            if (gOptAttr != null && string.IsNullOrEmpty(gOptAttr.position))
+            _attrConfigM = attrConfigM;
+            if (attrConfigI != null && string.IsNullOrEmpty(attrConfigI.position))
             {
-                if (attrInputConfigI != null) gOptAttr.position = attrInputConfigI.position;
-                else gOptAttr = null;
+                if (attrInputConfigI != null) attrConfigI.position = attrInputConfigI.position;
+                else attrConfigI = null;
             }
-            _attrConfigI = gOptAttr ?? attrInputConfigI;
+            _attrConfigI = attrConfigI ?? attrInputConfigI;
 
             HashSet<string> allTooltips = new HashSet<string>();
             HashSet<string> allOptions = new HashSet<string>();
@@ -637,7 +637,7 @@ namespace TelleBex
             }
 
             Engine.ObmetraCsvStore.UpdateTooltipsCSV(extrasFolder, allTooltips.ToList(), _availableLanguages);
-            Engine.ObmetraCsvStore.UpdateLanguageCSV(extrasFolder, allTooltips.ToList(), avLangs, ctxLangs, allOptions.ToList());
+            Engine.ObmetraCsvStore.UpdateLanguageCSV(extrasFolder, allTooltips.ToList(), allTabs, allSections, allOptions.ToList());
             Engine.ObmetraCsvStore.UpdateIconsCSV(extrasFolder, elements, toolbars);
 
             _positions.TryGetValue("M", out var mPos);
@@ -1203,9 +1203,9 @@ namespace TelleBex
             string type = "Unknown"; string val = ""; string name = obj.NickName ?? "Unnamed";
 
             if (obj is GH_NumberSlider slider) { type = "Slider"; val = slider.Slider.Value.ToString("0.00"); }
-            else if (obj is GH_BooleanToggle button) { type = "Toggle"; val = button.Value.ToString(); }
-            else if (obj is GH_ButtonObject pButton) { type = "Button"; val = pButton.ButtonDown.ToString(); }
-            else if (obj is GH_ColourSwatch cSwatch) { type = "Color"; val = System.Drawing.ColorTranslator.ToHtml(cSwatch.SwatchColour); }
+            else if (obj is GH_BooleanToggle toggle) { type = "Toggle"; val = toggle.Value.ToString(); }
+            else if (obj is GH_ButtonObject button) { type = "Button"; val = button.ButtonDown.ToString(); }
+            else if (obj is GH_ColourSwatch swatch) { type = "Color"; val = System.Drawing.ColorTranslator.ToHtml(swatch.SwatchColour); }
             else if (obj is GH_Panel panel)
             {
                 if (panel.NickName != null && panel.NickName.StartsWith("\"")) type = "Text Input";
