@@ -68,9 +68,9 @@ namespace TelleBex
                     if (it != null && "TelleBex".Equals(it.Tag as string)) { _injected = true; return true; }
                 int size = toolbar.ImageScalingSize.Width > 0 ? toolbar.ImageScalingSize.Width : 16;
                 toolbar.Items.Add(new System.Windows.Forms.ToolStripSeparator { Tag = "TelleBex" });
-                toolbar.Items.Add(Make("Open",     "TelleBex — open / toggle the panels", "open",     size, () => ObmetraApi.TogglePanels()));
-                toolbar.Items.Add(Make("Refresh",  "TelleBex — refresh the panels",       "refresh",  size, () => ObmetraApi.RefreshPanels()));
-                toolbar.Items.Add(Make("Settings", "TelleBex — open the Settings window", "settings", size, () => ObmetraApi.OpenSettings()));
+                toolbar.Items.Add(MakeButton("Open",     "TelleBex — open / toggle the panels", "open",     size, () => ObmetraApi.TogglePanels()));
+                toolbar.Items.Add(MakeButton("Refresh",  "TelleBex — refresh the panels",       "refresh",  size, () => ObmetraApi.RefreshPanels()));
+                toolbar.Items.Add(MakeButton("Settings", "TelleBex — open the Settings window", "settings", size, () => ObmetraApi.OpenSettings()));
                 _injected = true;
                 return true;
             } catch { return false; }
@@ -79,13 +79,13 @@ namespace TelleBex
         /// <summary>The canvas toolbar is a private member in GH's WinForms code; try the known
         /// names across GH minor versions.</summary>
         static System.Windows.Forms.ToolStrip GetCanvasToolbar(object editor) {
-            try { var p = editor.GetType().GetProperty("CanvasToolbar", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance); if (p != null) { object v = p.GetValue(editor); if (v is System.Windows.Forms.ToolStrip s) return s; } } catch { }
-            try { var f = editor.GetType().GetField("_CanvasToolbar", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance); if (f != null) { object v = f.GetValue(editor); if (v is System.Windows.Forms.ToolStrip s) return s; } } catch { }
+            try { var p = editor.GetType().GetProperty("CanvasToolbar", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance); if (p != null) { if (p.GetValue(editor) is System.Windows.Forms.ToolStrip s) return s; } } catch { }
+            try { var f = editor.GetType().GetField("_CanvasToolbar", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance); if (f != null) { if (f.GetValue(editor) is System.Windows.Forms.ToolStrip s) return s; } } catch { }
             return null;
         }
 
         /// <summary>Icon button with text + a drawn vector glyph (no external image files to ship).</summary>
-        static System.Windows.Forms.ToolStripButton Make(string text, string tip, string kind, int size, System.Action onClick) {
+        static System.Windows.Forms.ToolStripButton MakeButton(string text, string tip, string kind, int size, System.Action onClick) {
             System.Drawing.Image img = null;
             try { img = MakeIcon(kind, size); } catch { }
             var b = new System.Windows.Forms.ToolStripButton(text) {
@@ -120,8 +120,8 @@ namespace TelleBex
                             var rc = new System.Drawing.RectangleF(p, p, s - 2 * p, s - 2 * p);
                             g.DrawArc(pen, rc, 55f, 285f);
                             double a = 55 * System.Math.PI / 180.0;
-                            float mcx = rc.X + rc.Width / 2f, mcy = rc.Y + rc.Height / 2f;
-                            float fx = (float)(mcx + (rc.Width / 2f) * System.Math.Cos(a)), fy = (float)(mcy + (rc.Height / 2f) * System.Math.Sin(a));
+                            float cx = rc.X + rc.Width / 2f, cy = rc.Y + rc.Height / 2f;
+                            float fx = (float)(cx + (rc.Width / 2f) * System.Math.Cos(a)), fy = (float)(cy + (rc.Height / 2f) * System.Math.Sin(a));
                             float h = s * 0.24f;
                             g.FillPolygon(brush, new[] { new System.Drawing.PointF(fx + h * 0.1f, fy + h * 0.1f), new System.Drawing.PointF(fx - h, fy), new System.Drawing.PointF(fx, fy - h) });
                         } else { // settings — a gear

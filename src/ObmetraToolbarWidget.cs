@@ -19,9 +19,9 @@ namespace TelleBex
         private static bool _registered;
 
         // Top-left, in control coordinates.
-        private const int Ox = 10, Oy = 10, BH = 26, Gap = 4, PadH = 12;
+        private const int OriginX = 10, OriginY = 10, ButtonHeight = 26, Gap = 4, PadH = 12;
         private static readonly string[] Labels = { "Open", "Refresh", "Settings" };
-        private readonly int[] _w = { 62, 82, 88 };
+        private readonly int[] _buttonWidths = { 62, 82, 88 };
 
         public bool Visible { get; set; } = true;
 
@@ -76,15 +76,15 @@ namespace TelleBex
 
         private Rectangle RectFor(int i)
         {
-            int x = Ox;
-            for (int j = 0; j < i; j++) x += _w[j] + Gap;
-            return new Rectangle(x, Oy, _w[i], BH);
+            int x = OriginX;
+            for (int j = 0; j < i; j++) x += _buttonWidths[j] + Gap;
+            return new Rectangle(x, OriginY, _buttonWidths[i], ButtonHeight);
         }
         private Rectangle BarBounds()
         {
             int total = -Gap;
-            for (int i = 0; i < _w.Length; i++) total += _w[i] + Gap;
-            return new Rectangle(Ox, Oy, total, BH);
+            for (int i = 0; i < _buttonWidths.Length; i++) total += _buttonWidths[i] + Gap;
+            return new Rectangle(OriginX, OriginY, total, ButtonHeight);
         }
 
         // Hit-test in control coordinates, same frame the widget is painted in.
@@ -116,7 +116,7 @@ namespace TelleBex
                 using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
                 {
                     for (int i = 0; i < Labels.Length; i++)
-                        _w[i] = (int)Math.Ceiling(g.MeasureString(Labels[i], font).Width) + 24;
+                        _buttonWidths[i] = (int)Math.Ceiling(g.MeasureString(Labels[i], font).Width) + 2 * PadH;
 
                     for (int i = 0; i < Labels.Length; i++)
                     {

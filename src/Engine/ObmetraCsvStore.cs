@@ -24,7 +24,7 @@ namespace TelleBex.Engine
                 if (lines.Length == 0) return tooltips;
 
                 var headers = ParseCsvLine(lines[0]);
-                bool isMatrix = (headers.Count >= 3 && headers.Count >= 2 && (headers[1].Contains("_") || (headers[1].Trim().Length == 2 && headers[1].Trim().ToUpper() == headers[1].Trim())));
+                bool isMatrix = (headers.Count >= 3 && (headers[1].Contains("_") || (headers[1].Trim().Length == 2 && headers[1].Trim().ToUpper() == headers[1].Trim())));
                 
                 if (isMatrix)
                 {
@@ -283,7 +283,7 @@ namespace TelleBex.Engine
 
                 bool addedNew = false;
 
-                // 1. Scan regular UI
+                // Scan regular UI
                 foreach (var el in uiElements)
                 {
                     if (el.type == "button" || el.type == "toggle" || el.type == "checkbox" || el.type == "radio" || el.type == "switch" || el.type == "grid_dropdown" || el.type == "grid_button" || el.type == "grid_toggle")
@@ -297,20 +297,20 @@ namespace TelleBex.Engine
                         }
                     }
                 }
-                // 1b. Scan tab and card-tab names that carry an icon tag
+                // Scan tab and card-tab names that carry an icon tag
                 {
                     var seenTokens = new HashSet<string>(StringComparer.Ordinal);
                     foreach (var el in uiElements) {
                         if (!string.IsNullOrEmpty(el.tab) && seenTokens.Add("T:" + el.tab)) {
-                            var iSpec = TelleBexScanner.IconTagRegex.Match(el.tab);
-                            if (iSpec.Success && !existingIcons.Contains(el.tab)) {
+                            var iconMatch = TelleBexScanner.IconTagRegex.Match(el.tab);
+                            if (iconMatch.Success && !existingIcons.Contains(el.tab)) {
                                 lines.Add(EscapeCsvField(el.tab) + ",tab," + EscapeCsvField(el.tab));
                                 existingIcons.Add(el.tab); addedNew = true;
                             }
                         }
                         if (!string.IsNullOrEmpty(el.cardTabGroup) && seenTokens.Add("C:" + el.cardTabGroup)) {
-                            var iSpec = TelleBexScanner.IconTagRegex.Match(el.cardTabGroup);
-                            if (iSpec.Success && !existingIcons.Contains(el.cardTabGroup)) {
+                            var iconMatch = TelleBexScanner.IconTagRegex.Match(el.cardTabGroup);
+                            if (iconMatch.Success && !existingIcons.Contains(el.cardTabGroup)) {
                                 string loc = !string.IsNullOrEmpty(el.tab) ? el.tab + " > " + el.group : el.group;
                                 lines.Add(EscapeCsvField(el.cardTabGroup) + ",card_tab," + EscapeCsvField(loc));
                                 existingIcons.Add(el.cardTabGroup); addedNew = true;
@@ -318,7 +318,7 @@ namespace TelleBex.Engine
                         }
                     }
                 }
-                // 2. Scan Toolbars
+                // Scan toolbars
                 foreach (var tb in toolbars)
                 {
                     string tbLoc = (tb.positions != null && tb.positions.Length > 0) ? string.Join("/", tb.positions) : "TOOLBAR";

@@ -32,7 +32,7 @@ namespace TelleBex.Engine {
             return s.Replace('\\', '/');
         }
 
-        // ---------------- Filenames, URIs, files (macOS foundation) ----------------
+        // ---------------- Filenames, URIs, files ----------------
 
         // Characters never allowed in a Windows file name.
         private static readonly char[] InvalidNameChars = { '<', '>', ':', '"', '/', '\\', '|', '?', '*' };
@@ -66,13 +66,13 @@ namespace TelleBex.Engine {
         internal static Uri DirectoryUri(string dir) {
             if (string.IsNullOrEmpty(dir)) return null;
             try {
-                string focus = Path.GetFullPath(dir).Replace('\\', '/');
-                if (focus.Length == 0) return null;
-                if (focus[focus.Length - 1] != '/') focus += "/";
+                string fullPath = Path.GetFullPath(dir).Replace('\\', '/');
+                if (fullPath.Length == 0) return null;
+                if (fullPath[fullPath.Length - 1] != '/') fullPath += "/";
                 var ub = new UriBuilder {
                     Scheme = Uri.UriSchemeFile,
                     Host = string.Empty,
-                    Path = focus,
+                    Path = fullPath,
                 };
                 return ub.Uri;
             } catch { return null; }
@@ -112,7 +112,7 @@ namespace TelleBex.Engine {
                 // Only read which Eto backend is live; fall back to a marker on failure.
                 string etoId;
                 try { etoId = Eto.Forms.Application.Instance?.Platform?.ID ?? "null"; }
-                catch (Exception _e) { etoId = "err:" + _e.GetType().Name; }
+                catch (Exception ex) { etoId = "err:" + ex.GetType().Name; }
                 LogQuiet("startup: os=" + RuntimeInformation.OSDescription + " arch=" + RuntimeInformation.OSArchitecture
                     + " fx=" + RuntimeInformation.FrameworkDescription + " eto=" + etoId
                     + " isWindows=" + IsWindows + " isMac=" + IsMac
@@ -213,9 +213,9 @@ namespace TelleBex.Engine {
                 for (int i = 0; i < seg.Length; i++) {
                     bool last = i == seg.Length - 1;
                     string hit = null;
-                    foreach (var fsNm in last ? Directory.GetFiles(cur) : Directory.GetDirectories(cur)) {
-                        string nm = Path.GetFileName(fsNm);
-                        if (string.Equals(nm, seg[i], StringComparison.OrdinalIgnoreCase)) { hit = nm; break; }
+                    foreach (var entryPath in last ? Directory.GetFiles(cur) : Directory.GetDirectories(cur)) {
+                        string entryName = Path.GetFileName(entryPath);
+                        if (string.Equals(entryName, seg[i], StringComparison.OrdinalIgnoreCase)) { hit = entryName; break; }
                     }
                     if (hit == null) return norm;
                     outSeg[i] = hit; cur = Path.Combine(cur, hit);
