@@ -22,7 +22,7 @@ namespace TelleBex {
 
     internal static class ObmetraPanelRegistrar {
         private static bool _registered;
-        private static readonly HashSet<Type> _done = new HashSet<Type>();
+        private static readonly HashSet<Type> _registeredPanelTypes = new HashSet<Type>();
 
         /// <summary>
         /// Panel icon for Rhino's panel tabs.
@@ -60,7 +60,7 @@ namespace TelleBex {
         }
 
         private static bool TryRegister(Rhino.PlugIns.PlugIn plugin, Type panelType, string caption) {
-            if (_done.Contains(panelType)) return true;
+            if (_registeredPanelTypes.Contains(panelType)) return true;
             string mode = "icon";
             string firstError = null;
 
@@ -68,7 +68,7 @@ namespace TelleBex {
             try {
                 if (_panelIcon != null) {
                     RegisterWithIco(plugin, panelType, caption, _panelIcon);
-                    _done.Add(panelType);
+                    _registeredPanelTypes.Add(panelType);
                     TelleBex.Engine.ObmetraPlatform.LogQuiet("panel registered: " + caption + " (icon=ico)");
                     return true;
                 }
@@ -81,7 +81,7 @@ namespace TelleBex {
             mode = "resource";
             try {
                 RegisterWithResourceIcon(plugin, panelType, caption);
-                _done.Add(panelType);
+                _registeredPanelTypes.Add(panelType);
                 TelleBex.Engine.ObmetraPlatform.Log("panel registered: " + caption + " (icon=resource)");
                 return true;
             }
@@ -93,7 +93,7 @@ namespace TelleBex {
             mode = "noicon";
             try {
                 RegisterWithIco(plugin, panelType, caption, null);
-                _done.Add(panelType);
+                _registeredPanelTypes.Add(panelType);
                 TelleBex.Engine.ObmetraPlatform.Log("panel registered: " + caption + " (icon=none) after: " + firstError);
                 return true;
             }

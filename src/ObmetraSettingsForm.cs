@@ -35,7 +35,7 @@ namespace TelleBex
         DropDown _presetDD, _spacingDD, _toolbarLabelsDD, _tabLabelsDD, _logoSizeDD;
         Button _accentBtn, _pageBtn, _cardBtn, _headerBtn, _textBtn, _darkAccentBtn;
         TextBox _fontTB, _logoTB;
-        NumericStepper _hSize, _bSize, _radiusNS, _shadowNS, _tbSize, _tabIcon;
+        NumericStepper _headingSizeNS, _bodySizeNS, _radiusNS, _shadowNS, _toolbarSizeNS, _tabIconSizeNS;
         CheckBox _darkCB;
 
         /// <summary>
@@ -159,10 +159,10 @@ namespace TelleBex
             _fontTB = new TextBox();
             _fontTB.LostFocus += (s, e) => { if (_loading || _fontTB.Text == _font) return; _font = _fontTB.Text; MarkCustom(); ApplyAndPersist(); };
 
-            _hSize = Ns(14, 28);
-            _hSize.ValueChanged += (s, e) => { if (_loading) return; _headingSize = (int)_hSize.Value; MarkCustom(); ApplyAndPersist(); };
-            _bSize = Ns(11, 16);
-            _bSize.ValueChanged += (s, e) => { if (_loading) return; _bodyFontSize = (int)_bSize.Value; MarkCustom(); ApplyAndPersist(); };
+            _headingSizeNS = Ns(14, 28);
+            _headingSizeNS.ValueChanged += (s, e) => { if (_loading) return; _headingSize = (int)_headingSizeNS.Value; MarkCustom(); ApplyAndPersist(); };
+            _bodySizeNS = Ns(11, 16);
+            _bodySizeNS.ValueChanged += (s, e) => { if (_loading) return; _bodyFontSize = (int)_bodySizeNS.Value; MarkCustom(); ApplyAndPersist(); };
             _radiusNS = Ns(0, 20);
             _radiusNS.ValueChanged += (s, e) => { if (_loading) return; _radius = (int)_radiusNS.Value; MarkCustom(); ApplyAndPersist(); };
             _shadowNS = Ns(0, 5);
@@ -180,14 +180,14 @@ namespace TelleBex
             _logoSizeDD = Dd("Small", "Medium", "Large");
             _logoSizeDD.SelectedIndexChanged += (s, e) => { if (_loading) return; _logoSize = _logoSizeDD.SelectedIndex; ApplyAndPersist(); };
 
-            _tbSize = Ns(24, 60);
-            _tbSize.ValueChanged += (s, e) => { if (_loading) return; _toolbarSize = (int)_tbSize.Value; ApplyAndPersist(); };
+            _toolbarSizeNS = Ns(24, 60);
+            _toolbarSizeNS.ValueChanged += (s, e) => { if (_loading) return; _toolbarSize = (int)_toolbarSizeNS.Value; ApplyAndPersist(); };
             _toolbarLabelsDD = Dd("Inside", "Below", "None");
             _toolbarLabelsDD.SelectedIndexChanged += (s, e) => { if (_loading) return; _toolbarLabelsMode = _toolbarLabelsDD.SelectedIndex; ApplyAndPersist(); };
             _tabLabelsDD = Dd("Icon + Text", "Labels", "Icons");
             _tabLabelsDD.SelectedIndexChanged += (s, e) => { if (_loading) return; _tabLabelsMode = _tabLabelsDD.SelectedIndex; ApplyAndPersist(); };
-            _tabIcon = Ns(12, 32);
-            _tabIcon.ValueChanged += (s, e) => { if (_loading) return; _tabIconSize = (int)_tabIcon.Value; ApplyAndPersist(); };
+            _tabIconSizeNS = Ns(12, 32);
+            _tabIconSizeNS.ValueChanged += (s, e) => { if (_loading) return; _tabIconSize = (int)_tabIconSizeNS.Value; ApplyAndPersist(); };
 
             var layout = new DynamicLayout { Padding = new Padding(12), DefaultSpacing = new Size(8, 6) };
 
@@ -201,8 +201,8 @@ namespace TelleBex
             layout.AddRow(new Label { Text = "Font" }, _fontTB);
 
             layout.AddRow(Section("Sizing"));
-            layout.AddRow(new Label { Text = "Heading Size" }, _hSize);
-            layout.AddRow(new Label { Text = "Body Size" }, _bSize);
+            layout.AddRow(new Label { Text = "Heading Size" }, _headingSizeNS);
+            layout.AddRow(new Label { Text = "Body Size" }, _bodySizeNS);
             layout.AddRow(new Label { Text = "Radius" }, _radiusNS);
             layout.AddRow(new Label { Text = "Spacing" }, _spacingDD);
             layout.AddRow(new Label { Text = "Shadow" }, _shadowNS);
@@ -216,10 +216,10 @@ namespace TelleBex
             layout.AddRow(new Label { Text = "Logo Size" }, _logoSizeDD);
 
             layout.AddRow(Section("Toolbar & Tabs"));
-            layout.AddRow(new Label { Text = "Toolbar Size" }, _tbSize);
+            layout.AddRow(new Label { Text = "Toolbar Size" }, _toolbarSizeNS);
             layout.AddRow(new Label { Text = "Toolbar Labels" }, _toolbarLabelsDD);
             layout.AddRow(new Label { Text = "Tab Labels" }, _tabLabelsDD);
-            layout.AddRow(new Label { Text = "Tab Icon Size" }, _tabIcon);
+            layout.AddRow(new Label { Text = "Tab Icon Size" }, _tabIconSizeNS);
 
             layout.Add(null); // expand
 
@@ -272,18 +272,18 @@ namespace TelleBex
             ApplySwatch(_textBtn, _text);
             ApplySwatch(_darkAccentBtn, _darkAccent ?? "#000000");
             _fontTB.Text = _font;
-            _hSize.Value = _headingSize;
-            _bSize.Value = _bodyFontSize;
+            _headingSizeNS.Value = _headingSize;
+            _bodySizeNS.Value = _bodyFontSize;
             _radiusNS.Value = _radius;
             _shadowNS.Value = _shadow;
             _spacingDD.SelectedIndex = Clamp(_spacingMode, 0, 2);
             _darkCB.Checked = _darkMode;
             _logoTB.Text = _logoName ?? "";
             _logoSizeDD.SelectedIndex = Clamp(_logoSize, 0, 2);
-            _tbSize.Value = _toolbarSize;
+            _toolbarSizeNS.Value = _toolbarSize;
             _toolbarLabelsDD.SelectedIndex = Clamp(_toolbarLabelsMode, 0, 2);
             _tabLabelsDD.SelectedIndex = Clamp(_tabLabelsMode, 0, 2);
-            _tabIcon.Value = _tabIconSize;
+            _tabIconSizeNS.Value = _tabIconSize;
         }
 
         // -------- helpers ----------------------------------------------------

@@ -231,7 +231,7 @@ namespace TelleBex
         [DllImport("user32.dll")] private static extern IntPtr GetAncestor(IntPtr hwnd, uint flags);
         private const uint GA_ROOT = 2;   // the parent chain only, not the owner of a popup
         [DllImport("user32.dll")] private static extern bool IsWindowVisible(IntPtr hwnd);
-        [StructLayout(LayoutKind.Sequential)] private struct RECT { public int L, T, R, B; }
+        [StructLayout(LayoutKind.Sequential)] private struct RECT { public int Left, Top, Right, Bottom; }
         [DllImport("user32.dll")] private static extern bool GetWindowRect(IntPtr hwnd, out RECT rect);
         [DllImport("user32.dll")]
         private static extern bool SetWindowPos(IntPtr hwnd, IntPtr after,
@@ -246,9 +246,8 @@ namespace TelleBex
                 if (child == IntPtr.Zero) return;
                 IntPtr top = GetAncestor(child, GA_ROOT);
                 if (top == child) return;
-                RECT r;
-                GetWindowRect(top, out r);
-                SetWindowPos(top, IntPtr.Zero, r.L, r.T, w, h,
+                GetWindowRect(top, out RECT r);
+                SetWindowPos(top, IntPtr.Zero, r.Left, r.Top, w, h,
                     SWP_NOMOVE | SWP_NOZORDER);
             }
             catch { }
@@ -327,7 +326,7 @@ namespace TelleBex
                     && System.Windows.PresentationSource.FromVisual(_cachedFe) != null)
                     return _cachedFe;
 
-                var handler = ((Eto.Widget)_webView)?.Handler;
+                var handler = _webView?.Handler;
                 if (handler != null)
                 {
                     var hType = handler.GetType();
@@ -423,7 +422,7 @@ namespace TelleBex
                     fe.Height = double.NaN;
 
                 // Walk the ancestors, stopping at the host's root visual.
-                var winBound  = System.Windows.PresentationSource.FromVisual(fe)?.RootVisual;
+                var rootVisual = System.Windows.PresentationSource.FromVisual(fe)?.RootVisual;
                 System.Windows.DependencyObject cur = fe;
                 for (int depth = 0; depth < 40 && cur != null; depth++)
                 {
@@ -438,8 +437,8 @@ namespace TelleBex
                             fx.Margin.Right != 0 || fx.Margin.Bottom != 0)
                             fx.Margin = new System.Windows.Thickness(0);
                         if (fx.RenderTransform != null &&
-                            !(fx.RenderTransform is System.Windows.Media.MatrixTransform cm2 &&
-                              cm2.Matrix.IsIdentity))
+                            !(fx.RenderTransform is System.Windows.Media.MatrixTransform ancestorMatrix &&
+                              ancestorMatrix.Matrix.IsIdentity))
                             fx.RenderTransform = System.Windows.Media.Transform.Identity;
                         fx.RenderTransformOrigin = new System.Windows.Point(0, 0);
                         if (!double.IsNaN(fx.Width) && fx.Width > 0 && fx.Width < w - 0.5)
@@ -447,17 +446,17 @@ namespace TelleBex
                         if (!double.IsNaN(fx.Height) && fx.Height > 0 && fx.Height < h - 0.5)
                             fx.Height = double.NaN;
 
-                        var rct = cur as System.Windows.UIElement;
-                        if (rct != null)
+                        var element = cur as System.Windows.UIElement;
+                        if (element != null)
                         {
                             // Reset Canvas offsets on hosts that place the
                             // element inside a Canvas.
-                            double ccl = System.Windows.Controls.Canvas.GetLeft(rct);
-                            double ccr = System.Windows.Controls.Canvas.GetTop(rct);
-                            if (!double.IsNaN(ccl) && Math.Abs(ccl) > 0.5)
-                                System.Windows.Controls.Canvas.SetLeft(rct, 0);
-                            if (!double.IsNaN(ccr) && Math.Abs(ccr) > 0.5)
-                                System.Windows.Controls.Canvas.SetTop(rct, 0);
+                            double canvasLeft = System.Windows.Controls.Canvas.GetLeft(element);
+                            double canvasTop = System.Windows.Controls.Canvas.GetTop(element);
+                            if (!double.IsNaN(canvasLeft) && Math.Abs(canvasLeft) > 0.5)
+                                System.Windows.Controls.Canvas.SetLeft(element, 0);
+                            if (!double.IsNaN(canvasTop) && Math.Abs(canvasTop) > 0.5)
+                                System.Windows.Controls.Canvas.SetTop(element, 0);
                         }
 
                         fx.InvalidateMeasure();
@@ -466,17 +465,17 @@ namespace TelleBex
 
                     // Walk up via the visual parent first, then the logical
                     // parent as a fallback.
-                    System.Windows.DependencyObject real = null;
-                    try { real = System.Windows.Media.VisualTreeHelper.GetParent(cur); }
+                    System.Windows.DependencyObject parent = null;
+                    try { parent = System.Windows.Media.VisualTreeHelper.GetParent(cur); }
                     catch { /* not a Visual yet */ }
-                    if (real == null)
+                    if (parent == null)
                     {
                         var lfx = cur as System.Windows.FrameworkElement;
-                        if (lfx != null) real = lfx.Parent;
+                        if (lfx != null) parent = lfx.Parent;
                     }
-                    if (real == null) break;
-                    cur = real;
-                    if (winBound != null && cur == winBound) break;
+                    if (parent == null) break;
+                    cur = parent;
+                    if (rootVisual != null && cur == rootVisual) break;
                 }
 
                 fe.InvalidateMeasure();
