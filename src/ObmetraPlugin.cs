@@ -73,8 +73,8 @@ namespace TelleBex {
                     return true;
                 }
             }
-            catch (Exception e1) {
-                firstError = e1.Message;
+            catch (Exception ex) {
+                firstError = ex.Message;
             }
 
             // 2nd: resource-string registration with the panel icon.
@@ -85,8 +85,8 @@ namespace TelleBex {
                 TelleBex.Engine.ObmetraPlatform.Log("panel registered: " + caption + " (icon=resource)");
                 return true;
             }
-            catch (Exception e2) {
-                firstError = firstError ?? e2.Message;
+            catch (Exception ex) {
+                firstError = firstError ?? ex.Message;
             }
 
             // 3rd: plain no-icon registration so the panel always exists.
@@ -97,9 +97,9 @@ namespace TelleBex {
                 TelleBex.Engine.ObmetraPlatform.Log("panel registered: " + caption + " (icon=none) after: " + firstError);
                 return true;
             }
-            catch (Exception e3) {
-                RhinoApp.OutputDebugString("TelleBex panel registration failed: " + e3.Message + "\n");
-                TelleBex.Engine.ObmetraPlatform.Log("panel registration failed @ " + caption + "/" + mode + ": " + e3.Message + " (first error: " + firstError + ")");
+            catch (Exception ex) {
+                RhinoApp.OutputDebugString("TelleBex panel registration failed: " + ex.Message + "\n");
+                TelleBex.Engine.ObmetraPlatform.Log("panel registration failed @ " + caption + "/" + mode + ": " + ex.Message + " (first error: " + firstError + ")");
                 return false;
             }
         }
